@@ -132,7 +132,7 @@ namespace QUANEVIK.ZALDETOR {
       WriteBuf(title, buf, 0, buf.Length);
     }
     public static void WriteBuf(string title, byte[] buf, long offset, long size) {
-      string s = QUANEVIK.Format.InsertLineBreaks(QUANEVIK.Raw.Buf2ASCIIString(buf, offset, size, false, false), 64);
+      string s = Format.InsertLineBreaks(Raw.Buf2ASCIIString(buf, offset, size, false, false), 64);
       WriteBlock($"{title}; len={size}", s);
     }
 

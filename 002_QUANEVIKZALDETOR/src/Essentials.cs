@@ -72,13 +72,21 @@ namespace QUANEVIK.ZALDETOR
 		Manual,
 	}
 	/// <summary>
-	/// Invalid is first so a default-initialised value reads as neither true nor false.
+	/// Invalid is first so a default-initialised value reads as neither true nor false. The
+	/// other names are the words the callers use for the same three states.
 	/// </summary>
 	public enum Ternary
 	{
 		Invalid,
 		True,
 		False,
+		Valid = True,
+		Yes = True,
+		No = False,
+		Maybe = Invalid,
+		Probably = Invalid,
+		Indifferent = Invalid,
+		NA = Invalid,
 	}
 	#endregion
 }

@@ -26,6 +26,11 @@ namespace QUANEVIK.ZALDETOR
 			return s;
 		}
 
+		public static string InsertLineBreaks(string s)
+		{
+			return InsertLineBreaks(s, 64);
+		}
+
 		public static string InsertLineBreaks(string s, int linesize)
 		{
 			StringBuilder sb = new StringBuilder();

@@ -195,6 +195,10 @@ namespace QUANEVIK.ZALDETOR {
 			return s;
 		}
 
+		public static string[] RegexMatches (string s, Regex r) {
+			return RegexMatches (s, r, false);
+		}
+
 		public static string[] RegexMatches (string s, Regex r, bool repeat) {
 			return RegexMatches (s, r, repeat, false);
 		}
@@ -457,6 +461,14 @@ namespace QUANEVIK.ZALDETOR {
 			} catch (Exception) {
 			}
 			return false;
+		}
+
+		public static object HashTableFind (Hashtable ht, object key) {
+			return HashTableFind (ht, key, null);
+		}
+
+		public static string KillWhitespace (string s) {
+			return RegexCommon.Whitespace.Replace (s, "");
 		}
 
 		public static object HashTableFind (Hashtable ht, object key, object MissingVal) {

@@ -88,6 +88,7 @@ namespace QUANEVIK.ZALDETOR
 			this.ID = Interlocked.Increment(ref TimerThread.s_ID);
 			this.Sleep = Sleep;
 			tTimer = new Thread(new ThreadStart(TTimer));
+			tTimer.ApartmentState = ApartmentState.MTA;
 			tTimer.Start();
 			}
 
@@ -116,7 +117,6 @@ namespace QUANEVIK.ZALDETOR
 		/// </summary>
 		private void TTimer()
 			{
-			Thread.CurrentThread.ApartmentState = ApartmentState.MTA;
 			Thread.CurrentThread.Name = "ZALDETOR.TimerThread.TTimer." + this.ID;
 			// Background, so this endless loop does not keep the process alive.
 			Thread.CurrentThread.IsBackground = true;

@@ -301,6 +301,26 @@ namespace QUANEVIK.ZALDETOR
 
 		private static readonly System.Text.RegularExpressions.Regex rAlternateLocation         = new System.Text.RegularExpressions.Regex(@"^\s*(\S+:\S+)\s*(\S*.*\S*)\s*$",                     System.Text.RegularExpressions.RegexOptions.Compiled);
 
+		public static bool AlternateLocation(string val, out string uri, out DateTime dt)
+		{   // Parse alternate location value: the URL, then an optional date
+			uri = null;
+			dt = DateTime.MinValue;
+			System.Text.RegularExpressions.Match m = rAlternateLocation.Match(val);
+			if (!m.Success)
+				return false;
+			try
+			{
+				uri = new Uri(m.Groups[1].Value).AbsoluteUri;
+				if (m.Groups[2].Length > 0)
+					dt = ParseDate(m.Groups[2].Value);
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+			return true;
+		}
+
 		protected static DateTime ParseDate(string date)
 		{   // first try .NET date parsing which parses this: Thu, 22 Jan 2004 08:16:04 GMT,
 			// and a lot of other criteria

@@ -104,7 +104,7 @@ namespace QUANEVIK.Servent
 			stats_s.Increment(Strings.WRBGRQueue);
 			// The queued item is passed null, so RunBeginGetResponse never sees the caller's state
 			// object.
-			iqacBeginGetResponse.QueueUserWorkItem(new WaitCallback(RunBeginGetResponse),null,true);
+			iqacBeginGetResponse.QueueUserWorkItem(new WaitCallback(RunBeginGetResponse),null,false);
 		}
 
 		/// <summary>

@@ -642,7 +642,7 @@ namespace QUANEVIK.Servent
                                 // merge into one position record.
                                 if (null == DownloadQueueToken)
                                 {
-                                    DownloadQueueToken = new ActiveQueue.Item(null, this, false);
+                                    DownloadQueueToken = new ActiveQueue.Item(null, this, false, 0, 0);
 
                                 }
                                 DownloadQueueToken.Merge(newItem);

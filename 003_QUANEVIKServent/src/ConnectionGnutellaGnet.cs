@@ -596,7 +596,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
 
     public void SendData(DescriptorHeader dh, Payload p)
         {
-        serventGnutella.SendData(csThis, null, dh, p);
+        serventGnutella.SendData(csThis, null, dh, p, false);
         }
 
     public bool IsOverloaded
@@ -766,7 +766,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
                     // Records the descriptor ID with this connection as origin before relaying, so
                     // returning pongs can be routed back and duplicates detected.
                     serventGnutella.DescriptorIdCache.Add(dh.DescriptorIDBasePtr, this);
-                    cbPingsRelayed = serventGnutella.SendDataToActivePeers(dhRelayed, ping, this);
+                    cbPingsRelayed = serventGnutella.SendDataToActivePeers(dhRelayed, ping, this, false);
                     }
                 }
 
@@ -778,7 +778,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
             int cbPongsToReturn = dh.Hops > 2 ?  Vs.PongsToReturnOnPingWithHops : Vs.PongsToReturnOnPing;
             if (cbPongsToReturn > 0)
                 {
-                System.Collections.ArrayList pongs = serventGnutella.pongs.FindAnyN(cbPongsToReturn);
+                System.Collections.IList pongs = serventGnutella.pongs.FindAnyN(cbPongsToReturn);
                 foreach (Pong pong in pongs)
                     {
                     // Quickie sort of micro-optimization ... careful, this code does not take extensions into account
@@ -849,7 +849,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
 			{
 			DescriptorHeader dhRelayed = dh.RelayHeader(RelayHeaderDelta);
 			if (null != dhRelayed)
-				serventGnutella.SendDataToActivePeers(dhRelayed, q, this);
+				serventGnutella.SendDataToActivePeers(dhRelayed, q, this, false);
 			}
         }
     private void ReceivedQueryHit(DescriptorHeader dh, byte[] Buf, Connection Originator)

@@ -5,7 +5,6 @@ using System.Collections;
 using System.IO;
 
 using QUANEVIK.ZALDETOR;
-using QUANEVIK.Servent.Handshake;
 
 namespace QUANEVIK.Servent
 {

@@ -150,7 +150,7 @@ namespace QUANEVIK.Servent
 					if (c.type==type || Connection.Type.Any==type)
 					{
 						// State?
-						if (c.state==state || Connection.State.Any==state)
+						if ((c.state & state)!=0 || Connection.State.Any==state)
 						{
 							ctype++;
 							try

@@ -711,7 +711,7 @@ namespace QUANEVIK.Servent
 								eq1 = (ExtensionDataQueryStuff)ie0.ED;
 							}
 						}
-						XmlNode		xn0 = xd.CreateElement(Engine.Node.Query.ToString()), xn1;
+						XmlNode		xn0 = xd.CreateElement(Engine.Node.XQ.ToString()), xn1;
 						xd.AppendChild(xn0);
 						if(0 < c)
 						{
@@ -719,7 +719,7 @@ namespace QUANEVIK.Servent
 							// matches.
 							if(1 < c)
 							{
-								xn1 = xd.CreateElement(Engine.Node.Or.ToString());
+								xn1 = xd.CreateElement(Engine.Node.U.ToString());
 								xn0.AppendChild(xn1);
 								xn0 = xn1;
 								xn1 = null;
@@ -731,10 +731,10 @@ namespace QUANEVIK.Servent
 									ExtensionDataURN eu = (ExtensionDataURN)ie0.ED;
 									if(null != eu && !eu.IsFilter)
 									{
-										xn1		= xd.CreateElement(Engine.Node.Select.ToString());
-										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Name.ToString(), "FileInfo.URN"));
-										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Value.ToString(), ie0.DataAsString(null)));
-										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Op.ToString(), Engine.Op.Eq.ToString()));
+										xn1		= xd.CreateElement(Engine.Node.S.ToString());
+										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.n.ToString(), "FileInfo.URN"));
+										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.v.ToString(), ie0.DataAsString(null)));
+										xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.o.ToString(), Engine.Op.eq.ToString()));
 										xn0.AppendChild(xn1);
 									}
 								}
@@ -744,25 +744,25 @@ namespace QUANEVIK.Servent
 						{
 							// Without URNs, every condition (the size range and each filename
 							// word) must match, under an And.
-							xn1 = xd.CreateElement(Engine.Node.And.ToString());
+							xn1 = xd.CreateElement(Engine.Node.I.ToString());
 							xn0.AppendChild(xn1);
 							xn0 = xn1;
 							if(null != eq1)
 							{
-								xn1		= xd.CreateElement(Engine.Node.Select.ToString());
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Name.ToString(), "FileInfo.Size"));
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Value.ToString(), eq1.Min));
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.To.ToString(), eq1.Max));
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Op.ToString(), Engine.Op.Between.ToString()));
+								xn1		= xd.CreateElement(Engine.Node.S.ToString());
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.n.ToString(), "FileInfo.Size"));
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.v.ToString(), eq1.Min));
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.v2.ToString(), eq1.Max));
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.o.ToString(), Engine.Op.b.ToString()));
 								xn0.AppendChild(xn1);
 							}
 
 							foreach(string s in this.Keywords)
 							{
-								xn1		= xd.CreateElement(Engine.Node.Select.ToString());
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Name.ToString(), "M.Gen.FilenameWord"));
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Value.ToString(), s));
-								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.Op.ToString(), Engine.Op.Eq.ToString()));
+								xn1		= xd.CreateElement(Engine.Node.S.ToString());
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.n.ToString(), "M.Gen.FilenameWord"));
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.v.ToString(), s));
+								xn1.Attributes.Append(CreateAttribute(xd, Engine.SelectParams.o.ToString(), Engine.Op.eq.ToString()));
 								xn0.AppendChild(xn1);
 							}
 						}

@@ -410,19 +410,22 @@ namespace QUANEVIK.Servent
 						public HashAlgorithm HA { get { return this; } }
 					}
 
-				private class HAI_MD5 : System.Security.Cryptography.MD5CryptoServiceProvider, IHashAlgorithmIncremental
+				private class HAI_MD5 : IHashAlgorithmIncremental
 					{
+						private readonly MD5 md5 = MD5.Create();
 						public void HashChunk(byte [] rgb, int ibStart, int cbSize)
 							{
-								HashCore(rgb,ibStart,cbSize);
+								md5.TransformBlock(rgb,ibStart,cbSize,null,0);
 							}
 		
 						public byte [] HashFinish()
 							{
-								return HashFinal();
+								md5.TransformFinalBlock(rgb0,0,0);
+								return md5.Hash;
 							}
+						private static readonly byte [] rgb0 = new byte[0];
 
-						public HashAlgorithm HA { get { return this; } }
+						public HashAlgorithm HA { get { return md5; } }
 					}
 
 		#endregion Hash Algorithm Wrapper Classes

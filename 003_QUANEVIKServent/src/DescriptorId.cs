@@ -1,7 +1,7 @@
 using System;
 using QUANEVIK.ZALDETOR;
-using QUANEVIK.ZALDETOR.Comparers;
-using QUANEVIK.ZALDETOR.HashCodes;
+using static QUANEVIK.ZALDETOR.Comparers;
+using static QUANEVIK.ZALDETOR.HashCodes;
 
 namespace QUANEVIK.Servent
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Specialized;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Enumerables;
-using QUANEVIK.ZALDETOR.Stats;
+using static QUANEVIK.ZALDETOR.Stats;
 using QUANEVIK.Servent.Extensions;
 using QUANEVIK.Servent.TransferStuff;
 

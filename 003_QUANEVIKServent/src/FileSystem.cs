@@ -192,6 +192,7 @@ namespace QUANEVIK.Servent
         return;
       this.tWalk = new Thread(new ThreadStart(this.Walk));
       this.tWalk.IsBackground = true;
+      this.tWalk.ApartmentState = ApartmentState.STA;
       this.tWalk.Name = "File System Walker";
       this.tWalk.Start();
     }
@@ -272,7 +273,7 @@ namespace QUANEVIK.Servent
       ArrayList arrayList = this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.URN", new string[1]
       {
         urn
-      }, Engine.Op.ExactReversed));
+      }, Engine.Op.eq));
       FileSystem.IItem index = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
       if (index != null && !index.IsReady)
         return (FileSystem.IItem) null;
@@ -332,7 +333,7 @@ namespace QUANEVIK.Servent
       ArrayList arrayList = this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Index", new string[1]
       {
         index.ToString()
-      }, Engine.Op.ExactReversed));
+      }, Engine.Op.eq));
       FileSystem.IItem index1 = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
       if (index1 == null)
         return this.FindByName(name, -1L);
@@ -353,7 +354,7 @@ namespace QUANEVIK.Servent
       foreach (FileSystem.IItem itemItem in (IEnumerable) this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Name", new string[1]
       {
         name
-      }, Engine.Op.ExactReversed)))
+      }, Engine.Op.eq)))
       {
         if (length == -1L || itemItem.Length == length)
         {
@@ -600,7 +601,6 @@ namespace QUANEVIK.Servent
     /// </summary>
     protected virtual void Walk()
     {
-      Thread.CurrentThread.ApartmentState = ApartmentState.STA;
       Hashtable hashtable = new Hashtable();
       ArrayList aChanges = new ArrayList();
       int num = 0;

@@ -2,8 +2,8 @@ using System;
 using System.Collections;
 using System.Net;
 using QUANEVIK.ZALDETOR;
-using QUANEVIK.ZALDETOR.Comparers;
-using QUANEVIK.ZALDETOR.HashCodes;
+using static QUANEVIK.ZALDETOR.Comparers;
+using static QUANEVIK.ZALDETOR.HashCodes;
 
 namespace QUANEVIK.Servent
 {
@@ -18,7 +18,7 @@ namespace QUANEVIK.Servent
 		}
 		public void Push(Pong p)
 		{
-			QUANEVIK.Servent.Extensions.ExtensionData ed = Extensions.ExtensionBase.Find(p.Extensions, Extensions.ExtensionID.Vs.Limewire.Guess);
+			QUANEVIK.Servent.Extensions.IExtension ed = Extensions.ExtensionBase.Find(p.Extensions, Extensions.ExtensionID.Vs.Limewire.Guess);
 			if (ed == null) return;
 			Push(new IPEndPoint(p.Addr, p.Port));
 		}

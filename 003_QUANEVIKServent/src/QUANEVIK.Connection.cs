@@ -10,7 +10,7 @@ using System.Text;
 using System.Web;
 using System.Diagnostics;
 using System.Threading;
-using QUANEVIK.ZALDETOR.Stuff;
+using static QUANEVIK.ZALDETOR.Stuff;
 
 namespace QUANEVIK.Servent
 {
@@ -20,7 +20,12 @@ namespace QUANEVIK.Servent
     public static TraceSwitch tsGeneral = ServentBase.Vs.tsGeneral;
 
 
-    public enum State : byte { NoInit,  Connecting, Negotiating, Active_Wait, Active, Closed, Any };
+    /// <summary>
+    /// One bit a state, in life-cycle order, so a mask of several states can be counted at once.
+    /// </summary>
+    [Flags]
+    public enum State : byte { NoInit = 0, Connecting = 1, Negotiating = 2, Active_Wait = 4, Active = 8, Receiving = 0x10, Sending = 0x20, Finishing = 0x40, Closed = 0x80, Any = 0xFF,
+      Unknown = NoInit, StopWaitAck = Finishing, Finished = Closed };
     public enum Origin { NoInit, Out, In }
     public enum Type { NoInit, Unknown, Gnutella, Upload, Download, Any }
     private static int s_ID = 0;

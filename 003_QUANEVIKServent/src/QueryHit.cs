@@ -6,8 +6,8 @@ namespace QUANEVIK.Servent
 	using System.Text;
 	using System.Threading;
 	using System.Net;
-	using FileSystem;
-	using JBT;
+	using static FileSystem;
+	using QUANEVIK.ZALDETOR;
 	using Extensions;
 	using System.IO;
 

@@ -152,7 +152,7 @@ namespace QUANEVIK.Servent {
 			}
 			if(ss==null) {
 				int ConnectionsTotal, ConnectionsToRemoteMachine;
-				connections.CountType(Connection.Type.Download, Connection.State.Aborted|Connection.State.Dead,hit.RemoteMachineID,out ConnectionsTotal,out ConnectionsToRemoteMachine);
+				connections.CountType(Connection.Type.Download, Connection.State.Any,hit.RemoteMachineID,out ConnectionsTotal,out ConnectionsToRemoteMachine);
 				if(hit.tcEarliestPossibleRetryAttempt>System.Environment.TickCount ||
 					ConnectionsToRemoteMachine>=ServentDownloads.Limits.DownloadSingleAddress ||
 					ConnectionsTotal>=ServentDownloads.Limits.DownloadHighWaterSimultaneousAttempts) {

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.Servent.Extensions;
-using QUANEVIK.Servent.FileSystem;
+using static QUANEVIK.Servent.FileSystem;
 using QUANEVIK.Servent.Proxies;
 using QUANEVIK.Servent.TransferStuff;
 using QUANEVIK.Servent.VendorMessages;
@@ -546,7 +546,22 @@ namespace QUANEVIK.Servent
             }
             #endregion
 
-            public static readonly IPEndPoint[] MulticastGnutellaEndPoints = new IPEndPoint[]{new IPEndPoint(IPAddress.Parse("234.21.81.1"), 6347), new IPEndPoint(IPAddress.Parse("224.0.0.1"), 6347)};
+            /// <summary>Multicast groups as "address:port", separated by spaces; the first one's port is listened on.</summary>
+            public static string MulticastGnutella = "234.21.81.1:6347 224.0.0.1:6347";
+            public static IPEndPoint[] MulticastGnutellaEndPoints
+            {
+                get
+                {
+                    string[] groups = MulticastGnutella.Split(new char[]{' '}, StringSplitOptions.RemoveEmptyEntries);
+                    IPEndPoint[] eps = new IPEndPoint[groups.Length];
+                    for (int i = 0; i < groups.Length; i++)
+                    {
+                        string[] ap = groups[i].Split(':');
+                        eps[i] = new IPEndPoint(IPAddress.Parse(ap[0]), int.Parse(ap[1]));
+                    }
+                    return eps;
+                }
+            }
 			public static bool UseCompression=true;
 
 

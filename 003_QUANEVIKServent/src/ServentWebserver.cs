@@ -10,7 +10,6 @@ using System.Security.Cryptography;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.Servent;
 using QUANEVIK.Servent.Proxies;
-using QUANEVIK.Servent.Handlers;
 
 namespace QUANEVIK.Servent
 {
@@ -110,7 +109,7 @@ namespace QUANEVIK.Servent
 		public override bool IncomingConnection(bool check, Socket s, byte[] buf)
 		{
 			ConnectionWebserver handler;
-			string bufAscii = Raw.Buf2String(buf,0,Math.Max(buf.Length,10),null);
+			string bufAscii = Raw.Buf2String(buf,0,Math.Min(buf.Length,10),null);
 			string [] verbs = Stuff.RegexMatches(bufAscii,rMethod,false);
 			// Exactly one "word " match is required, and it must be a standard HTTP verb.
 			if (1 == verbs.Length)

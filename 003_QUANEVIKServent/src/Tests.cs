@@ -1,4 +1,5 @@
 using System.Collections;
+using QUANEVIK.ZALDETOR;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 

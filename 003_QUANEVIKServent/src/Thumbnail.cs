@@ -8,8 +8,7 @@ using System.IO;
 using System.Net.Sockets;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Streams;
-using QUANEVIK.ZALDETOR.WebHelpers;
-using QUANEVIK.ZALDETOR.Exceptions;
+using static QUANEVIK.ZALDETOR.WebHelpers;
 using QUANEVIK.Servent.TransferStuff;
 
 namespace QUANEVIK.Servent

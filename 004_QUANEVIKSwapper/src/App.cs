@@ -1240,7 +1240,7 @@ namespace QUANEVIK.Swapper
       {
         try
         {
-          QUANEVIK.ZALDETOR.Shell.Execute(null, s, null, new System.IO.FileInfo(s).DirectoryName, QUANEVIK.ZALDETOR.Shell.ShowCommand.Normal);
+          QUANEVIK.ZALDETOR.Shell.Execute(null, s, null, new System.IO.FileInfo(s).DirectoryName, QUANEVIK.ZALDETOR.Shell.ShowCommand.SW_NORMAL);
         } //try
         catch (Exception ex)
         {

@@ -48,7 +48,7 @@ namespace QUANEVIK.Swapper
 					case "Host":
 						// Outgoing hosts are cut at the first colon; incoming ones only at
 						// ":6346", so other ports stay visible.
-						string loc=((c.origin==QUANEVIK.Servent.Connection.Origin.Outgoing)? ":" : ":6346");
+						string loc=((c.origin==QUANEVIK.Servent.Connection.Origin.Out)? ":" : ":6346");
 						return new Comparers.HostStruct(Stuff.StringLeft(c.RemoteMachineServiceIDReadable, loc, false));
 					case "C#":
 						return c.ID;
@@ -160,7 +160,7 @@ namespace QUANEVIK.Swapper
 
 			stbd.Init("Connect to host...", "The address of the remote host", GUIHost);
 			stbd.ShowDialog(App.Instance());
-			if (stbd.CloseState==Ternary.Affirmative)
+			if (stbd.CloseState==Ternary.True)
 			{
 				GUIHost=stbd.textBox.Text;
 				buttonConnect_Click(sender, e);
@@ -251,7 +251,7 @@ namespace QUANEVIK.Swapper
 				// Gnutella network links close with a Bye message carrying a user-closed code;
 				// other links close plainly.
 				if (ci.c is QUANEVIK.Servent.ConnectionGnutellaGnet)
-					((QUANEVIK.Servent.ConnectionGnutellaGnet) ci.c).CloseBye(new QUANEVIK.Servent.Bye(QUANEVIK.Servent.Bye.Codes.UserClosed, "EndUser Request"));
+					((QUANEVIK.Servent.ConnectionGnutellaGnet) ci.c).CloseBye(new QUANEVIK.Servent.Bye(QUANEVIK.Servent.Bye.Codes.UserRequest, "EndUser Request"));
 				else
 					ci.c.Close("EndUser Request");
 			}

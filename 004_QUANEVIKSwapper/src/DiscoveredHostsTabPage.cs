@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using System.Collections;
 using QUANEVIK.Servent;
 using QUANEVIK.Servent.TransferStuff;
-using JBT = QUANEVIK.ZALDETOR;
 
 namespace QUANEVIK.Swapper
 {

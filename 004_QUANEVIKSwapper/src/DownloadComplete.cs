@@ -293,7 +293,7 @@ namespace QUANEVIK.Swapper
 		private void buttonOpenFolder_Click(object sender, System.EventArgs e)
 		{
 			// Dir is passed both as the target and as the working directory.
-			QUANEVIK.ZALDETOR.Shell.Execute(null,Dir,null,Dir,QUANEVIK.ZALDETOR.Shell.ShowCommand.Normal);
+			QUANEVIK.ZALDETOR.Shell.Execute(null,Dir,null,Dir,QUANEVIK.ZALDETOR.Shell.ShowCommand.SW_NORMAL);
 		}
 
 		private void buttonClose_Click(object sender, System.EventArgs e)

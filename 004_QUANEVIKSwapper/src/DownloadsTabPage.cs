@@ -5,12 +5,13 @@ using System.IO;
 using System.Web;
 using System.Windows.Forms;
 
-using QUANEVIK.Servent.Connection;
+using QUANEVIK.Servent;
+using static QUANEVIK.Servent.Connection;
 using QUANEVIK.Servent.TransferStuff;
 
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Forms;
-using QUANEVIK.ZALDETOR.Comparers;
+using static QUANEVIK.ZALDETOR.Comparers;
 
 namespace QUANEVIK.Swapper
 {
@@ -69,7 +70,7 @@ namespace QUANEVIK.Swapper
 					// early and keeps what was tallied so far instead of failing the refresh.
 					foreach(Hit hct in t.HitList)
 					{
-						if (Hit.State.good == hct.state)
+						if (Hit.State.Valid == hct.state)
 						{
 							hitsgood++;
 
@@ -224,7 +225,7 @@ namespace QUANEVIK.Swapper
 			dialog.Init("Download URL...", "Enter a URL to download", "http://");
 			dialog.ShowDialog(App.Instance());
 
-			if (dialog.CloseState == Ternary.yes)
+			if (dialog.CloseState == Ternary.True)
 			{
 				// The URI constructor throws on text that is not a valid absolute address.
 				DownloadItemOld(new Uri(dialog.textBox.Text), null);
@@ -248,7 +249,7 @@ namespace QUANEVIK.Swapper
 			// The event sends all transfers; only normal downloads get notices, so other purposes
 			// return without sound or flash.
 			Transfer t = (Transfer) e.state;
-			if (t.purpose != Transfer.Purpose.dl_normal)
+			if (t.purpose != Transfer.Purpose.Download)
 				return;
 
 			string dstFileName = t.localFileID.FullName;
@@ -264,11 +265,11 @@ namespace QUANEVIK.Swapper
 				string notifyPath = @"c:\windows\media\notify.wav";
 				if (File.Exists(notifyPath))
 				{
-					Feedback.PlaySound(notifyPath, JBT.Feedback.PlaySoundOptions.Filename | JBT.Feedback.PlaySoundOptions.Async);
+					Feedback.PlaySound(notifyPath, JBT.Feedback.PlaySoundOptions.SND_FILENAME | JBT.Feedback.PlaySoundOptions.SND_ASYNC);
 				}
 				else
 				{
-					Feedback.MessageBeep(JBT.Feedback.MessageBeepType.Ok);
+					Feedback.MessageBeep(JBT.Feedback.MessageBeepType.SystemDefault);
 				}
 			}
 
@@ -291,7 +292,7 @@ namespace QUANEVIK.Swapper
 			foreach(Transfer t in transfers.Transfers)
 			{
 				if (
-					Transfer.State.partial == t.state
+					Transfer.State.Pending == t.state
 					&&
 					!htAbortedTransferHashCodes.Contains(t.GetHashCode())
 					)
@@ -330,7 +331,7 @@ namespace QUANEVIK.Swapper
 			foreach(Transfer t in transfers.Transfers)
 			{
 				if (
-					Transfer.State.partial == t.state
+					Transfer.State.Pending == t.state
 					&& !htAbortedTransferHashCodes.Contains(t.GetHashCode())
 					)	
 				{
@@ -514,7 +515,7 @@ namespace QUANEVIK.Swapper
 
 				htmlInfopane.WriteTableStart("Connection Log:");
 				htmlInfopane.WriteTableColumnHeadings("Time", "Server", "Message");
-				ILogEnumerator slogs = dl.t.SLogs.List();
+				IList slogs = dl.t.SLogs.List();
 				foreach(CLog l in slogs)
 				{
 					// Each log entry is cast to LogMessage to get its time and text, so any other

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 using QUANEVIK.Servent;
-using QUANEVIK.Servent.FileSystem;
+using static QUANEVIK.Servent.FileSystem;
 using QUANEVIK.Servent.MetaDataStuff;
 
 namespace QUANEVIK.Swapper

@@ -5,7 +5,7 @@ using System.Collections;
 
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Forms;
-using QUANEVIK.ZALDETOR.Forms.GUIContainer;
+using static QUANEVIK.ZALDETOR.Forms.GUIContainer;
 using QUANEVIK.Servent;
 using QUANEVIK.Servent.Extensions;
 
@@ -100,7 +100,7 @@ namespace QUANEVIK.Swapper
 								summaryOfContent = String.Format("{0}:{1}", b.Code, b.Message);
 								break;
 							}
-						case DescriptorHeader.PayloadDescriptor.RouteTable:
+						case DescriptorHeader.PayloadDescriptor.Route:
 							{
 								summaryOfContent = e.p.ToString();
 								break;
@@ -374,7 +374,7 @@ namespace QUANEVIK.Swapper
 					idx += 6;
 					break;
 				}
-				case DescriptorHeader.PayloadDescriptor.RouteTable:
+				case DescriptorHeader.PayloadDescriptor.Route:
 				{
 					idx += 5;
 					break;

@@ -146,7 +146,7 @@ namespace QUANEVIK.Swapper
 			FillWithEnum(listBoxNode, typeof(JBT.MetaBase.Engine.Node));
 			{
 				// A sample query with id 0 gives the XML box a starting template.
-				Servent.Query q = new QUANEVIK.Servent.Query(0, "hello world");
+				Servent.Query q = new QUANEVIK.Servent.Query(0, "hello world", null);
 				textBoxXml.Text = q.XmlQuery;
 			}
 		}
@@ -849,7 +849,7 @@ namespace QUANEVIK.Swapper
             {
                 Servent.Extensions.AltQueryHitRequest athr =
                     new Servent.Extensions.AltQueryHitRequest(Servent.Extensions.AltQueryHitRequest.Mode.
-                                                                  ReturnHostsOnly);
+                                                                  ReturnHitCount);
                 extensions.Add(Servent.Extensions.ExtensionGGEP.Create(athr, "Query"));
             }
 			Servent.Query q = new Servent.Query(0,criteria,extensions);
@@ -1035,7 +1035,7 @@ namespace QUANEVIK.Swapper
 
 			HashtableDuplicateIndex ht = JBT.Forms.GUIStuff.IndexControlsByName(panelMeta);
 			System.Xml.XmlTextWriter xtw = Stuff.XmlTWCreate();
-			xtw.WriteStartElement(JBT.MetaBase.Engine.Node.ns.ToString());
+			xtw.WriteStartElement(JBT.MetaBase.Engine.Node.XQ.ToString());
 			ArrayList ar = new ArrayList();
 			foreach(string s in ht.Keys)
 			{
@@ -1067,23 +1067,23 @@ namespace QUANEVIK.Swapper
 			// With a single condition the data element sits straight under the namespace element;
 			// two or more are wrapped in one "and" element, which must be closed again below.
 			if (ar.Count > 1)
-				xtw.WriteStartElement(JBT.MetaBase.Engine.Node.and.ToString());
+				xtw.WriteStartElement(JBT.MetaBase.Engine.Node.I.ToString());
 			foreach(DictionaryEntry de in ar)
 			{
 				string key = (string)de.Key;
 				Control val = (Control)de.Value;
-				xtw.WriteStartElement(JBT.MetaBase.Engine.Node.data.ToString());
-				xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.field.ToString(), key);
+				xtw.WriteStartElement(JBT.MetaBase.Engine.Node.S.ToString());
+				xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.n.ToString(), key);
 				if (val is NumericQuery)
 				{
 					NumericQuery nq = (NumericQuery)val;
 					string q = "";
-					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.value.ToString(), nq.numericUpDown1.Text);
-					JBT.MetaBase.Engine.Op op = JBT.MetaBase.Engine.Op.equalto;
+					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.v.ToString(), nq.numericUpDown1.Text);
+					JBT.MetaBase.Engine.Op op = JBT.MetaBase.Engine.Op.eq;
 					switch(nq.Op)
 					{
 						case NumericQuery.Operator.between:
-							op = JBT.MetaBase.Engine.Op.between;
+							op = JBT.MetaBase.Engine.Op.b;
 							q = "between";
 							if (key == "FileInfo.Size")
 							{
@@ -1092,28 +1092,28 @@ namespace QUANEVIK.Swapper
 							}
 							break;
 						case NumericQuery.Operator.eq:
-							op = JBT.MetaBase.Engine.Op.equalto;
+							op = JBT.MetaBase.Engine.Op.eq;
 							q = "=";
 							if (key == "FileInfo.Size")
 								FileSizeMin = FileSizeMax = (long)nq.numericUpDown1.Value;
 							break;
 						case NumericQuery.Operator.lt:
-							op = JBT.MetaBase.Engine.Op.lessthan;
+							op = JBT.MetaBase.Engine.Op.lt;
 							q = "<";
 							if (key == "FileInfo.Size")
 								FileSizeMax = (long)nq.numericUpDown1.Value;
 							break;
 						case NumericQuery.Operator.gt:
-							op = JBT.MetaBase.Engine.Op.greaterthan;
+							op = JBT.MetaBase.Engine.Op.gt;
 							q = ">";
 							if (key == "FileInfo.Size")
 								FileSizeMin = (long)nq.numericUpDown1.Value;
 							break;
 					}
-					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.oper.ToString(), op.ToString());
-					if (op == JBT.MetaBase.Engine.Op.between)
+					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.o.ToString(), op.ToString());
+					if (op == JBT.MetaBase.Engine.Op.b)
 					{
-						xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.value2.ToString(), nq.numericUpDown2.Text);
+						xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.v2.ToString(), nq.numericUpDown2.Text);
 						f.Add(string.Format("{0} {1} {2} AND {3}", key, q, nq.numericUpDown1.Text, nq.numericUpDown2.Text));
 					} else 
 						f.Add(string.Format("{0} {1} {2}", key, q, nq.numericUpDown1.Text));
@@ -1123,8 +1123,8 @@ namespace QUANEVIK.Swapper
 					g.Add(val.Text);
 					// Free-text values go into the XML lowercased, while FriendlyName and
 					// StandardCriteria keep the text as typed.
-					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.value.ToString(), val.Text.ToLower());
-					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.oper.ToString(), JBT.MetaBase.Engine.Op.equalto.ToString());
+					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.v.ToString(), val.Text.ToLower());
+					xtw.WriteAttributeString(JBT.MetaBase.Engine.SelectParams.o.ToString(), JBT.MetaBase.Engine.Op.eq.ToString());
 				}
 				xtw.WriteEndElement();
 			}

@@ -250,9 +250,9 @@ namespace QUANEVIK.Swapper
 		private void DownloadFinished(object sender, SimpleEvent.SimpleEventArgs e)
 		{
 			Transfer transfer = (Transfer) e.state;
-			// Only transfers whose purpose is PreviewHitRat turn into a search; every other
+			// Only transfers whose purpose is BrowseHost turn into a search; every other
 			// completed download is ignored here.
-			if(Transfer.Purpose.PreviewHitRat != transfer.purpose)
+			if(Transfer.Purpose.BrowseHost != transfer.purpose)
 				return;
 
 			// Transfer completion is handled off the UI thread, so the work that builds controls
@@ -382,7 +382,7 @@ namespace QUANEVIK.Swapper
 			ArrayList extensions = new ArrayList();
 			// A URN search sends no text criteria and skips cleaning, so it is not subject to the
 			// minimum criteria length.
-			extensions.Add(Servent.Extensions.ExtensionLegacy.Create(Servent.Extensions.ExtensionDataURN.Create(urn)));
+			extensions.Add(Servent.Extensions.ExtensionLegacy.Create((Servent.Extensions.ExtensionDataBase)Servent.Extensions.ExtensionDataURN.Create(urn)));
 
 			Search2(displayName,extensions,null,false,0,long.MaxValue,null,null);
 		}

@@ -13,7 +13,7 @@ using QUANEVIK.ZALDETOR.Forms;
 using QUANEVIK.ZALDETOR.Filters;
 
 using QUANEVIK.Servent;
-using QUANEVIK.Servent.FileSystem;
+using static QUANEVIK.Servent.FileSystem;
 using QUANEVIK.Servent.Extensions;
 using TransferStuff = QUANEVIK.Servent.TransferStuff;
 
@@ -314,7 +314,7 @@ namespace QUANEVIK.Swapper
                 {
                     if(cgg.ActiveConnection)
                         if(tcLastQuery > cgg.tcCreated - TransferStuff.ResearchManager.Vs.NewConnection.TicksBeforeQueryTooOld)
-                            cgg.CloseBye(new Bye(Bye.Codes.Intentional, "Wants different hosts for research"));
+                            cgg.CloseBye(new Bye(Bye.Codes.UserRequest, "Wants different hosts for research"));
                 }
             }
             // Updated before the search is sent, so AutoRequery and the manual refresh timeout
@@ -1310,7 +1310,7 @@ namespace QUANEVIK.Swapper
 			{
 				get
 				{
-					if(Ternary.Unset == LocalCopyExists_p)
+					if(Ternary.Invalid == LocalCopyExists_p)
 						LocalCopyExists_p = null==LocalCachedFilename? Ternary.False: Ternary.True;
 					if(Ternary.True != LocalCopyExists_p)
 						return false;
@@ -1360,7 +1360,7 @@ namespace QUANEVIK.Swapper
             }
             string LocalCachedUrn_p = null;
             
-            Ternary LocalCopyExists_p = Ternary.Unset;
+            Ternary LocalCopyExists_p = Ternary.Invalid;
             public bool Download
             {
                 get{return p_Download;}
@@ -1403,7 +1403,7 @@ namespace QUANEVIK.Swapper
 							hitBrowse.ServentID = src.hit.ServentID;
 							hitBrowse.VendorCode = src.hit.VendorCode;
 							TransferStuff.Transfer t = App.Instance().PageDownloads.DownloadHit(hitBrowse, false, false);
-							t.purpose = TransferStuff.Transfer.Purpose.Browse;
+							t.purpose = TransferStuff.Transfer.Purpose.BrowseHost;
 							++total;
 						}
 				return total;

@@ -4,7 +4,6 @@ namespace QUANEVIK.Swapper {
 	using System.ComponentModel;
 	using System.Windows.Forms;
 	using QUANEVIK.ZALDETOR;
-	using QUANEVIK.ZALDETOR.misc;
 
 
 	/// <summary>

@@ -206,7 +206,7 @@ namespace QUANEVIK.Swapper {
 			// While paused, rows are still gathered for the log dump but the list is not changed.
 			// Rows whose stats were not touched at tcNow are removed.
 			if (!this.Paused) {
-				if (this.lvc.AddRemove(arInsert,this.gc.FindUntouchedItems(tcNow),arChanges)) {
+				if (this.lvc.AddRemove(arInsert,gc.FindUntouchedItems(tcNow),arChanges)) {
 					this.ItemUserDataMap = null;
 				}
 			}

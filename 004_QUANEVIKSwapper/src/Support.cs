@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using jbvb = QUANEVIK.ZALDETOR.FileSystem.Verbose;
 
 namespace QUANEVIK.Swapper
 {

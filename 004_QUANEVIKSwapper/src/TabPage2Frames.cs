@@ -5,9 +5,7 @@ namespace QUANEVIK.Swapper
 	using System.ComponentModel;
 	using System.Windows.Forms;
 	using QUANEVIK.ZALDETOR;
-	using QUANEVIK.ZALDETOR.MVC;
 	using QUANEVIK.ZALDETOR.Forms;
-	using QUANEVIK.ZALDETOR.ADO;
 	
 	/// <summary>
 	/// Two-pane page: a top strip for an optional control bar, and a base area where panelBottom

@@ -8,8 +8,6 @@ namespace QUANEVIK.Swapper
 	using System.Data;
 	using QUANEVIK.ZALDETOR;
 	using QUANEVIK.ZALDETOR.Forms;
-	using QUANEVIK.ZALDETOR.MVC;
-	using QUANEVIK.ZALDETOR.ADO;
 	using System.Drawing.Design;
 
 	/// <summary>

@@ -4,10 +4,8 @@ namespace QUANEVIK.Swapper {
 	using System.Windows.Forms;
 
 	using QUANEVIK.ZALDETOR;
-	using QUANEVIK.ZALDETOR.SocketSleeve;
 	using QUANEVIK.Servent;
 
-	using QUANEVIK.XmlQuery;
 
 	using AxSHDocVw; 
 

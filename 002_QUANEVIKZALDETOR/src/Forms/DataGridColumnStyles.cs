@@ -188,6 +188,13 @@ namespace QUANEVIK.ZALDETOR.Forms
 	public class DataGridStringColumn : DataGridOwnerDrawColumn
 	{
 		ImageString imgstr = new ImageString(null, "");
+		public DataGridStringColumn(object UserData) : base(null, 0, 0, 0, UserData)
+		{
+		}
+		protected override int GetPreferredHeight(Graphics g, object Value)
+		{
+			return GetPreferredSize(g, Value).Height;
+		}
 		protected override Size GetPreferredSize(Graphics g, object Value)
 		{
 			imgstr.val = Value == null ? NullText : Value.ToString();

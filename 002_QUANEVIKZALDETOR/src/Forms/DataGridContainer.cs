@@ -24,12 +24,21 @@ namespace QUANEVIK.ZALDETOR.Forms
 		{
 		}
 		public SimpleEvent SeItemDoubleClick = new SimpleEvent();
-		public DataGridContainer(DataGrid2 dg, DataTable dt, PopulateAProc pap):base(dg, pap)
+		public DataGridContainer(DataGrid2 dg, DataTable dt, PopulateAProc pap):this(dg, dt, pap, true)
+		{
+		}
+		/// <summary>
+		/// HookEvents false leaves double clicks and selection changes of the grid to the caller.
+		/// </summary>
+		public DataGridContainer(DataGrid2 dg, DataTable dt, PopulateAProc pap, bool HookEvents):base(dg, pap)
 		{
 			this.dg=dg;
 			this.dt=dt;
-			this.dg.SeCellDoubleClick.OnSimpleEventHandler += new SimpleEvent.SimpleEventHandler(Cell_DoubleClick);
-			this.dg.SelectedIndexChanged += new EventHandler(ESelectedIndexChanged);
+			if (HookEvents)
+			{
+				this.dg.SeCellDoubleClick.OnSimpleEventHandler += new SimpleEvent.SimpleEventHandler(Cell_DoubleClick);
+				this.dg.SelectedIndexChanged += new EventHandler(ESelectedIndexChanged);
+			}
 		}
 		private void Cell_DoubleClick(object sender, SimpleEvent.SimpleEventArgs args)
 		{

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Drawing;
-using System.Drawing._Util;
 using System.Windows.Forms;
 
 namespace QUANEVIK.ZALDETOR.Forms {

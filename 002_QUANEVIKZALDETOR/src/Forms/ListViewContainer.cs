@@ -23,11 +23,21 @@ namespace QUANEVIK.ZALDETOR.Forms
 		{
 		}
 
-		public ListViewContainer(ListView lv, PopulateAProc pap) : base(lv, pap)
+		public ListViewContainer(ListView lv, PopulateAProc pap) : this(lv, pap, true)
+		{
+		}
+
+		/// <summary>
+		/// HookEvents false leaves column clicks and Ctrl-A/Ctrl-C of the list view to the caller.
+		/// </summary>
+		public ListViewContainer(ListView lv, PopulateAProc pap, bool HookEvents) : base(lv, pap)
 		{
 			this.lv = lv;
-			lv.ColumnClick += new ColumnClickEventHandler(ColumnClick);
-			lv.KeyPress += new KeyPressEventHandler(KeyPressHandler);
+			if (HookEvents)
+			{
+				lv.ColumnClick += new ColumnClickEventHandler(ColumnClick);
+				lv.KeyPress += new KeyPressEventHandler(KeyPressHandler);
+			}
 		}
 
 		public string RowsToCSV(ICollection rows, bool AllCols)

@@ -2,9 +2,9 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Windows.Forms.Win32;
+using static System.Windows.Forms.Win32;
 
-using DataGridOwnerDrawColumn;
+using static QUANEVIK.ZALDETOR.Forms.DataGridOwnerDrawColumn;
 #endregion
 
 namespace QUANEVIK.ZALDETOR.Forms
@@ -62,6 +62,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 			public static readonly Size BoxSize		= new Size( 16-1, 16-1 );
 			public static readonly Size BorderSize	= new Size(2, 2);
 			public static readonly int HSpace	= 4;
+			public static Brush BackBrush = SystemBrushes.Menu;
 		}
 
 		protected void Measure( object sender, MeasureItemEventArgs e )
@@ -111,7 +112,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 
 			if( "-" == this.Text )
 			{
-				g.FillRectangle( SystemBrushes.Menu, cx, cy, nWidth, nHeight );
+				g.FillRectangle( Vs.BackBrush, cx, cy, nWidth, nHeight );
 				g.FillRectangle( SystemBrushes.Control, cx, cy, Vs.BoxSize.Width, nHeight );
 				int nDist = Vs.BoxSize.Width + Vs.HSpace;
 				g.DrawLine( SystemPens.Control, cx+nDist, cy+1, cx+nWidth, cy+1 );
@@ -129,7 +130,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 			else
 			{
 				ColorFore = this.Enabled ? SystemColors.MenuText : SystemColors.GrayText;
-				g.FillRectangle( SystemBrushes.Menu, cx, cy, nWidth, nHeight );
+				g.FillRectangle( Vs.BackBrush, cx, cy, nWidth, nHeight );
 				g.FillRectangle( SystemBrushes.Control, cx, cy, Vs.BoxSize.Width, nHeight );
 			}
 

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Forms;
 
-using System.Windows.Forms.Win32;
-
 
 namespace QUANEVIK.ZALDETOR.Forms
 {

@@ -29,6 +29,11 @@ namespace QUANEVIK.ZALDETOR.Forms {
 			Normal,
 			StickyButton,
 			Separator,
+			Colors,
+			Shiny,
+			Simple,
+			Windows,
+			fixedup,
 		}
 		ButtonStyle Style_p;
 		[Category("Appearance")]

@@ -26,6 +26,19 @@ namespace QUANEVIK.ZALDETOR.Streams {
 		}
 	}
 
+	/// <summary>AsyncDataBase plus the buffer, offset and count of a stream BeginRead/BeginWrite.</summary>
+	public class AsyncData : AsyncDataBase {
+		public readonly byte[] buffer;
+		public readonly int offset;
+		public readonly int count;
+
+		public AsyncData(byte[] buffer, int offset, int count, AsyncCallback callback, object state) : base(callback, state) {
+			this.buffer = buffer;
+			this.offset = offset;
+			this.count = count;
+		}
+	}
+
 	/// <summary>An object to pass back for an Async pattern op</summary>
 	/// <remarks>To wrap up optionally selfish types of activity</remarks>
 	public class AsyncResultFail : IAsyncResult {

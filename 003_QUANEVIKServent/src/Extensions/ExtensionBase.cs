@@ -3,7 +3,6 @@ using System.Text;
 using System.Collections;
 
 using QUANEVIK.ZALDETOR;
-using NetStuff = QUANEVIK.Servent.NetStuff;
 
 namespace QUANEVIK.Servent.Extensions
 {

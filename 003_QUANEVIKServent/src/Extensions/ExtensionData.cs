@@ -3,7 +3,6 @@ using System.Text;
 
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.Servent.TransferStuff;
-using NetStuff = QUANEVIK.Servent.NetStuff;
 
 namespace QUANEVIK.Servent.Extensions
 {

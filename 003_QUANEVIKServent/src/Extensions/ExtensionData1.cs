@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.Servent.TransferStuff;
 using MetaDataStuff = QUANEVIK.Servent.MetaDataStuff;
-using NetStuff = QUANEVIK.Servent.NetStuff;
 
 namespace QUANEVIK.Servent.Extensions
 {

@@ -1,4 +1,3 @@
-using JBT = QUANEVIK.ZALDETOR;
 
 namespace QUANEVIK.Servent.Extensions
 {

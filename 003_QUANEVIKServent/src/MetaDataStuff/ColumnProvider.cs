@@ -2,7 +2,7 @@ namespace QUANEVIK.Servent.MetaDataStuff
 {
 	using Microsoft.Win32;
 	using QUANEVIK.ZALDETOR;
-	using QUANEVIK.ZALDETOR.Stats;
+	using static QUANEVIK.ZALDETOR.Stats;
 	using QUANEVIK.Servent.TransferStuff;
 	using System;
 	using System.Collections;

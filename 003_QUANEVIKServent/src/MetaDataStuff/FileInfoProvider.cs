@@ -22,7 +22,7 @@ namespace QUANEVIK.Servent.MetaDataStuff
         /// Format id shared by every column below and by the header passed to AddFakeProvider.
         /// </summary>
         public static readonly System.Guid	gFI							= new System.Guid(0x1e02388a, 0xe123, 0x415f, 0xa3, 0x39, 0x73, 0x52, 0xe7, 0x9, 0x23, 0x1a);
-        public static readonly ColumnProvider.HeaderInfo      hiFI      = new ColumnProvider.HeaderInfo(gFI, "File Info", "MetaDataStuff");
+        public static readonly ColumnProvider.HeaderInfo      hiFI      = new ColumnProvider.HeaderInfo("File Info", "MetaDataStuff");
 
 		/// <summary>
 		/// Property ids stored in scid.pid; GetItemData casts pid back to this enum, so values must

@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Text.RegularExpressions;
-using HardCoded = QUANEVIK.Servent.Properties.HardCoded;
+using HardCoded = QUANEVIK.Servent.MetaDataStuff.HardCoded;
 using System.Xml.Schema;
 using QUANEVIK.ZALDETOR;
 using C1.C1Zip;

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Specialized;
 using QUANEVIK.ZALDETOR;
-using QUANEVIK.Servent.Gnutella;
 
 namespace QUANEVIK.Servent.Proxies
 {

@@ -8,7 +8,7 @@ using System.Xml.Serialization;
 using QUANEVIK.ZALDETOR;
 
 using QUANEVIK.Servent.Extensions;
-using QUANEVIK.Servent.FileSystem;
+using static QUANEVIK.Servent.FileSystem;
 
 namespace QUANEVIK.Servent.TransferStuff
 {

@@ -8,8 +8,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.Servent.MetaDataStuff;
-using QUANEVIK.Servent.GnutellaNetwork;
-using QUANEVIK.Servent.GnutellaNetwork.Descriptors;
 using QUANEVIK.Servent.Extensions;
 #endregion
 namespace QUANEVIK.Servent.TransferStuff
