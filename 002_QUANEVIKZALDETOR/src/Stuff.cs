@@ -1122,20 +1122,23 @@ namespace QUANEVIK.ZALDETOR {
 		#region Run@Startup
 		public static bool RunAtWindowsStartup_get (string KeyName, Regex RunValue) {
 			bool ret = false;
-			// Reads the machine-wide Run key. If the key is absent, OpenSubKey returns null and
-			// Close throws outside the try.
+			// Reads the machine-wide Run key. If the key is absent, OpenSubKey returns null.
 			RegistryKey registryKey = Registry.LocalMachine.OpenSubKey (RunAtWindowsStartupSubKeyName);
 			try {
 				string s = (string)registryKey.GetValue (KeyName);
 				ret = s != null && RunValue.IsMatch (s);
 			} catch (System.Exception) { }
-			registryKey.Close ();
+			if (registryKey != null)
+				registryKey.Close ();
 			return ret;
 		}
 		public static void RunAtWindowsStartup_set (string KeyName, string RunValue, bool val) {
 			RegistryKey registryKey = null;
 			try {
 				registryKey = Registry.LocalMachine.OpenSubKey (RunAtWindowsStartupSubKeyName, true);
+				// Without a Run key there is nowhere to record the choice.
+				if (registryKey == null)
+					return;
 				// An ArgumentException, which comes from a value that is not there, is expected
 				// and is not logged. The old value is always removed before an optional rewrite.
 				try { registryKey.DeleteValue (KeyName, true); } catch (System.Exception ex) { if (!(ex is System.ArgumentException)) DebugMessages.WriteException (ex); }

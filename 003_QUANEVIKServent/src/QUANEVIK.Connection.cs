@@ -23,7 +23,6 @@ namespace QUANEVIK.Servent
     /// <summary>
     /// One bit a state, in life-cycle order, so a mask of several states can be counted at once.
     /// </summary>
-    [Flags]
     public enum State : byte { NoInit = 0, Connecting = 1, Negotiating = 2, Active_Wait = 4, Active = 8, Receiving = 0x10, Sending = 0x20, Finishing = 0x40, Closed = 0x80, Any = 0xFF,
       Unknown = NoInit, StopWaitAck = Finishing, Finished = Closed };
     public enum Origin { NoInit, Out, In }

@@ -133,6 +133,46 @@ namespace QUANEVIK.Swapper
 
     #region Initialization
 
+    /// <summary>
+    /// The instance is known before anything is built, because the pages ask App.Instance() while
+    /// they are constructed. Servents come before the pages, and both before the settings are
+    /// loaded into them.
+    /// </summary>
+    public App()
+    {
+      Instance_p = this;
+      this.dtCreated = DateTime.Now;
+      this.mDC = new QUANEVIK.ZALDETOR.DbgMutex();
+      this.UserAgent = String.Format("{0}/{1}", AppAgent, Application.ProductVersion);
+      this.rRunAtWindowsStartup = new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(Application.ExecutablePath), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+      this.InitializeComponent();
+      this.Text = AppTitle;
+      this.InitializeEncryption();
+      this.InitializeServent();
+      this.pm = new QUANEVIK.ZALDETOR.Forms.PageManager(AppKey, this.panelPage, null);
+      this.pm.BackgroundTaskExit += new QUANEVIK.ZALDETOR.Forms.PageManager.BackgroundTaskEventHandler(this.BackgroundTaskExit);
+      this.InitializePages();
+      this.InitializeConfiguration();
+      this.InitializePageTitleControl();
+      this.InitializeMenuBar();
+      this.InitializeNotifyIcon();
+      this.InitializeStatusBar();
+      this.InitializeTitleBar();
+      if (this.SizeStart != Size.Empty)
+      {
+        this.StartPosition = FormStartPosition.Manual;
+        this.Location = this.LocationStart;
+        this.Size = this.SizeStart;
+      } //if
+      this.Resize += new EventHandler(this.App_Resize);
+    } //ctor
+
+    private void App_Resize(object sender, EventArgs e)
+    {
+      if (this.MinimizeToSystemTray && FormWindowState.Minimized == this.WindowState)
+        this.Hide();
+    } //fn
+
     private void Initialize2(object state)
     {
       DebugMessages.WriteLine("Initialize2 vvvvvvvvvvvvvvvvvvvvvvvvv");
@@ -377,6 +417,8 @@ namespace QUANEVIK.Swapper
 
     protected void InitializeTitleBar()
     {
+      if (this.CustomCaptionBar)
+        this.caption = new ZALDETOR.Forms.WindowsCaption(this, Images.TB_Logo);
     } //fn
 
     public bool CustomCaptionBar = false;
@@ -403,11 +445,11 @@ namespace QUANEVIK.Swapper
       p = QUANEVIK.ZALDETOR.Raw.String2Buf("KEY_DERIVATION_SECRET_PLACEHOLDER");
       sha1 = new SHA1Managed();
       buf = sha1.ComputeHash(p);
-      Array.Copy(buf, 0, this.EncryptionKey, buf.Length, this.EncryptionKey.Length - buf.Length);
+      Array.Copy(buf, 0, this.EncryptionKey, buf.Length, Math.Min(buf.Length, this.EncryptionKey.Length - buf.Length));
       p = QUANEVIK.ZALDETOR.Raw.String2Buf("*** This was created by Alex Sample(http://www.alexsample.example) of Sample Works(http://www.sampleworks.example) ***");
       sha1 = new SHA1Managed();
       buf = sha1.ComputeHash(p);
-      Array.Copy(buf, 0, this.EncryptionIV, 0, this.EncryptionIV.Length);
+      Array.Copy(buf, 0, this.EncryptionIV, 0, Math.Min(buf.Length, this.EncryptionIV.Length));
 
       QUANEVIK.ZALDETOR.Forms.UserPass.Vs.IV = this.EncryptionIV;
       QUANEVIK.ZALDETOR.Forms.UserPass.Vs.Key = this.EncryptionKey;

@@ -107,6 +107,47 @@ namespace QUANEVIK.Swapper
 		}
 		#endregion
 
+		/// <summary>
+		/// One row per connection of every servent; rows of closed connections, or of inactive
+		/// ones while GUIShowActiveOnly is set, are removed.
+		/// </summary>
+		protected override void PopulateAProc(JBT.Forms.GUIContainer gc, object UserData)
+		{
+			base.PopulateAProc(gc, UserData);
+
+			// While paused the list is left as it is.
+			if (GUIPaused)
+				return;
+
+			ArrayList arInsert=null, arChanges=null;
+			int tcNow=Environment.TickCount;
+
+			foreach (QUANEVIK.Servent.Connection c in serventManager.GetConnections(null))
+			{
+				if (GUIShowActiveOnly && !c.ActiveConnection)
+					continue;
+
+				ConnectionItem ci=(ConnectionItem) Stuff.HashTableFind(ItemUserDataMap, c, null);
+				if (ci==null)
+				{
+					ci=new ConnectionItem(lvc, lvc.NewRow(), c);
+					Stuff.ArrayListAdd(ref arInsert, ci);
+				}
+
+				// Rows not stamped with this pass's tick are removed below.
+				ci.tcTouch=tcNow;
+				ci.SetRow(ListingItems);
+
+				// Rows not yet in the ListView are drawn when inserted.
+				if (ci.Dirty && ci.ListView!=null)
+					Stuff.ArrayListAdd(ref arChanges, ci);
+			}
+
+			// Rows added or removed make the cached user-data map stale.
+			if (lvc.AddRemove(arInsert, gc.FindUntouchedItems(tcNow), arChanges))
+				ItemUserDataMap=null;
+		}
+
 		protected void buttonConnect_Click(object sender, EventArgs e)
 		{
 			DebugMessages.Assert(!InvokeRequired);

@@ -157,7 +157,7 @@ namespace QUANEVIK.Swapper
 			if (App.InstanceCreated)
 				rm = App.Instance().rGeneral;
 			else
-				rm = new ResourceManager("Swapper.general", Assembly.GetExecutingAssembly());
+				rm = new ResourceManager("QUANEVIK.Swapper.general", Assembly.GetExecutingAssembly());
 
 			Images.imagesPages = Images.Load(rm, "pageicons16b.png");
 			Images.images = Images.Load(rm, "imagesexamples.png");

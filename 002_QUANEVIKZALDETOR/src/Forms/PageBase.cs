@@ -30,12 +30,13 @@ namespace QUANEVIK.ZALDETOR.Forms
 		}
 
 		/// <summary>
-		/// The first activation runs the page (Run, then ActivateFirstTime); every activation
-		/// ends with Activate2.
+		/// Shows the page. The first activation runs the page (Run, then ActivateFirstTime);
+		/// every activation ends with Activate2.
 		/// </summary>
 		public virtual void Activate()
 		{
 			Active_p = true;
+			Visible = true;
 			Activate_Count++;
 			if (Activate_Count == 1)
 			{
@@ -48,6 +49,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 		public virtual void Deactivate()
 		{
 			Active_p = false;
+			Visible = false;
 		}
 
 		protected virtual void ActivateFirstTime()

@@ -46,6 +46,16 @@ namespace QUANEVIK.Servent.TransferStuff
 
 		/// <summary>How many status events per transfer to provide before moving onto the next transfer.</summary>
 		public static int SLogEntries;
+
+		static Vs()
+		{
+			tsScrub = TimeSpan.FromDays(1);
+			NonForceSaveTimeout = 10000;
+			Extension = ".tinfo";
+			ContentType = "text/xml";
+			MaxLoggedUploadSpans = 8;
+			SLogEntries = 32;
+		}
 	}
 	#endregion
 
@@ -137,6 +147,16 @@ namespace QUANEVIK.Servent.TransferStuff
 		/// <summary>Tick count of the last save.</summary>
 		int tcSaveLast = 0;
 		#endregion
+
+		public Transfer()
+		{
+			DownloadMeshList = new ArrayList();
+			HitList = new ArrayList();
+			UploadList = new ArrayList();
+			htMetaData = new Hashtable();
+			dtCreated = DateTime.Now;
+			dtScrub = DateTime.Now;
+		}
 		[XmlIgnore]
 		public Hashtable htMetaData;
 
@@ -896,7 +916,7 @@ namespace QUANEVIK.Servent.TransferStuff
 							if (s.offsetRemoteStart <= offset && s.offsetRemoteStart + s.bytesProcessed > offset)
 							{
 								stOfSpan = s.Read();
-								stOfSpan.Seek(offset - s.offsetRemoteStart, SeekOrigin.Begin);
+								stOfSpan.Seek(offset - s.offsetRemoteStart, SeekOrigin.Current);
 								// Writes from offset up to offsetRemoteNext, so a span 1000..3000
 								// entered at offset 2400 copies 600 bytes starting 1400 bytes into
 								// its part file. The int cast limits one span's copy to

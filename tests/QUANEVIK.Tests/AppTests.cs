@@ -1,0 +1,122 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using QUANEVIK.Swapper;
+using QUANEVIK.ZALDETOR;
+using QUANEVIK.ZALDETOR.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QUANEVIK.Tests
+{
+	/// <summary>
+	/// The one App of the test process, built as App.Main's Starter builds it, in its own settings
+	/// folder. The Starter's fatal-error prompts are unhooked so a failing test cannot block on a
+	/// message box.
+	/// </summary>
+	public class AppFixture
+	{
+		public readonly App app;
+		public readonly string dir = Path.Combine(Path.GetTempPath(), "AppTests" + Guid.NewGuid().ToString("N"));
+
+		public AppFixture()
+		{
+			Directory.CreateDirectory(dir);
+			Environment.CurrentDirectory = dir;
+			DebugMessages.log = new RotatingFile(Path.Combine(dir, "errors_{0}.txt"), 32768, 32);
+			App.Starter = new QUANEVIK.Swapper.Starter();
+			App.Starter.AppKey = "Swapper";
+			AppDomain.CurrentDomain.UnhandledException -= (UnhandledExceptionEventHandler)Delegate.CreateDelegate(typeof(UnhandledExceptionEventHandler), App.Starter, "UEEH");
+			Application.ThreadException -= (System.Threading.ThreadExceptionEventHandler)Delegate.CreateDelegate(typeof(System.Threading.ThreadExceptionEventHandler), App.Starter, "AUTE");
+			app = App.Instance();
+		}
+	}
+
+	[CollectionDefinition("App")]
+	public class AppCollection : ICollectionFixture<AppFixture>
+	{
+	}
+
+	/// <summary>Counts the exceptions that the program logs through DebugMessages.</summary>
+	public class LoggedExceptions : TraceListener
+	{
+		public int Count;
+		public string Last;
+		bool next;
+		public LoggedExceptions() { Trace.Listeners.Add(this); }
+		public override void Write(string s) {}
+		public override void WriteLine(string s)
+		{
+			if (next)
+				Last = s;
+			next = s.Contains("Exception Occurred ---") && s.Contains("vvv");
+			if (next)
+				Count++;
+		}
+		protected override void Dispose(bool disposing) { Trace.Listeners.Remove(this); base.Dispose(disposing); }
+	}
+
+	[Collection("App")]
+	public class AppTests
+	{
+		readonly AppFixture f;
+		public AppTests(AppFixture f)
+		{
+			this.f = f;
+			Environment.CurrentDirectory = f.dir;
+		}
+
+		[Fact]
+		public void AppBuildsItsTenPagesAndSavesSettingsThatLoadBack()
+		{
+			PageManager pm = (PageManager)typeof(App).GetField("pm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f.app);
+			Assert.Equal(10, pm.Pages.Count);
+			Assert.Equal(new string[] {"Home", "Search", "Downloads", "Connections", "Shared Files", "Monitor", "Hosts", "Stats", "Trace", "Debug"}, PageTitles(f.app));
+
+			f.app.MinimizeToSystemTray = true;
+			f.app.Save();
+			Assert.Contains("gui.MinimizeToSystemTray", File.ReadAllText(Path.Combine(f.dir, "Swapper.xml")));
+			f.app.MinimizeToSystemTray = false;
+			f.app.config.Load(null);
+			Assert.True(f.app.MinimizeToSystemTray);
+		}
+
+		static string[] PageTitles(App app)
+		{
+			ArrayList titles = new ArrayList();
+			foreach (XButton b in (ArrayList)typeof(App).GetField("PageButtons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app))
+				titles.Add(b.Text);
+			return (string[])titles.ToArray(typeof(string));
+		}
+
+		[Fact]
+		public void ChooseDetailsLoadsEachColumnLayout()
+		{
+			foreach (string layout in new string[] {"Connections.xml", "Downloads.xml", "SharedFiles.xml", "SearchResults.xml"})
+			{
+				UpDownShowHide.Item[] items = ChooseDetails.Go(layout, null, ChooseDetails.Vs.DefaultWidth, false).GetList(true);
+				Assert.True(items.Length > 2, layout);
+			}
+		}
+
+		[Fact]
+		public void OptionsFormSubmitsAndTheSettingSurvivesAReload()
+		{
+			using (LoggedExceptions logged = new LoggedExceptions())
+			{
+				Control form = f.app.config.CreateForm(f.app.SettingsViewPermissionsString + ";adv;dev");
+				Control port = form.Controls.Find("serventManager.LocalServerPortDesired", true)[0];
+				port.Text = "6350";
+				Assert.True(f.app.config.Submit(form));
+				Assert.True(0 == logged.Count, logged.Last);
+			}
+			f.app.serventManager.LocalServerPortDesired = 6346;
+			f.app.config.Load(null);
+			Assert.Equal(6350, f.app.serventManager.LocalServerPortDesired);
+		}
+	}
+}

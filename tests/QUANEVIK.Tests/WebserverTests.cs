@@ -1,0 +1,363 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using QUANEVIK.Servent;
+using QUANEVIK.Servent.TransferStuff;
+using QUANEVIK.ZALDETOR;
+using Xunit;
+
+namespace QUANEVIK.Tests
+{
+	/// <summary>
+	/// Servents built the way App.InitializeServent builds them, each in its own folder, on
+	/// 127.0.0.1 only: a server sharing three files, a server that accepts no incoming connections
+	/// sharing the same files, and a downloading client (built last, as TransferList.Instance is the
+	/// newest list).
+	/// </summary>
+	public class WebserverFixture : IDisposable
+	{
+		public const int Wait = 60000;
+		public readonly string root;
+		public readonly Servents server, serverFirewalled, client;
+		public readonly string fileSmall, fileBig, filePushed;
+
+		public class Servents
+		{
+			public ServentManager sm;
+			public ServentWebserver ws;
+			public ServentDownloads sd;
+			public ServentGnutella sg;
+		}
+
+		public WebserverFixture()
+		{
+			string cwd = Environment.CurrentDirectory;
+			root = Path.Combine(Path.GetTempPath(), "webserver-" + Path.GetRandomFileName());
+			string shared = Path.Combine(root, "files");
+			Directory.CreateDirectory(shared);
+			Random rnd = new Random(7);
+			byte[] small = new byte[150000];
+			rnd.NextBytes(small);
+			fileSmall = Path.Combine(shared, "song one.mp3");
+			File.WriteAllBytes(fileSmall, small);
+			byte[] big = new byte[4000000];
+			rnd.NextBytes(big);
+			fileBig = Path.Combine(shared, "movie.mpg");
+			File.WriteAllBytes(fileBig, big);
+			byte[] pushed = new byte[120000];
+			rnd.NextBytes(pushed);
+			filePushed = Path.Combine(shared, "clip.avi");
+			File.WriteAllBytes(filePushed, pushed);
+
+			ServentGnutella.Vs.MulticastGnutella = "127.0.0.1:" + FreePort();
+			try
+			{
+				// One at a time: the first indexing fills MetaDataExtractor's shared field table
+				// through WinForms, which two walker threads must not do at once.
+				server = Build("server", true, shared);
+				WaitFor(() => Indexed(server), "files indexed");
+				serverFirewalled = Build("firewalled", false, shared);
+				WaitFor(() => Indexed(serverFirewalled), "files indexed");
+				client = Build("client", true, null);
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+			}
+			// The transfer loader aborts browse-host transfers 3 s after Run; let it pass.
+			Thread.Sleep(4000);
+		}
+
+		Servents Build(string name, bool acceptIncoming, string shared)
+		{
+			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+			Servents s = new Servents();
+			s.sm = new ServentManager(null, null);
+			s.sm.UserAgent = "QUANEVIK test";
+			s.sm.AutoConnect = false;
+			s.sm.LocalServerPortDesired = (ushort)FreePort();
+			if (!acceptIncoming)
+				s.sm.AcceptIncomingAffinity = AlwaysNever.Always;
+			s.ws = new ServentWebserver(s.sm, s.sm.stats);
+			s.sd = new ServentDownloads(s.sm, s.sm.stats);
+			s.sg = new ServentGnutella(s.sm, s.ws, s.sd, s.sm.stats, null);
+			s.sm.servents.Add(s.ws);
+			s.sm.servents.Add(s.sd);
+			s.sm.servents.Add(s.sg);
+			if (null != shared)
+				s.sm.fs.AddDirectory(shared, true);
+			// LocalFileID keeps paths in lower case, so finished downloads go to a lower-case folder.
+			s.sm.fs.PathComplete = Path.Combine(root, name, "complete");
+			s.sm.Run();
+			// Every test peer is 127.0.0.1, which the denial-of-service counter would black out
+			// after 15 connections in 90 s.
+			s.sm.serv.DOS.AddToWhitelist(IPAddress.Loopback, int.MaxValue);
+			return s;
+		}
+
+		static bool Indexed(Servents s)
+		{
+			ICollection items = s.sm.fs.AllItems;
+			if (3 != items.Count)
+				return false;
+			foreach (FileSystem.IItem i in items)
+				if (!i.IsReady)
+					return false;
+			return true;
+		}
+
+		public static int FreePort()
+		{
+			TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		public static void WaitFor(Func<bool> done, string what)
+		{
+			int tcEnd = Environment.TickCount + Wait;
+			while (!done())
+			{
+				if (Environment.TickCount - tcEnd > 0)
+					throw new TimeoutException("timed out waiting for: " + what);
+				Thread.Sleep(100);
+			}
+		}
+
+		public FileSystem.IItem Item(Servents s, string path)
+		{
+			foreach (FileSystem.IItem i in s.sm.fs.AllItems)
+				if (Path.GetFileName(path) == i.Name)
+					return i;
+			return null;
+		}
+
+		public void Dispose()
+		{
+			foreach (Servents s in new Servents[] { client, serverFirewalled, server })
+			{
+				if (null == s)
+					continue;
+				try
+				{
+					foreach (Connection c in s.sm.GetConnections(null))
+						c.Close("Test over");
+					s.sm.serv.Dispose();
+					if (null != s.sm.servU)
+						s.sm.servU.Dispose();
+				}
+				catch (Exception)
+				{
+				}
+			}
+			try
+			{
+				Directory.Delete(root, true);
+			}
+			catch (Exception)
+			{
+			}
+		}
+	}
+
+	/// <summary>
+	/// The servents change the current directory while they are built and use WinForms from their
+	/// file system walkers, so their tests run apart from the others.
+	/// </summary>
+	[CollectionDefinition("Servents", DisableParallelization = true)]
+	public class ServentsCollection : ICollectionFixture<WebserverFixture>
+	{
+	}
+
+	[Collection("Servents")]
+	public class WebserverTests
+	{
+		readonly WebserverFixture f;
+
+		public WebserverTests(WebserverFixture f)
+		{
+			this.f = f;
+		}
+
+		Transfer Download(Hit hit, Action<Transfer> before)
+		{
+			// Held back until the test has set the transfer up.
+			hit.tcEarliestPossibleRetryAttempt = int.MaxValue;
+			Transfer t = f.client.sd.transfers.Add(hit);
+			if (null != before)
+				before(t);
+			hit.tcEarliestPossibleRetryAttempt = 0;
+			f.client.sd.WatermarkTickle();
+			return t;
+		}
+
+		/// <summary>
+		/// The finished file; LocalFileID keeps its name in lower case.
+		/// </summary>
+		static string Completed(Transfer t)
+		{
+			string path = t.localFileID.FullName;
+			foreach (string file in Directory.GetFiles(Path.GetDirectoryName(path)))
+				if (0 == string.Compare(file, path, true))
+					return file;
+			return path;
+		}
+
+		static string[] UploadLog(WebserverFixture.Servents s)
+		{
+			ArrayList lines = new ArrayList();
+			foreach (string file in s.ws.log.GetFileNames())
+				using (StreamReader sr = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+					lines.AddRange(sr.ReadToEnd().Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries));
+			return (string[])lines.ToArray(typeof(string));
+		}
+
+		[Fact]
+		public void DownloadOfSharedFileYieldsIdenticalBytes()
+		{
+			FileSystem.IItem item = f.Item(f.server, f.fileSmall);
+			Uri uri = ServentGnutella.CreateUri(null, IPAddress.Loopback, f.server.sm.LocalServerPortActual, item.FileIndex, item.Name);
+			Transfer t = Download(new Hit(uri, item.Name, item.Length), null);
+
+			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "download complete");
+			Assert.Equal(File.ReadAllBytes(f.fileSmall), File.ReadAllBytes(Completed(t)));
+			// The servent's own stats feed the "have uploaded" flag of its query hits.
+			Assert.True(f.server.sm.stats.Get(ConnectionWebserver.Strings.UploadBegun).Val > 0);
+			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name));
+		}
+
+		[Fact]
+		public void PartialFileResumesWithRange()
+		{
+			FileSystem.IItem item = f.Item(f.server, f.fileBig);
+			byte[] source = File.ReadAllBytes(f.fileBig);
+			const int have = 1500000;
+			Uri uri = ServentGnutella.CreateUri(null, "127.0.0.1", f.server.sm.LocalServerPortActual, (string)item.URNs[0]);
+			Transfer t = Download(new Hit(uri, item.Name, item.Length), delegate (Transfer tr)
+			{
+				// The first part is already on disk, as a stopped download leaves it.
+				Hit h = (Hit)tr.HitList[0];
+				Span s = tr.CreateSpan(h, true);
+				s.bytesDesired = have;
+				s.Write(source, 0, have);
+				s.Close();
+			});
+
+			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "resumed download complete");
+			Assert.Equal(source, File.ReadAllBytes(Completed(t)));
+			// The server was asked for the rest only.
+			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name) && l.Split(',')[5] == have.ToString());
+		}
+
+		[Fact]
+		public void RequestPastTheUploadSlotsIsQueued()
+		{
+			int highWater = ServentWebserver.Limits.UploadHighWater;
+			ServentWebserver.Limits.UploadHighWater = 1;
+			Socket holder = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			ArrayList logs = ArrayList.Synchronized(new ArrayList());
+			SimpleEvent.SimpleEventHandler onLog = delegate (object sender, SimpleEvent.SimpleEventArgs e)
+			{
+				if (e.state is Connection.CLog)
+					logs.Add(((Connection.CLog)e.state).Message);
+			};
+			f.client.sm.LogEvent.OnSimpleEventHandler += onLog;
+			Transfer t = null;
+			try
+			{
+				// Keep-alive sessions of earlier downloads would hold slots too.
+				foreach (Connection c in f.server.sm.GetConnections(typeof(ConnectionWebserver)))
+					c.Close("Test starts from an idle server");
+				// Another downloader holds the only slot on a kept-alive connection.
+				FileSystem.IItem big = f.Item(f.server, f.fileBig);
+				holder.ReceiveTimeout = WebserverFixture.Wait;
+				holder.Connect(IPAddress.Loopback, f.server.sm.LocalServerPortActual);
+				holder.Send(Encoding.ASCII.GetBytes(string.Format("GET /uri-res/N2R?{0} HTTP/1.1\r\nHost: 127.0.0.1\r\nRange: bytes=0-99\r\n\r\n", big.URNs[0])));
+				byte[] buf = new byte[16];
+				Assert.Equal(16, holder.Receive(buf));
+				Assert.StartsWith("HTTP/1.1 206", Encoding.ASCII.GetString(buf));
+
+				long queuedBefore = f.server.sm.stats.GetVal(ConnectionWebserver.Strings.UploadQueued);
+				FileSystem.IItem item = f.Item(f.server, f.fileSmall);
+				Uri uri = ServentGnutella.CreateUri(null, IPAddress.Loopback, f.server.sm.LocalServerPortActual, item.FileIndex, item.Name);
+				t = Download(new Hit(uri, "queued " + item.Name, item.Length), null);
+
+				// The downloader read X-Queue from the 503 and waits for its next poll.
+				WebserverFixture.WaitFor(() => Array.Exists(logs.ToArray(), m => ((string)m).StartsWith("DownloadQueue Sleeping")), "client queued");
+				Assert.Equal(queuedBefore + 1, f.server.sm.stats.GetVal(ConnectionWebserver.Strings.UploadQueued));
+				Assert.Equal(1, f.server.ws.DownloadQueue.Count);
+				Assert.NotEqual(Transfer.State.Complete, t.state);
+			}
+			finally
+			{
+				f.client.sm.LogEvent.OnSimpleEventHandler -= onLog;
+				ServentWebserver.Limits.UploadHighWater = highWater;
+				holder.Close();
+				if (null != t)
+					t.Abort();
+				// The queued downloader would otherwise keep its host busy until its next poll.
+				foreach (Connection c in f.client.sm.GetConnections(typeof(ConnectionDownload)))
+					c.Close("Test over");
+				foreach (Connection c in f.server.sm.GetConnections(typeof(ConnectionWebserver)))
+					c.Close("Test over");
+			}
+		}
+
+		[Fact]
+		public void BrowseHostReturnsTheSharedFilesAsGnutellaPackets()
+		{
+			Uri uri = new Uri(string.Format("http://127.0.0.1:{0}/", f.server.sm.LocalServerPortActual));
+			Transfer t = Download(new Hit(uri, "DirectoryListing(127.0.0.1).html", -1), delegate (Transfer tr)
+			{
+				tr.purpose = Transfer.Purpose.BrowseHost;
+			});
+
+			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "listing downloaded");
+			IList packets;
+			using (Stream st = File.OpenRead(Completed(t)))
+				packets = GnutellaPacketProcessor.Parse(st);
+			Hashtable sizes = new Hashtable();
+			foreach (GnutellaPacketProcessor.Packet p in packets)
+			{
+				Assert.Null(p.ex);
+				foreach (QueryHit.Result r in ((QueryHit)p.p).GetHits())
+					sizes[r.FileName] = r.FileSize;
+			}
+			Assert.Equal(3, sizes.Count);
+			Assert.Equal((int)new FileInfo(f.fileSmall).Length, sizes[Path.GetFileName(f.fileSmall)]);
+			Assert.Equal((int)new FileInfo(f.fileBig).Length, sizes[Path.GetFileName(f.fileBig)]);
+		}
+
+		[Fact]
+		public void PushedServentConnectsOutWithGivAndTheFileArrives()
+		{
+			Assert.False(f.serverFirewalled.sm.AcceptIncoming);
+			FileSystem.IItem item = f.Item(f.serverFirewalled, f.filePushed);
+			// A firewalled source's hit: no usable address, its servent id and file index.
+			Hit hit = new Hit(ServentGnutella.CreateUri(null, IPAddress.Any, 0, item.FileIndex, item.Name), item.Name, item.Length);
+			hit.Push = true;
+			hit.FileIndex = item.FileIndex;
+			hit.ServentID = (byte[])f.serverFirewalled.sm.ServentId.Clone();
+			Transfer t = Download(hit, null);
+
+			// The push as ServentGnutella.PushToActivePeers builds it, handed on the way
+			// ServentGnutella.ReceivedPush hands a push for this servent.
+			Push p = new Push();
+			p.FileIndex = hit.FileIndex;
+			p.Addr = IPAddress.Loopback;
+			p.Port = f.client.sm.LocalServerPortActual;
+			p.ServentId = (byte[])hit.ServentID.Clone();
+			Assert.True(f.serverFirewalled.ws.ConnectToGiv(p.ep, p));
+
+			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "pushed download complete");
+			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(Completed(t)));
+			Assert.True(f.serverFirewalled.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
+		}
+	}
+}
