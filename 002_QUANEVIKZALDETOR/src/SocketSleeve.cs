@@ -620,15 +620,17 @@ namespace QUANEVIK.ZALDETOR
 			Write(cp, userData, buf, 0, count, false);
 		}
 		/// <summary>
-		/// Queues the piece. With send true the queue starts out at once; otherwise it waits for
-		/// Flush or the next Write with send true. Pieces queued while a send is in flight go out
-		/// together in the next one. cp is called once the piece is written (or has failed).
+		/// Queues a copy of the piece, so the caller may reuse its buffer at once (ServentGnutella
+		/// builds every packet of a thread in one buffer). With send true the queue starts out at
+		/// once; otherwise it waits for Flush or the next Write with send true. Pieces queued
+		/// while a send is in flight go out together in the next one. cp is called once the piece
+		/// is written (or has failed).
 		/// </summary>
 		public void Write(CompletionProc cp, object userData, byte[] buf, int offset, int count, bool send)
 		{
 			Request piece = new Request(this, cp, userData);
-			piece.buf = buf;
-			piece.offset = offset;
+			piece.buf = new byte[count];
+			Buffer.BlockCopy(buf, offset, piece.buf, 0, count);
 			piece.count = count;
 			bool fail;
 			lock (lk)

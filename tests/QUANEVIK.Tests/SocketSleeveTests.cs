@@ -144,13 +144,14 @@ namespace QUANEVIK.Tests
 				MemoryStream expected = new MemoryStream();
 				Random rnd = new Random(5);
 				int pieces = 0;
-				// Many pieces in a burst, so later ones queue behind a send in flight.
+				// Many pieces in a burst, so later ones queue behind a send in flight, each built in
+				// the same buffer as ServentGnutella builds its packets.
+				byte[] b = new byte[701];
 				for (int i = 0; i < 300; i++)
 				{
-					byte[] b = new byte[1 + rnd.Next(700)];
 					rnd.NextBytes(b);
 					int off = rnd.Next(b.Length);
-					int count = b.Length - off;
+					int count = 1 + rnd.Next(b.Length - off);
 					expected.Write(b, off, count);
 					done.AddCount();
 					pieces++;
@@ -162,7 +163,7 @@ namespace QUANEVIK.Tests
 				expected.SetLength(0);
 				for (int i = 0; i < 3; i++)
 				{
-					byte[] b = Encoding.ASCII.GetBytes("held" + i);
+					b = Encoding.ASCII.GetBytes("held" + i);
 					expected.Write(b, 0, b.Length);
 					done.AddCount();
 					pieces++;
