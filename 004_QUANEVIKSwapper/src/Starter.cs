@@ -28,6 +28,10 @@ namespace QUANEVIK.Swapper {
 		protected override void Quit() {
 			base.Quit();
 			App.Instance().Quit();
+			// Off the UI thread this is the unhandled-exception handler, and the runtime ends the
+			// process when it returns: wait for Quit2 to save the settings and end it instead.
+			if (App.Instance().InvokeRequired)
+				System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
 		}
 
 		protected override void RunApp() {

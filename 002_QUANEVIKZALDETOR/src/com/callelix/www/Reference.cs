@@ -15,7 +15,7 @@ namespace QUANEVIK.ZALDETOR.com.callelix.www
 	{
 		public Smtp()
 		{
-			this.Url = "http://www.mailrelay.example/Smtp.asmx";
+			this.Url = System.Configuration.ConfigurationManager.AppSettings["QUANEVIK.ZALDETOR.com.callelix.www.Smtp"] ?? "http://www.mailrelay.example/Smtp.asmx";
 		}
 
 		/// <summary>
