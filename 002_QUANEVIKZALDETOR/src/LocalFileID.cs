@@ -26,7 +26,9 @@ namespace QUANEVIK.ZALDETOR
 			}
 			set
 			{
-				FullName_p = value.ToLower();
+				// Lower case only where file names ignore case (Windows); elsewhere the lower-cased
+				// path would name no file.
+				FullName_p = '\\' == Path.DirectorySeparatorChar ? value.ToLower() : value;
 				ID_p = 0;
 			}
 		}
@@ -98,7 +100,7 @@ namespace QUANEVIK.ZALDETOR
 		/// The ID is computed lazily and cached. Each setter resets it to 0 to force a recompute,
 		/// and a computed 0 is stored as 1 so the cache test stays valid. Timestamps count in whole
 		/// seconds, since 10,000,000 ticks make one second. The path is lower-cased in the FullName
-		/// setter.
+		/// setter where file names ignore case.
 		/// </summary>
 		public long ID
 		{

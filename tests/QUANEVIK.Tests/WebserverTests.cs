@@ -90,8 +90,6 @@ namespace QUANEVIK.Tests
 			s.sm.servents.Add(s.sg);
 			if (null != shared)
 				s.sm.fs.AddDirectory(shared, true);
-			// LocalFileID keeps paths in lower case, so finished downloads go to a lower-case folder.
-			s.sm.fs.PathComplete = Path.Combine(root, name, "complete");
 			s.sm.Run();
 			// Every test peer is 127.0.0.1, which the denial-of-service counter would black out
 			// after 15 connections in 90 s.
@@ -197,18 +195,6 @@ namespace QUANEVIK.Tests
 			return t;
 		}
 
-		/// <summary>
-		/// The finished file; LocalFileID keeps its name in lower case.
-		/// </summary>
-		static string Completed(Transfer t)
-		{
-			string path = t.localFileID.FullName;
-			foreach (string file in Directory.GetFiles(Path.GetDirectoryName(path)))
-				if (0 == string.Compare(file, path, true))
-					return file;
-			return path;
-		}
-
 		static string[] UploadLog(WebserverFixture.Servents s)
 		{
 			ArrayList lines = new ArrayList();
@@ -226,7 +212,7 @@ namespace QUANEVIK.Tests
 			Transfer t = Download(new Hit(uri, item.Name, item.Length), null);
 
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "download complete");
-			Assert.Equal(File.ReadAllBytes(f.fileSmall), File.ReadAllBytes(Completed(t)));
+			Assert.Equal(File.ReadAllBytes(f.fileSmall), File.ReadAllBytes(t.localFileID.FullName));
 			// The servent's own stats feed the "have uploaded" flag of its query hits.
 			Assert.True(f.server.sm.stats.Get(ConnectionWebserver.Strings.UploadBegun).Val > 0);
 			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name));
@@ -250,7 +236,7 @@ namespace QUANEVIK.Tests
 			});
 
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "resumed download complete");
-			Assert.Equal(source, File.ReadAllBytes(Completed(t)));
+			Assert.Equal(source, File.ReadAllBytes(t.localFileID.FullName));
 			// The server was asked for the rest only.
 			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name) && l.Split(',')[5] == have.ToString());
 		}
@@ -320,7 +306,7 @@ namespace QUANEVIK.Tests
 
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "listing downloaded");
 			IList packets;
-			using (Stream st = File.OpenRead(Completed(t)))
+			using (Stream st = File.OpenRead(t.localFileID.FullName))
 				packets = GnutellaPacketProcessor.Parse(st);
 			Hashtable sizes = new Hashtable();
 			foreach (GnutellaPacketProcessor.Packet p in packets)
@@ -356,7 +342,7 @@ namespace QUANEVIK.Tests
 			Assert.True(f.serverFirewalled.ws.ConnectToGiv(p.ep, p));
 
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "pushed download complete");
-			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(Completed(t)));
+			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(t.localFileID.FullName));
 			Assert.True(f.serverFirewalled.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
 		}
 	}

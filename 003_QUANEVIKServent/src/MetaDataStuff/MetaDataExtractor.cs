@@ -100,7 +100,7 @@ namespace QUANEVIK.Servent.MetaDataStuff
         [ThreadStatic]
         static private ArrayList Extractors_p = null;
         static public  ArrayList Extractors  { get { if (Extractors_p == null) 
-                                Extractors_p = new ArrayList(new IExtractor[]{ColumnProvider.Extractor(), ID3Provider.Extractor()});
+                                Extractors_p = new ArrayList(new IExtractor[]{HardCoded.Extractor(), ColumnProvider.Extractor(), ID3Provider.Extractor()});
             return Extractors_p;
         } }
         #endregion

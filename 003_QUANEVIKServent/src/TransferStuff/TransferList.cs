@@ -37,7 +37,8 @@ namespace QUANEVIK.Servent.TransferStuff
 			{
 				try
 				{	// For the moment, this is the place that we hook in newly downloaded files as shared
-					fs.nvcUrnFilnameCache.Set(t.URN.ToString(),t.localFileID.FullName);
+					if(t.URN!=null)
+						fs.nvcUrnFilnameCache.Set(t.URN.ToString(),t.localFileID.FullName);
 					fs.AddFile(t.localFileID.FullName);
 				}
 				catch(Exception e)
