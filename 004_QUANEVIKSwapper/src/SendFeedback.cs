@@ -37,28 +37,36 @@ namespace QUANEVIK.Swapper
 		private void buttonSend_Click(object sender, System.EventArgs e)
 		{
 			App app=App.Instance();
+			string to=app.rGeneral.GetString("SmtpRegistrationTo");
+			Send(this, String.Format("FEEDBACK: {0}", app.UserAgent), to, to, textBoxFeedback.Text, "Your feedback could not be sent.");
+		}
+
+		/// <summary>
+		/// Sends the mail through the relay, synchronously, and closes the form; if that fails the
+		/// form stays open, with its text, and says why.
+		/// </summary>
+		internal static void Send(Form form, string subject, string to, string from, string body, string failure)
+		{
 			QUANEVIK.ZALDETOR.com.callelix.www.Smtp smtp=new QUANEVIK.ZALDETOR.com.callelix.www.Smtp();
 			QUANEVIK.ZALDETOR.com.callelix.www.Message msg=new QUANEVIK.ZALDETOR.com.callelix.www.Message();
-			msg.Subject=String.Format("FEEDBACK: {0}", app.UserAgent);
-			msg.Body=textBoxFeedback.Text;
-			msg.To=app.rGeneral.GetString("SmtpRegistrationTo");
-			msg.From=msg.To;
-
-			// The relay is called synchronously; the dialog stays open, with the text, if it fails.
-			Cursor=Cursors.WaitCursor;
+			msg.Subject=subject;
+			msg.Body=body;
+			msg.To=to;
+			msg.From=from;
+			form.Cursor=Cursors.WaitCursor;
 			try
 			{
 				smtp.SendMessage(msg);
-				this.Close();
+				form.Close();
 			}
 			catch (Exception ex)
 			{
 				DebugMessages.WriteException(ex);
-				MessageBox.Show(this, String.Format("Your feedback could not be sent.\n{0}", ex.Message), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				MessageBox.Show(form, String.Format("{0}\n{1}", failure, ex.Message), form.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 			finally
 			{
-				Cursor=Cursors.Default;
+				form.Cursor=Cursors.Default;
 			}
 		}
 

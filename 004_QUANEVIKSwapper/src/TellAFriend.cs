@@ -39,30 +39,8 @@ namespace QUANEVIK.Swapper
 		private void buttonSend_Click(object sender, System.EventArgs e)
 		{
 			App app=App.Instance();
-			QUANEVIK.ZALDETOR.com.callelix.www.Smtp smtp=new QUANEVIK.ZALDETOR.com.callelix.www.Smtp();
-			QUANEVIK.ZALDETOR.com.callelix.www.Message msg=new QUANEVIK.ZALDETOR.com.callelix.www.Message();
-			msg.Subject=String.Format("TELL A FRIEND: {0}", app.UserAgent);
-			msg.Body=textBoxMessage.Text;
-			msg.To=textBoxTo.Text;
 			// The relay sends from the publisher's address, as the registration mail does.
-			msg.From=app.rGeneral.GetString("SmtpRegistrationTo");
-
-			// The relay is called synchronously; the dialog stays open, with the text, if it fails.
-			Cursor=Cursors.WaitCursor;
-			try
-			{
-				smtp.SendMessage(msg);
-				this.Close();
-			}
-			catch (Exception ex)
-			{
-				DebugMessages.WriteException(ex);
-				MessageBox.Show(this, String.Format("Your message could not be sent.\n{0}", ex.Message), this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-			}
-			finally
-			{
-				Cursor=Cursors.Default;
-			}
+			SendFeedback.Send(this, String.Format("TELL A FRIEND: {0}", app.UserAgent), textBoxTo.Text, app.rGeneral.GetString("SmtpRegistrationTo"), textBoxMessage.Text, "Your message could not be sent.");
 		}
 
 		private void buttonCancel_Click(object sender, System.EventArgs e)
