@@ -125,7 +125,7 @@ namespace QUANEVIK.ZALDETOR {
 				this.SetupLog();
 				// The check runs after the log is set up, so a second instance records why it
 				// exited, and it still returns 0.
-				if (this.SingleInstance && ! Stuff.IsOnlyInstance) {
+				if (this.SingleInstance && ! (Stuff.IsOnlyInstance && this.IsOnlyInstanceInFolder())) {
 					DebugMessages.WriteLine("Another instance exists!  Exiting!");
 					return 0;
 				}
@@ -138,6 +138,24 @@ namespace QUANEVIK.ZALDETOR {
 				return -1;
 			}
 			return 0;
+		}
+
+		///<summary>Held while the program runs, locked; closed by the system when the process ends</summary>
+		private FileStream instanceLock;
+
+		///<summary>False when another instance holds the lock file in the settings folder (the current
+		///directory). Under Mono, GetProcessesByName calls other Mono processes "mono-sgen", so
+		///Stuff.IsOnlyInstance sees this process only.</summary>
+		protected bool IsOnlyInstanceInFolder() {
+			instanceLock = new FileStream(Stuff.ConcatPaths(Environment.CurrentDirectory, this.AppKey + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+			try {
+				instanceLock.Lock(0, 1);
+				return true;
+			}
+			catch (IOException) {
+				instanceLock.Close();
+				return false;
+			}
 		}
 
 		///<summary>Pass opportunity to create a splash to another thread</summary>

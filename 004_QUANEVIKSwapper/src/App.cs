@@ -169,7 +169,8 @@ namespace QUANEVIK.Swapper
 
     private void App_Resize(object sender, EventArgs e)
     {
-      if (this.MinimizeToSystemTray && FormWindowState.Minimized == this.WindowState)
+      //not while RestoreFromTray shows the window (WndProcTrace): Mono resizes it then while it still reads minimized
+      if (this.MinimizeToSystemTray && FormWindowState.Minimized == this.WindowState && !this.WndProcTrace)
         this.Hide();
     } //fn
 
@@ -618,15 +619,19 @@ namespace QUANEVIK.Swapper
 
     protected void ViewClicked(Object sender, System.EventArgs e)
     {
-      ZALDETOR.Forms.MenuItem2 mi = (ZALDETOR.Forms.MenuItem2)sender;
-      ZALDETOR.Forms.XButton b = (ZALDETOR.Forms.XButton)mi.Tag;
-      this.page_Click(b, e);
+      //the Start button's merged menu hands over copies of the items (under Mono plain MenuItems without the Tag): the page is found by its title
+      MenuItem mi = (MenuItem)sender;
+      foreach (ZALDETOR.Forms.XButton b in this.PageButtons)
+        if (b.Text == mi.Text)
+          this.page_Click(b, e);
     } //vc
 
     private TitleControl titleControl;
 
-    public Boolean PageSelectionBarVisible { get { return this.controlBar.Visible; } set { if (value) this.panelControlBar.Show(); else this.panelControlBar.Hide(); } }
-    public Boolean StatusBarVisible { get { return this.statusBar.Visible; } set { if (value) this.statusBar.Show(); else this.statusBar.Hide(); } }
+    //kept apart from Control.Visible, which is false until the window shows (the settings take their defaults before that)
+    public Boolean PageSelectionBarVisible { get { return this.PageSelectionBarVisible_p; } set { this.PageSelectionBarVisible_p = value; if (value) this.panelControlBar.Show(); else this.panelControlBar.Hide(); } }
+    public Boolean StatusBarVisible { get { return this.StatusBarVisible_p; } set { this.StatusBarVisible_p = value; if (value) this.statusBar.Show(); else this.statusBar.Hide(); } }
+    private Boolean PageSelectionBarVisible_p = true, StatusBarVisible_p = true;
     protected void ShowPageSelectionBarClicked(Object sender, System.EventArgs e)
     {
       this.PageSelectionBarVisible = !this.PageSelectionBarVisible;
@@ -1119,8 +1124,8 @@ namespace QUANEVIK.Swapper
           this.serventDownloads.Save(true);
         if (serventManager != null)
           this.serventManager.AppExit();
-        if (this.notifyIcon != null)
-          this.notifyIcon.Visible = false;
+        if (this.notifyIcon != null) //on the UI thread: Mono's tray removal waits for a window message only that thread gets
+          this.Invoke(new QUANEVIK.ZALDETOR.Stuff.DelegateParams0(this.notifyIcon.Dispose));
       } //try
       catch (Exception ex)
       {
@@ -1238,7 +1243,8 @@ namespace QUANEVIK.Swapper
       }
       if (0 == (e.BackgroundTaskCalls % 30))
         ZALDETOR.MemoryManagement.Collect();
-      ProcessCommandLineArgsFromRegistry();
+      if (this.AppLoaded) //the pages and the window the arguments go to exist from then on
+        ProcessCommandLineArgsFromRegistry();
     } //fn
 
     protected void RunStatusbar()

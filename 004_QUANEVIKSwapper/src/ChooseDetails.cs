@@ -298,7 +298,10 @@ namespace QUANEVIK.Swapper
 
 		private void nudWidth_ValueChanged(object sender, EventArgs e)
 		{
-
+			// Keeps the width of the selected column; Ok calls this too, so an edit made just
+			// before Ok is kept.
+			if(iLast != null)
+				iLast.FN0 = Convert.ToInt64(nudWidth.Value);
 		}
 
 		bool IsFinished_p = false;

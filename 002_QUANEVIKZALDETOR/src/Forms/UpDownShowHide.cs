@@ -371,6 +371,16 @@ namespace QUANEVIK.ZALDETOR.Forms
 		}
 
 		/// <summary>
+		/// The form's autoscaling sizes this control before its children, so Resize came too early
+		/// to place them: they are placed again once they are scaled too.
+		/// </summary>
+		protected override void ScaleCore( float dx, float dy )
+		{
+			base.ScaleCore( dx, dy );
+			UpDownShowHide_Resize( this, EventArgs.Empty );
+		}
+
+		/// <summary>
 		/// First items come first and keep their relative order, then the rest. The selection is
 		/// cleared, so all buttons start disabled.
 		/// </summary>
