@@ -818,7 +818,10 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
                     {
                     }
                 }
-            serventGnutella.ReturnToRequester(dh, p);
+            // Routed back aged like every relayed descriptor, so a pong cannot circle forever.
+            DescriptorHeader dhRelayed = dh.RelayHeader(RelayHeaderDelta);
+            if (null != dhRelayed)
+                serventGnutella.ReturnToRequester(dhRelayed, p);
             // Added to the cache only after validation. Invalid pongs only bump the
             // invalid-payload counter.
             serventGnutella.pongs.FindOrAdd(p);

@@ -1372,7 +1372,7 @@ namespace QUANEVIK.Servent
 				{ // Transform back into a http
 					qh=serventManager.downloadProxy.Transform(qh, c.ServentAddress, LocalServerPortActual, c.ID, false);
 				}
-                ReturnToRequester(dh, qh);
+                ReturnToRequester(dhNew, qh);
             }
             // Records that pushes for this servent ID should go out through the connection the hit
             // came in on.

@@ -192,6 +192,9 @@ namespace QUANEVIK.Swapper
 				new TableColumn("Size", typeof(int), 60),
 				new TableColumn("Data", typeof(String), 400) },
 				0);
+			// Rows keep their arrival order; Mono's ListView sort is not stable, so an empty sort
+			// string would shuffle them.
+			SetDefaultSort("Time ASC");
 		}
 
 		protected override ContextMenu CreateContextMenu()
@@ -601,6 +604,9 @@ namespace QUANEVIK.Swapper
 			// 
 			// MonitorTabPage
 			// 
+			// The base class added listView already; Mono's Add leaves a child where it is, so it
+			// is taken out to dock after the control bar and before the splitter, as designed.
+			this.Controls.Remove(this.listView);
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
                                                                     this.moreInfo,
                                                                     this.splitter,

@@ -200,8 +200,10 @@ namespace QUANEVIK.Swapper
 			listView.ContextMenu.MenuItems.Clear();
 
 			ContextMenu cm=CreateContextMenu();
+			// The items are moved, not merged: Mono's MergeMenu clones them as plain MenuItems,
+			// which lose the MenuItem2 Tag that bound items toggle through.
 			if (cm!=null)
-				listView.ContextMenu.MergeMenu(cm);
+				listView.ContextMenu.MenuItems.AddRange((MenuItem[])new ArrayList(cm.MenuItems).ToArray(typeof(MenuItem)));
 		}
 
 		/// <summary>

@@ -119,6 +119,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 		#endregion
 
 		protected bool AutoSizeToFitFinalColumn = true;
+		int roomFitted = -1;
 		protected override void WndProc(ref Message m)
 		{
 			if (this.dOutsourcedWndProc != null)
@@ -149,8 +150,16 @@ namespace QUANEVIK.ZALDETOR.Forms
 						this.Columns.Count > 0)
 					{
 						// A width of -2 makes the last column fill the rest of the client width;
-						// it is set again on every paint so it follows resizes.
-						Columns[Columns.Count - 1].Width = -2;
+						// it is set again on a paint after the room left for it changed, as Mono
+						// repaints on every width set.
+						int room = ClientSize.Width;
+						for (int i = 0; i < Columns.Count - 1; i++)
+							room -= Columns[i].Width;
+						if (room != roomFitted)
+						{
+							roomFitted = room;
+							Columns[Columns.Count - 1].Width = -2;
+						}
 					}
 					break;
 			}

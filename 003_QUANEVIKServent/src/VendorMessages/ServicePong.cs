@@ -35,6 +35,10 @@ namespace QUANEVIK.Servent.VendorMessages
 		}
 		public static VendorMessage CreateProc(byte[] bRaw)
 		{
+			// The ping has the same identification, so the creation table keeps this proc for
+			// both; the ping is the one without a payload.
+			if (VendorMessage.Offsets.Payload == bRaw.Length)
+				return ServicePing.CreateProc(bRaw);
 			return new ServicePong(bRaw);
 		}
 
@@ -121,7 +125,7 @@ namespace QUANEVIK.Servent.VendorMessages
 			Id,
 			Offsets2.Service0 - Offsets.Payload + 
 			StringCollectionLength(ServiceUris) +
-			System.Runtime.Remoting.RemotingConfiguration.ApplicationName.Length + 1 + 
+			(System.Runtime.Remoting.RemotingConfiguration.ApplicationName ?? "").Length + 1 + 
 			UserAgent.Length + 1 + 
 			Name.Length+1
 			)
@@ -138,7 +142,8 @@ namespace QUANEVIK.Servent.VendorMessages
 			this.ServiceUris = ServiceUris;
 
 			Raw.String2Buf(UserAgent).CopyTo(bRaw, OffsetUserAgent);
-			Raw.String2Buf(System.Runtime.Remoting.RemotingConfiguration.ApplicationName).CopyTo(bRaw, OffsetApplicationName);
+			// Nothing configures remoting, so the application name is null and goes out empty.
+			Raw.String2Buf(System.Runtime.Remoting.RemotingConfiguration.ApplicationName ?? "").CopyTo(bRaw, OffsetApplicationName);
 			Raw.String2Buf(Name).CopyTo(bRaw, OffsetName);
 		}
 		protected override void ToStringAVPairs(XmlTextWriter w)
