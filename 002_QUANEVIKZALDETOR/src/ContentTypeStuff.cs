@@ -86,8 +86,8 @@ namespace QUANEVIK.ZALDETOR
 					htList = new Hashtable();
 				
 					RegistryKey mime_database = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Classes\MIME\Database\Content Type");
-					// If the MIME database key is absent, mime_database is null and this throws
-					// while the mutex is still held.
+					// A registry without the MIME database (Mono's) gives an empty table.
+					if (mime_database != null)
 					foreach (string keyname in mime_database.GetSubKeyNames())
 					{
 						RegistryKey Version_key = null;
@@ -105,7 +105,8 @@ namespace QUANEVIK.ZALDETOR
 						}
 						if (Version_key != null) { Version_key.Close(); }
 					}
-					mime_database.Close();
+					if (mime_database != null)
+						mime_database.Close();
 					
 					ExtensionFromContentType_p = htList;
 				}

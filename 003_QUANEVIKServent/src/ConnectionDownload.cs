@@ -197,8 +197,11 @@ namespace QUANEVIK.Servent
                 Close(Strings.NoSpan);
 
             proxy = new Proxy(this, ss, this);
-            System.Uri uri = ServentGnutella.CreateUri("http", proxy.Addr, proxy.Port, hit.FileIndex, hit.FileNameRemote);
-            DownloadWebRequest(uri);
+            // The relay is asked for what the hit names: a shared file, or "/" for a browse.
+            UriBuilder ub = new UriBuilder(hit.uri);
+            ub.Host = proxy.Addr.ToString();
+            ub.Port = proxy.Port;
+            DownloadWebRequest(ub.Uri);
         }
 
         public void Download()

@@ -372,7 +372,7 @@ namespace QUANEVIK.Swapper
 				if (!htFolders.Contains(Folder))
 				{
 					htFolders[Folder] = true;
-					QUANEVIK.ZALDETOR.Shell.Execute(Folder);
+					QUANEVIK.ZALDETOR.Shell.Execute(li.fi.DirectoryName);
 				}
 			}
 		}

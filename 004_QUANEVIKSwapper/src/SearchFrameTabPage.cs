@@ -115,6 +115,11 @@ namespace QUANEVIK.Swapper
 				// that is no longer shown.
 				stp.qf.Cancel();
 				this.tabControlSearches.TabPages.Remove(tp);
+				// The WinForms tab control under Mono keeps the index of a removed selected tab
+				// without showing the page that now has it; selecting it again shows it.
+				int selected = this.tabControlSearches.SelectedIndex;
+				this.tabControlSearches.SelectedIndex = -1;
+				this.tabControlSearches.SelectedIndex = selected;
 				this.ChildPages.Remove(stp);
 			}
 			catch(Exception e)

@@ -1400,6 +1400,8 @@ namespace QUANEVIK.Swapper
 							string name = string.Format("{0}.gp", TransferStuff.Transfer.Uri2Name(uri));
 							TransferStuff.Hit hitBrowse = new TransferStuff.Hit(uri, name, -1L);
 							hitBrowse.Push = src.hit.Push;
+							// A push names a file the host shares; the host answers it only then.
+							hitBrowse.FileIndex = src.hit.FileIndex;
 							hitBrowse.ServentID = src.hit.ServentID;
 							hitBrowse.VendorCode = src.hit.VendorCode;
 							TransferStuff.Transfer t = App.Instance().PageDownloads.DownloadHit(hitBrowse, false, false);

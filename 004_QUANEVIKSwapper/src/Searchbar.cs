@@ -36,7 +36,8 @@ namespace QUANEVIK.Swapper
 		public Searchbar()
 		{
 			InitializeComponent();
-			xButtonAdvanced.Style = XButton.ButtonStyle.fixedup;
+			// The toggle stays pressed while the advanced bar shows.
+			xButtonAdvanced.Style = XButton.ButtonStyle.StickyButton;
 			// Matches the advanced bar and arrow text to the button's initial unpressed state, so
 			// the bar starts hidden.
 			xButtonAdvanced_Click(this, EventArgs.Empty);
@@ -169,21 +170,14 @@ namespace QUANEVIK.Swapper
 			// 
 			// controlBarAdvanced
 			// 
-			controlBarAdvanced.Controls.AddRange(new Control[]
-			{
-				labelMin,
-				numericUpDownMin,
-				labelMax,
-				numericUpDownMax,
-				labelType,
-				comboBoxTypes
-			});
 			controlBarAdvanced.Dock = DockStyle.Top;
 			controlBarAdvanced.Location = new Point(0, 88);
 			controlBarAdvanced.Name = "controlBarAdvanced";
 			controlBarAdvanced.Size = new Size(768, 104);
 			controlBarAdvanced.TabIndex = 5;
 			controlBarAdvanced.VisibleChanged += new EventHandler(Reposition);
+			// The bar sizes itself to its fields after it shows, which is after VisibleChanged.
+			controlBarAdvanced.Resize += new EventHandler(Reposition);
 			// 
 			// labelMin
 			// 
@@ -233,6 +227,16 @@ namespace QUANEVIK.Swapper
 			comboBoxTypes.Name = "comboBoxTypes";
 			comboBoxTypes.Size = new Size(144, 21);
 			comboBoxTypes.TabIndex = 5;
+			// Added once placed: the bar orders its fields by where they stand when they join.
+			controlBarAdvanced.Controls.AddRange(new Control[]
+			{
+				labelMin,
+				numericUpDownMin,
+				labelMax,
+				numericUpDownMax,
+				labelType,
+				comboBoxTypes
+			});
 			// 
 			// Searchbar
 			// 

@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using QUANEVIK.Servent;
+using QUANEVIK.Servent.Extensions;
 using QUANEVIK.Swapper;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Forms;
@@ -33,6 +35,42 @@ namespace QUANEVIK.Tests
 			AppDomain.CurrentDomain.UnhandledException -= (UnhandledExceptionEventHandler)Delegate.CreateDelegate(typeof(UnhandledExceptionEventHandler), App.Starter, "UEEH");
 			Application.ThreadException -= (System.Threading.ThreadExceptionEventHandler)Delegate.CreateDelegate(typeof(System.Threading.ThreadExceptionEventHandler), App.Starter, "AUTE");
 			app = App.Instance();
+			// The window lives on the thread that pumps messages, where the App's BeginInvoke
+			// calls (dialogs, finished downloads) run.
+			UiThread.Run(() => { IntPtr h = app.Handle; });
+		}
+
+		/// <summary>Every peer here is 127.0.0.1, which the denial-of-service counters would black out.</summary>
+		public static void Whitelist(ServentManager sm)
+		{
+			sm.serv.DOS.AddToWhitelist(System.Net.IPAddress.Loopback, int.MaxValue);
+			sm.servU.DOS.AddToWhitelist(System.Net.IPAddress.Loopback, int.MaxValue);
+		}
+
+		bool started;
+
+		/// <summary>
+		/// Starts the App's servent once for the process, as App.Initialize2 and 3 do, on a free
+		/// port with GUESS on (TCP and UDP share the port), multicast on this machine and no
+		/// Auto Connect.
+		/// </summary>
+		public void StartServent()
+		{
+			if (started)
+				return;
+			started = true;
+			// Completed-transfer records have one folder per process, named by the first file
+			// system built; an earlier fixture's folder may be gone.
+			FileSystem.TInfoPath = Path.Combine(dir, "Transfers", "Complete");
+			ExtensionDataGuess.Vs.On = true;
+			ServentGnutella.Vs.MulticastGnutella = "127.0.0.1:" + WebserverFixture.FreePort();
+			app.serventManager.AutoConnect = false;
+			app.serventManager.LocalServerPortDesired = (ushort)WebserverFixture.FreePort();
+			app.serventManager.Run();
+			ExtensionDataGuess.Vs.On = false;
+			Whitelist(app.serventManager);
+			app.PageDownloads.Init(app.serventDownloads.transfers);
+			app.PageSearches.Init(app.serventDownloads.transfers);
 		}
 	}
 

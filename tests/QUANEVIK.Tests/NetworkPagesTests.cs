@@ -28,24 +28,16 @@ namespace QUANEVIK.Tests
 
 		static bool started;
 
-		public static void Start(App app, string dir)
+		public static void Start(AppFixture f)
 		{
 			if (started)
 				return;
 			started = true;
-			// Completed-transfer records have one folder per process, named by the first file
-			// system built; an earlier fixture's folder may be gone.
-			FileSystem.TInfoPath = Path.Combine(dir, "Transfers", "Complete");
+			f.StartServent();
 			ExtensionDataGuess.Vs.On = true;
-			ServentGnutella.Vs.MulticastGnutella = "127.0.0.1:" + WebserverFixture.FreePort();
-			app.serventManager.AutoConnect = false;
-			app.serventManager.LocalServerPortDesired = (ushort)WebserverFixture.FreePort();
-			app.serventManager.Run();
-			app.PageDownloads.Init(app.serventDownloads.transfers);
-			Whitelist(app.serventManager);
 
 			string cwd = Environment.CurrentDirectory;
-			dir = Path.Combine(Path.GetTempPath(), "NetworkPeer" + Guid.NewGuid().ToString("N"));
+			string dir = Path.Combine(Path.GetTempPath(), "NetworkPeer" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(dir, "files"));
 			File.WriteAllBytes(Path.Combine(dir, "files", "song one.mp3"), new byte[30000]);
 			WebserverFixture.Servents s = new WebserverFixture.Servents();
@@ -65,23 +57,18 @@ namespace QUANEVIK.Tests
 				s.sm.servents.Add(s.sg);
 				s.sm.fs.AddDirectory(Path.Combine(dir, "files"), true);
 				s.sm.Run();
-				Whitelist(s.sm);
+				AppFixture.Whitelist(s.sm);
 			}
 			finally
 			{
 				Environment.CurrentDirectory = cwd;
+				// TransferList.Instance() is the newest list; the App's spans keep using the App's.
+				typeof(TransferList).GetField("Instance_p", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, f.app.serventDownloads.transfers);
 			}
 			WebserverFixture.WaitFor(() => 1 == s.sm.fs.NumSharedFiles, "the peer's file indexed");
 			// The transfer loader aborts browse-host transfers 3 s after Run.
 			System.Threading.Thread.Sleep(4000);
 			peer = s;
-		}
-
-		/// <summary>Every peer here is 127.0.0.1, which the denial-of-service counters would black out.</summary>
-		static void Whitelist(ServentManager sm)
-		{
-			sm.serv.DOS.AddToWhitelist(IPAddress.Loopback, int.MaxValue);
-			sm.servU.DOS.AddToWhitelist(IPAddress.Loopback, int.MaxValue);
 		}
 
 		public static ushort PeerPort { get { return (ushort)peer.sm.LocalServerPortActual; } }
@@ -122,7 +109,7 @@ namespace QUANEVIK.Tests
 		{
 			this.f = f;
 			Environment.CurrentDirectory = f.dir;
-			TwoInstances.Start(f.app, f.dir);
+			TwoInstances.Start(f);
 			ExtensionDataGuess.Vs.On = true;
 		}
 

@@ -136,6 +136,20 @@ namespace QUANEVIK.Tests
 			return null;
 		}
 
+		/// <summary>
+		/// The push for the hit as it reaches the firewalled server, which connects out to the
+		/// client with its GIV.
+		/// </summary>
+		public bool PushToFirewalled(Hit hit)
+		{
+			Push p = new Push();
+			p.FileIndex = hit.FileIndex;
+			p.Addr = IPAddress.Loopback;
+			p.Port = client.sm.LocalServerPortActual;
+			p.ServentId = (byte[])hit.ServentID.Clone();
+			return serverFirewalled.ws.ConnectToGiv(p.ep, p);
+		}
+
 		public void Dispose()
 		{
 			foreach (Servents s in new Servents[] { client, serverFirewalled, server })
@@ -334,12 +348,7 @@ namespace QUANEVIK.Tests
 
 			// The push as ServentGnutella.PushToActivePeers builds it, handed on the way
 			// ServentGnutella.ReceivedPush hands a push for this servent.
-			Push p = new Push();
-			p.FileIndex = hit.FileIndex;
-			p.Addr = IPAddress.Loopback;
-			p.Port = f.client.sm.LocalServerPortActual;
-			p.ServentId = (byte[])hit.ServentID.Clone();
-			Assert.True(f.serverFirewalled.ws.ConnectToGiv(p.ep, p));
+			Assert.True(f.PushToFirewalled(hit));
 
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "pushed download complete");
 			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(t.localFileID.FullName));

@@ -33,7 +33,6 @@ namespace QUANEVIK.ZALDETOR.Forms {
 			Shiny,
 			Simple,
 			Windows,
-			fixedup,
 		}
 		ButtonStyle Style_p;
 		[Category("Appearance")]
