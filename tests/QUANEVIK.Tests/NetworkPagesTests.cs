@@ -13,6 +13,7 @@ using QUANEVIK.Servent.VendorMessages;
 using QUANEVIK.Swapper;
 using QUANEVIK.ZALDETOR;
 using Xunit;
+using static QUANEVIK.Tests.PageParts;
 
 namespace QUANEVIK.Tests
 {
@@ -117,63 +118,6 @@ namespace QUANEVIK.Tests
 		public void Dispose()
 		{
 			ExtensionDataGuess.Vs.On = false;
-		}
-
-		static object Call(object o, string method, params object[] args)
-		{
-			for (Type t = o.GetType(); null != t; t = t.BaseType)
-			{
-				MethodInfo mi = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-				if (null != mi)
-					return mi.Invoke(o, args);
-			}
-			throw new MissingMethodException(o.GetType().Name, method);
-		}
-
-		static T Field<T>(object o, string field)
-		{
-			for (Type t = o.GetType(); null != t; t = t.BaseType)
-			{
-				FieldInfo fi = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-				if (null != fi)
-					return (T)fi.GetValue(o);
-			}
-			throw new MissingFieldException(o.GetType().Name, field);
-		}
-
-		static ListView List(TabPageListing page)
-		{
-			return Field<ListView>(page, "listView");
-		}
-
-		/// <summary>The text of the named column of a row.</summary>
-		static string Cell(ListViewItem row, string column)
-		{
-			foreach (ColumnHeader ch in row.ListView.Columns)
-				if (column == ch.Text)
-					return row.SubItems[ch.Index].Text;
-			throw new ArgumentException(column);
-		}
-
-		static ListViewItem Row(ListView lv, Func<ListViewItem, bool> match)
-		{
-			foreach (ListViewItem row in lv.Items)
-				if (match(row))
-					return row;
-			return null;
-		}
-
-		/// <summary>
-		/// Selects just this row. Mono's ListView keeps no selection before it has a window, and
-		/// the pages are never shown here, so its flag for that is set first.
-		/// </summary>
-		static void Select(ListView lv, ListViewItem row)
-		{
-			FieldInfo available = typeof(ListView).GetField("is_selection_available", BindingFlags.Instance | BindingFlags.NonPublic);
-			if (null != available)
-				available.SetValue(lv, true);
-			foreach (ListViewItem other in lv.Items)
-				other.Selected = other == row;
 		}
 
 		/// <summary>The text of the newest TextPopup the App owns with this title; the popup is closed.</summary>

@@ -13,6 +13,7 @@ using QUANEVIK.Swapper;
 using QUANEVIK.ZALDETOR;
 using QUANEVIK.ZALDETOR.Forms;
 using Xunit;
+using static QUANEVIK.Tests.PageParts;
 
 namespace QUANEVIK.Tests
 {
@@ -175,44 +176,6 @@ namespace QUANEVIK.Tests
 			web = new LocalWeb();
 		}
 
-		static object Field(object o, string name)
-		{
-			for (Type t = o.GetType(); t != null; t = t.BaseType)
-			{
-				FieldInfo fi = t.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-				if (null != fi)
-					return fi.GetValue(o);
-			}
-			throw new MissingFieldException(o.GetType().Name, name);
-		}
-
-		static void Click(object o, string handler)
-		{
-			for (Type t = o.GetType(); t != null; t = t.BaseType)
-			{
-				MethodInfo mi = t.GetMethod(handler, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-				if (null != mi)
-				{
-					mi.Invoke(o, new object[] { null, EventArgs.Empty });
-					return;
-				}
-			}
-			throw new MissingMethodException(o.GetType().Name, handler);
-		}
-
-		static ListView List(Control page)
-		{
-			return (ListView)Field(page, "listView");
-		}
-
-		static ListViewItem Row(ListView lv, string name)
-		{
-			foreach (ListViewItem i in lv.Items)
-				if (name == i.Text)
-					return i;
-			return null;
-		}
-
 		static string[] Names(ListView lv)
 		{
 			ArrayList names = new ArrayList();
@@ -222,26 +185,10 @@ namespace QUANEVIK.Tests
 			return (string[])names.ToArray(typeof(string));
 		}
 
-		static string Cell(ListViewItem row, string column)
-		{
-			foreach (ColumnHeader c in row.ListView.Columns)
-				if (column == c.Text)
-					return row.SubItems[c.Index].Text;
-			throw new ArgumentException(column);
-		}
-
-		static void Select(ListView lv, string name)
-		{
-			// A list without a window reports no selection.
-			IntPtr h = lv.Handle;
-			foreach (ListViewItem i in lv.Items)
-				i.Selected = name == i.Text;
-		}
-
 		/// <summary>The page the info pane's viewer was last given.</summary>
 		static string InfoHtml(TabPageBase page)
 		{
-			return File.ReadAllText((string)Field(page.InfoPanel.Controls[0], "urlLast"));
+			return File.ReadAllText(Field<string>(page.InfoPanel.Controls[0], "urlLast"));
 		}
 
 		/// <summary>MPEG audio frames ending in a 128-byte ID3v1 tag.</summary>
@@ -364,7 +311,7 @@ namespace QUANEVIK.Tests
 				page.Populate();
 				ListViewItem row = Row(List(page), "tide song.mp3");
 				Assert.Equal(Format.FileSize(new FileInfo(song).Length), Cell(row, "Size"));
-				Select(List(page), "tide song.mp3");
+				Select(List(page), Row(List(page), "tide song.mp3"));
 				Click(page, "dataGrid_SelectedIndexChanged");
 				return InfoHtml(page).Replace("<br>", "");
 			});
@@ -376,7 +323,7 @@ namespace QUANEVIK.Tests
 
 			UiThread.Run(delegate
 			{
-				Select(List(page), "tide spare.dat");
+				Select(List(page), Row(List(page), "tide spare.dat"));
 				UiThread.AnswerMessageBox(DialogResult.Yes);
 				Click(page, "buttonDelete_Click");
 				page.Populate();
@@ -414,20 +361,20 @@ namespace QUANEVIK.Tests
 					form.Controls.Add(top);
 					form.Show();
 					Application.DoEvents();
-					((XButton)Field(bar, "xButtonAdvanced")).PerformClick();
+					Field<XButton>(bar, "xButtonAdvanced").PerformClick();
 					Application.DoEvents();
 
-					Control advanced = (Control)Field(bar, "controlBarAdvanced");
+					Control advanced = Field<Control>(bar, "controlBarAdvanced");
 					Assert.True(advanced.Visible);
 					Assert.True(bar.Height >= advanced.Bottom);
 					// Each label stands before its field.
 					string[] order = { "labelMin", "numericUpDownMin", "labelMax", "numericUpDownMax", "labelType", "comboBoxTypes" };
 					for (int i = 1; i < order.Length; i++)
-						Assert.True(((Control)Field(bar, order[i - 1])).Left < ((Control)Field(bar, order[i])).Left, order[i]);
+						Assert.True(Field<Control>(bar, order[i - 1]).Left < Field<Control>(bar, order[i]).Left, order[i]);
 
-					((NumericUpDown)Field(bar, "numericUpDownMin")).Value = 100000;
-					((NumericUpDown)Field(bar, "numericUpDownMax")).Value = 1000000;
-					((TextBox)Field(bar, "textBoxCriteria")).Text = "tide";
+					Field<NumericUpDown>(bar, "numericUpDownMin").Value = 100000;
+					Field<NumericUpDown>(bar, "numericUpDownMax").Value = 1000000;
+					Field<TextBox>(bar, "textBoxCriteria").Text = "tide";
 					Click(bar, "buttonSearch_Click");
 				});
 			}
@@ -482,14 +429,14 @@ namespace QUANEVIK.Tests
 				Assert.Equal("25%", Cell(row, "Progress"));
 				Assert.Equal(0, hit.Attempts);
 
-				Select(List(page), "tide part.bin");
+				Select(List(page), Row(List(page), "tide part.bin"));
 				Click(page, "ClearTimeouts");
 			});
 			WebserverFixture.WaitFor(() => hit.Attempts > 0, "a new try of the source");
 
 			UiThread.Run(delegate
 			{
-				Select(List(page), "tide part.bin");
+				Select(List(page), Row(List(page), "tide part.bin"));
 				UiThread.AnswerMessageBox(DialogResult.Yes);
 				Click(page, "buttonDelete_Click");
 				page.Populate();
@@ -541,8 +488,8 @@ namespace QUANEVIK.Tests
 			})), "the Download Complete dialog");
 			UiThread.Run(delegate
 			{
-				Assert.Equal("&Open", ((Control)Field(dialog, "buttonOpen")).Text);
-				Assert.Equal("Open &Folder", ((Control)Field(dialog, "buttonOpenFolder")).Text);
+				Assert.Equal("&Open", Field<Control>(dialog, "buttonOpen").Text);
+				Assert.Equal("Open &Folder", Field<Control>(dialog, "buttonOpenFolder").Text);
 				dialog.Close();
 			});
 		}
@@ -588,7 +535,7 @@ namespace QUANEVIK.Tests
 			{
 				UiThread.Run(delegate
 				{
-					Select(List(stp), items[0].Name);
+					Select(List(stp), Row(List(stp), items[0].Name));
 					UiThread.AnswerMessageBox(DialogResult.OK);
 					Click(stp, "buttonBrowse_Click");
 				});
