@@ -26,11 +26,17 @@ namespace QUANEVIK.ZALDETOR
 			}
 			set
 			{
-				// Lower case only where file names ignore case (Windows); elsewhere the lower-cased
-				// path would name no file.
-				FullName_p = '\\' == Path.DirectorySeparatorChar ? value.ToLower() : value;
+				FullName_p = PathKey(value);
 				ID_p = 0;
 			}
+		}
+		/// <summary>
+		/// A path as paths are compared here: lower case where file names ignore case (Windows);
+		/// elsewhere the lower-cased path would name no file.
+		/// </summary>
+		public static string PathKey(string path)
+		{
+			return '\\' == Path.DirectorySeparatorChar ? path.ToLower() : path;
 		}
 		public DateTime CreationTime
 		{

@@ -625,9 +625,7 @@ namespace QUANEVIK.Servent
             for (int index = files1.Length - 1; index >= 0; --index)
             {
               Thread.Sleep(20);
-              // Lower case only where file names ignore case (Windows); elsewhere the lower-cased
-              // path would name no record.
-              string lower = '\\' == Path.DirectorySeparatorChar ? files1[index].ToLower() : files1[index];
+              string lower = LocalFileID.PathKey(files1[index]);
               if (!hashtable.ContainsKey((object) lower))
               {
                 Stuff.HashTableAdd(hashtable, (object) lower, (object) true);
