@@ -283,8 +283,11 @@ namespace QUANEVIK.ZALDETOR
 		private static readonly AsyncCallback s_cbWrite = new AsyncCallback(WriteCB);
 		private static readonly AsyncCallback s_cbConnect = new AsyncCallback(ConnectCB);
 		private static readonly WaitCallback s_wcComplete = new WaitCallback(CallCompletion);
-		private static readonly ArrayList s_watched = new ArrayList();
-		private static Timer s_timer = null;
+		/// <summary>
+		/// Checks each read and connect that has a timeout, until it is over.
+		/// </summary>
+		private static readonly TimerThread s_ttTimeouts = new TimerThread(Vs.TimeoutCheckSleep);
+		private static readonly TimerThread.TimerThreadCallback s_tcbTimeout = new TimerThread.TimerThreadCallback(CheckTimeout);
 
 		/// <param name="s">a connected socket, or null for a sleeve that will Connect</param>
 		public SocketSleeve(Socket s, ITraceMini itrace) : this(s, itrace, null, null) {}
@@ -821,33 +824,15 @@ namespace QUANEVIK.ZALDETOR
 			{
 				return;
 			}
-			lock (s_watched)
-			{
-				s_watched.Add(r);
-				if (null == s_timer)
-				{
-					s_timer = new Timer(new TimerCallback(CheckTimeouts), null, Vs.TimeoutCheckSleep, Vs.TimeoutCheckSleep);
-				}
-			}
+			s_ttTimeouts.Add(s_tcbTimeout, r);
 		}
-		private static void CheckTimeouts(object state)
+		/// <summary>
+		/// Keeps r watched until it is over.
+		/// </summary>
+		private static bool CheckTimeout(int tc, object state)
 		{
-			Request[] rs;
-			lock (s_watched)
-			{
-				rs = (Request[])s_watched.ToArray(typeof(Request));
-			}
-			int tc = Environment.TickCount;
-			foreach (Request r in rs)
-			{
-				if (r.ss.TimedOut(r, tc))
-				{
-					lock (s_watched)
-					{
-						s_watched.Remove(r);
-					}
-				}
-			}
+			Request r = (Request)state;
+			return !r.ss.TimedOut(r, tc);
 		}
 		/// <summary>
 		/// True when r is over (done, or failed here for passing its timeout).
