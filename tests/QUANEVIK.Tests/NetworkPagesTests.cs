@@ -41,24 +41,10 @@ namespace QUANEVIK.Tests
 			string dir = Path.Combine(Path.GetTempPath(), "NetworkPeer" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Path.Combine(dir, "files"));
 			File.WriteAllBytes(Path.Combine(dir, "files", "song one.mp3"), new byte[30000]);
-			WebserverFixture.Servents s = new WebserverFixture.Servents();
+			WebserverFixture.Servents s;
 			try
 			{
-				Environment.CurrentDirectory = dir;
-				s.sm = new ServentManager(null, null);
-				s.sm.UserAgent = "QUANEVIK peer";
-				s.sm.AutoConnect = false;
-				s.sm.LocalServerPortDesired = (ushort)WebserverFixture.FreePort();
-				s.ws = new ServentWebserver(s.sm, s.sm.stats);
-				s.sd = new ServentDownloads(s.sm, s.sm.stats);
-				s.sg = new ServentGnutella(s.sm, s.ws, s.sd, s.sm.stats, null);
-				s.sg.ultraPeerAffinity = AlwaysNeverAutomatic.Always;
-				s.sm.servents.Add(s.ws);
-				s.sm.servents.Add(s.sd);
-				s.sm.servents.Add(s.sg);
-				s.sm.fs.AddDirectory(Path.Combine(dir, "files"), true);
-				s.sm.Run();
-				AppFixture.Whitelist(s.sm);
+				s = WebserverFixture.Build(dir, "QUANEVIK peer", true, Path.Combine(dir, "files"), p => p.sg.ultraPeerAffinity = AlwaysNeverAutomatic.Always);
 			}
 			finally
 			{

@@ -58,11 +58,11 @@ namespace QUANEVIK.Tests
 			{
 				// One at a time: the first indexing fills MetaDataExtractor's shared field table
 				// through WinForms, which two walker threads must not do at once.
-				server = Build("server", true, shared);
+				server = Build(Path.Combine(root, "server"), "QUANEVIK test", true, shared);
 				WaitFor(() => Indexed(server), "files indexed");
-				serverFirewalled = Build("firewalled", false, shared);
+				serverFirewalled = Build(Path.Combine(root, "firewalled"), "QUANEVIK test", false, shared);
 				WaitFor(() => Indexed(serverFirewalled), "files indexed");
-				client = Build("client", true, null);
+				client = Build(Path.Combine(root, "client"), "QUANEVIK test", true, null);
 			}
 			finally
 			{
@@ -72,12 +72,16 @@ namespace QUANEVIK.Tests
 			Thread.Sleep(4000);
 		}
 
-		Servents Build(string name, bool acceptIncoming, string shared)
+		/// <summary>
+		/// A servent built as App.InitializeServent builds it, in the folder dir (the current
+		/// directory from then on), started; beforeRun may set it up further before it runs.
+		/// </summary>
+		public static Servents Build(string dir, string userAgent, bool acceptIncoming, string shared, Action<Servents> beforeRun = null)
 		{
-			Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(root, name)).FullName;
+			Environment.CurrentDirectory = Directory.CreateDirectory(dir).FullName;
 			Servents s = new Servents();
 			s.sm = new ServentManager(null, null);
-			s.sm.UserAgent = "QUANEVIK test";
+			s.sm.UserAgent = userAgent;
 			s.sm.AutoConnect = false;
 			s.sm.LocalServerPortDesired = (ushort)FreePort();
 			if (!acceptIncoming)
@@ -90,10 +94,10 @@ namespace QUANEVIK.Tests
 			s.sm.servents.Add(s.sg);
 			if (null != shared)
 				s.sm.fs.AddDirectory(shared, true);
+			if (null != beforeRun)
+				beforeRun(s);
 			s.sm.Run();
-			// Every test peer is 127.0.0.1, which the denial-of-service counter would black out
-			// after 15 connections in 90 s.
-			s.sm.serv.DOS.AddToWhitelist(IPAddress.Loopback, int.MaxValue);
+			AppFixture.Whitelist(s.sm);
 			return s;
 		}
 
