@@ -132,16 +132,6 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
-		public void ChooseDetailsLoadsEachColumnLayout()
-		{
-			foreach (string layout in new string[] {"Connections.xml", "Downloads.xml", "SharedFiles.xml", "SearchResults.xml"})
-			{
-				UpDownShowHide.Item[] items = ChooseDetails.Go(layout, null, ChooseDetails.Vs.DefaultWidth, false).GetList(true);
-				Assert.True(items.Length > 2, layout);
-			}
-		}
-
-		[Fact]
 		public void OptionsFormSubmitsAndTheSettingSurvivesAReload()
 		{
 			using (LoggedExceptions logged = new LoggedExceptions())

@@ -307,15 +307,25 @@ namespace QUANEVIK.Tests
 			ListView lv = List(page);
 			f.app.serventManager.stats.Increment("NetworkPagesTests counter", 7L);
 			page.ServentBreakdown = true;
-			try
+			UiThread.Run(delegate
 			{
-				// Hidden, the page fills only when its log dump is due, as it is on the first pass.
-				Field<QUANEVIK.ZALDETOR.Forms.ListViewContainer>(page, "lvc").Populate();
-			}
-			finally
-			{
-				page.ServentBreakdown = false;
-			}
+				// The window is shown as at start, whose Load work the fixture has done; then the
+				// Stats page button shows the page, and the page fills as it does while seen.
+				f.app.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), f.app, "App_Load");
+				f.app.Show();
+				foreach (Control b in Field<ArrayList>(f.app, "PageButtons"))
+					if (b.Tag == page)
+						Call(f.app, "page_Click", b, EventArgs.Empty);
+				try
+				{
+					Field<QUANEVIK.ZALDETOR.Forms.ListViewContainer>(page, "lvc").Populate();
+				}
+				finally
+				{
+					page.ServentBreakdown = false;
+					f.app.Hide();
+				}
+			});
 			ListViewItem row = Row(lv, r => "NetworkPagesTests counter" == Cell(r, "Name"));
 			Assert.Equal("Totals", Cell(row, "Source"));
 			Assert.Equal("7", Cell(row, "Value"));

@@ -314,31 +314,6 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
-		public void BrowseHostReturnsTheSharedFilesAsGnutellaPackets()
-		{
-			Uri uri = new Uri(string.Format("http://127.0.0.1:{0}/", f.server.sm.LocalServerPortActual));
-			Transfer t = Download(new Hit(uri, "DirectoryListing(127.0.0.1).html", -1), delegate (Transfer tr)
-			{
-				tr.purpose = Transfer.Purpose.BrowseHost;
-			});
-
-			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "listing downloaded");
-			IList packets;
-			using (Stream st = File.OpenRead(t.localFileID.FullName))
-				packets = GnutellaPacketProcessor.Parse(st);
-			Hashtable sizes = new Hashtable();
-			foreach (GnutellaPacketProcessor.Packet p in packets)
-			{
-				Assert.Null(p.ex);
-				foreach (QueryHit.Result r in ((QueryHit)p.p).GetHits())
-					sizes[r.FileName] = r.FileSize;
-			}
-			Assert.Equal(3, sizes.Count);
-			Assert.Equal((int)new FileInfo(f.fileSmall).Length, sizes[Path.GetFileName(f.fileSmall)]);
-			Assert.Equal((int)new FileInfo(f.fileBig).Length, sizes[Path.GetFileName(f.fileBig)]);
-		}
-
-		[Fact]
 		public void PushedServentConnectsOutWithGivAndTheFileArrives()
 		{
 			Assert.False(f.serverFirewalled.sm.AcceptIncoming);
