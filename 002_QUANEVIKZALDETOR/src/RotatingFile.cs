@@ -96,6 +96,8 @@ namespace QUANEVIK.ZALDETOR {
 			if (sw == null) {
 				FileStream fs = new FileStream(FileName(index), FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
 				sw = new StreamWriter(fs, encoding);
+				// Written through, so the log holds every line even when the process ends at once.
+				sw.AutoFlush = true;
 			}
 			sw.Write(s);
 			size += n;

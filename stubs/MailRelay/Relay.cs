@@ -130,6 +130,9 @@ namespace MailRelay
 					XmlElement m = (XmlElement)call.SelectSingleNode("t:m", ns);
 					if (m == null)
 						throw new Exception("SendMessage has no message (m)");
+					XmlElement to = Child(m, "To");
+					if (to == null || to.InnerText.Trim().Length == 0)
+						throw new Exception("The message has no recipient (To)");
 					Store(m, new string[] { "From", "To", "Cc", "Bcc", "Subject", "Body" }, m.SelectNodes("t:Attachments/t:Attachment", ns));
 				}
 				else

@@ -12,6 +12,10 @@
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <spawn.h>
+#include <unistd.h>
+#include <sys/stat.h>
+#include <sys/wait.h>
 
 typedef int BOOL;
 #define TRUE 1
@@ -173,13 +177,30 @@ long long ChangeDisplaySettings(DEVMODEA *dm, unsigned int flags)
 
 /* ---- shell32 ---- */
 
-/* Above 32 is success. */
+/* Opens the file or folder as the desktop does here, with xdg-open (Debian's xdg-utils), in
+ * lpDirectory when given. Above 32 is success; 2 (ERROR_FILE_NOT_FOUND) when the file does not
+ * exist, 31 (SE_ERR_NOASSOC) when xdg-open cannot be started. A child of a child runs it, so it
+ * needs no waiting for. */
 int ShellExecute(int hwnd, const char *lpOperation, const char *lpFile, const char *lpParameters,
 	const char *lpDirectory, int nShowCmd)
 {
-	fprintf(stderr, "shell32 ShellExecute(0x%x, %s, %s, %s, %s, %d) = 42\n", hwnd, S(lpOperation), S(lpFile),
-		S(lpParameters), S(lpDirectory), nShowCmd);
-	return 42;
+	int ret = 31, status;
+	pid_t child = fork();
+	if (0 == child) {
+		struct stat st;
+		pid_t opener;
+		char *argv[] = { "xdg-open", (char *)lpFile, NULL };
+		if (lpDirectory && *lpDirectory && 0 != chdir(lpDirectory))
+			_exit(2);
+		if (!lpFile || 0 != stat(lpFile, &st))
+			_exit(2);
+		_exit(posix_spawnp(&opener, "xdg-open", NULL, NULL, argv, environ) ? 31 : 0);
+	}
+	if (child > 0 && child == waitpid(child, &status, 0) && WIFEXITED(status))
+		ret = WEXITSTATUS(status) ? WEXITSTATUS(status) : 42;
+	fprintf(stderr, "shell32 ShellExecute(0x%x, %s, %s, %s, %s, %d) = %d\n", hwnd, S(lpOperation), S(lpFile),
+		S(lpParameters), S(lpDirectory), nShowCmd, ret);
+	return ret;
 }
 
 /* No icons are found in any file: NULL, and 0 icons extracted. */
