@@ -26,6 +26,18 @@ namespace QUANEVIK.Swapper
 
 			tl=new Listener(textBoxTrace);
 			GUIPaused=false;
+
+			textBoxTrace.ContextMenu=new ContextMenu();
+			textBoxTrace.ContextMenu.Popup+=new EventHandler(contextMenu_Popup);
+		}
+
+		/// <summary>
+		/// Rebuilt on every popup, as the listing pages rebuild theirs, so Pause shows the current state.
+		/// </summary>
+		void contextMenu_Popup(object sender, EventArgs e)
+		{
+			textBoxTrace.ContextMenu.MenuItems.Clear();
+			textBoxTrace.ContextMenu.MenuItems.Add(ContextMenuHelpers.CreateItem("Pause",this,"GUIPaused",Images.Pause));
 		}
 
 		/// <summary>

@@ -1054,8 +1054,6 @@ namespace QUANEVIK.Servent.TransferStuff
 		
 								localFileID = new LocalFileID(FileNameValid);
 								Clean();
-								transferList.Save(this);
-								transferList.FireDownloadCompletedEvent(this);
 								ret = true;
 							}
 						}
@@ -1068,6 +1066,13 @@ namespace QUANEVIK.Servent.TransferStuff
 			finally 
 			{
 				m.ReleaseMutex();
+			}
+			// Saved and announced once the transfers' lock is released: TransferList.Save takes it
+			// while it holds the list's lock.
+			if (ret)
+			{
+				transferList.Save(this);
+				transferList.FireDownloadCompletedEvent(this);
 			}
 			return ret;
 		}
