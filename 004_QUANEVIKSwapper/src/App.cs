@@ -418,8 +418,6 @@ namespace QUANEVIK.Swapper
 
     protected void InitializeTitleBar()
     {
-      if (this.CustomCaptionBar)
-        this.caption = new ZALDETOR.Forms.WindowsCaption(this, Images.TB_Logo);
     } //fn
 
     public bool CustomCaptionBar = false;
