@@ -7,8 +7,7 @@ namespace QUANEVIK.ZALDETOR.Crypto
 	/// <summary>
 	/// Symmetric encryption of a payload with a CryptoInfo (Rijndael, 128-bit block, CBC, PKCS7).
 	/// An envelope is: one byte n, n random salt bytes, then the ciphertext. The salt is XORed into
-	/// the IV (and, with a password, salts the key derivation), so equal plaintexts encrypt
-	/// differently; n is stored so Decrypt needs no length.
+	/// the IV, so equal plaintexts encrypt differently; n is stored so Decrypt needs no length.
 	/// </summary>
 	public class DataEnvelope
 	{
@@ -90,35 +89,23 @@ namespace QUANEVIK.ZALDETOR.Crypto
 		}
 
 		/// <summary>
-		/// With a password, key and IV come from PBKDF2 (Rfc2898DeriveBytes) over it and the salt
-		/// (which must then be at least 8 bytes). Otherwise the key is the longest legal prefix of
-		/// ci.Key (64 bytes from the App give 32; a key shorter than 16 bytes is zero-padded) and
-		/// the IV the first 16 bytes of ci.IV (zero-padded). The salt is then XORed into the IV.
+		/// The key is the longest legal prefix of ci.Key (64 bytes from the App give 32; a key
+		/// shorter than 16 bytes is zero-padded) and the IV the first 16 bytes of ci.IV
+		/// (zero-padded). The salt is then XORed into the IV.
 		/// </summary>
 		static SymmetricAlgorithm CreateAlgorithm(CryptoInfo ci, byte[] salt)
 		{
-			byte[] key;
-			byte[] iv;
-			if (ci.Password != null)
+			int keyLength = KeyLengths[KeyLengths.Length - 1];
+			foreach (int l in KeyLengths)
 			{
-				Rfc2898DeriveBytes db = new Rfc2898DeriveBytes(ci.Password, salt);
-				key = db.GetBytes(KeyLengths[0]);
-				iv = db.GetBytes(BlockBytes);
-			}
-			else
-			{
-				int keyLength = KeyLengths[KeyLengths.Length - 1];
-				foreach (int l in KeyLengths)
+				if (l <= ci.Key.Length)
 				{
-					if (l <= ci.Key.Length)
-					{
-						keyLength = l;
-						break;
-					}
+					keyLength = l;
+					break;
 				}
-				key = Prefix(ci.Key, keyLength);
-				iv = Prefix(ci.IV, BlockBytes);
 			}
+			byte[] key = Prefix(ci.Key, keyLength);
+			byte[] iv = Prefix(ci.IV, BlockBytes);
 			for (int i = 0; i < salt.Length; i++)
 			{
 				iv[i % BlockBytes] ^= salt[i];
