@@ -27,12 +27,11 @@ namespace QUANEVIK.ZALDETOR
 	namespace Filters
 	{
 		/// <summary>
-		/// A string filter with a fixed answer: Always matches everything, Never nothing.
+		/// A string filter with a fixed answer: Always matches everything.
 		/// </summary>
 		public class AlwaysNeverString : IFilterString
 		{
 			public static readonly AlwaysNeverString Always = new AlwaysNeverString(true);
-			public static readonly AlwaysNeverString Never = new AlwaysNeverString(false);
 
 			private readonly bool result;
 			private AlwaysNeverString(bool result)

@@ -5,8 +5,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 {
 	/// <summary>
 	/// Typed DataSet in which UpDownShowHide items are saved: table UdshItem with the columns Name,
-	/// Checked, CheckedMandatory, First and FN0, each of which may be null
-	/// (UpDownShowHideDatabase.xsd).
+	/// Checked, CheckedMandatory, First and FN0, each of which may be null.
 	/// </summary>
 	public class UpDownShowHideDatabase : DataSet
 	{
