@@ -1,7 +1,7 @@
 // A small working stand-in for a Gnutella web cache (GWebCache, protocol 1; no web cache can be reached
-// here). It listens on http://127.0.0.1:<port>/ and keeps in memory what it is told: "?ip=addr:port" adds
-// a host and "&url=..." adds a web cache, each answered with "OK". "?hostfile=1" lists the hosts and
-// "?urlfile=1" the caches, one per line, newest first, in the plain text QUANEVIK.Servent.GWebCache parses.
+// here). It listens on http://127.0.0.1:<port>/ and keeps in memory the hosts it is told: "?ip=addr:port"
+// adds one, answered with "OK". "?hostfile=1" lists them, one per line, newest first, in the plain text
+// QUANEVIK.Servent.GWebCache parses; "?urlfile=1" lists no other web caches.
 using System;
 using System.Collections;
 using System.Collections.Specialized;
@@ -11,7 +11,7 @@ using System.Text;
 namespace GWebCacheStandIn
 {
 	/// <summary>
-	/// The web cache: an HttpListener on 127.0.0.1 and the hosts and cache URLs it was told.
+	/// The web cache: an HttpListener on 127.0.0.1 and the hosts it was told.
 	/// </summary>
 	public class WebCache : IDisposable
 	{
@@ -19,7 +19,6 @@ namespace GWebCacheStandIn
 		public readonly int Port;
 		readonly HttpListener listener = new HttpListener();
 		readonly ArrayList hosts = new ArrayList();
-		readonly ArrayList urls = new ArrayList();
 
 		public WebCache(int Port)
 		{
@@ -72,28 +71,22 @@ namespace GWebCacheStandIn
 		}
 
 		/// <summary>
-		/// A request names one job: hostfile, urlfile, or an update with ip and/or url.
+		/// A request names one job: hostfile, urlfile, or an update with ip.
 		/// </summary>
 		string Answer(NameValueCollection q)
 		{
 			if ("1" == q["hostfile"])
 				return Lines(hosts);
 			if ("1" == q["urlfile"])
-				return Lines(urls);
+				return "";
 			string ip = q["ip"];
-			string url = q["url"];
-			if (null == ip && null == url)
+			if (null == ip)
 				return "ERROR\r\n";
 			// One line with a second colon (IPv6) would make clients drop the whole host file.
-			if (null != ip && !IsHostPort(ip))
+			if (!IsHostPort(ip))
 				return "ERROR Invalid host\r\n";
 			lock (this)
-			{
-				if (null != ip)
-					AddNewest(hosts, ip);
-				if (null != url)
-					AddNewest(urls, url);
-			}
+				AddNewest(hosts, ip);
 			return "OK\r\n";
 		}
 

@@ -1,7 +1,7 @@
 // A small working stand-in for the SOAP mail relay (the "Smtp" web service that
 // QUANEVIK.ZALDETOR.com.callelix.www.Smtp in 002 com/callelix/www/Reference.cs calls; the real
-// server cannot be had here). It listens on 127.0.0.1, answers the SOAP 1.1 operations Send and
-// SendMessage (document/literal, wrapped, namespace http://tempuri.org/) and stores each message it
+// server cannot be had here). It listens on 127.0.0.1, answers the SOAP 1.1 operation SendMessage
+// (document/literal, wrapped, namespace http://tempuri.org/) and stores each message it
 // gets as files: <folder>/<n>/message.txt and each attachment, decoded, under its own file name.
 using System;
 using System.IO;
@@ -123,9 +123,7 @@ namespace MailRelay
 				if (call == null)
 					throw new Exception("The SOAP body holds no call in " + NsService);
 				operation = call.LocalName;
-				if (operation == "Send")
-					Store(call, new string[] { "from", "to", "subject", "body" }, null);
-				else if (operation == "SendMessage")
+				if (operation == "SendMessage")
 				{
 					XmlElement m = (XmlElement)call.SelectSingleNode("t:m", ns);
 					if (m == null)
@@ -168,10 +166,10 @@ namespace MailRelay
 				XmlElement e = Child(message, field);
 				if (e == null)
 					continue;
-				if (field.ToLowerInvariant() == "body")
+				if (field == "Body")
 					body = e.InnerText;
 				else
-					headers.AppendFormat("{0}: {1}\r\n", Char.ToUpperInvariant(field[0]) + field.Substring(1), e.InnerText);
+					headers.AppendFormat("{0}: {1}\r\n", field, e.InnerText);
 			}
 
 			if (attachments != null)
