@@ -1,10 +1,10 @@
-/* Stand-in for the Windows DLLs user32, shell32, winmm, kernel32, gdi32 and mscoree under Mono.
- * It holds each entry point that QUANEVIK.ZALDETOR (Feedback, Shell, MemoryManagement,
- * DisplaySettings, BrowseForFolder, ExtractImage, Win32) and InstallerClasses import through
- * DllImport. Each writes its name, arguments and answer to stderr and answers as Windows does
- * when the call succeeds, or with the documented Windows value. The .config dllmap beside each
- * assembly sends the DLL names here. The shell's COM entry point SHGetDesktopFolder is left
- * out, so thumbnail extraction fails as on a Windows without the shell extension.
+/* Stand-in for the Windows DLLs user32, shell32, winmm and mscoree under Mono.
+ * It holds each entry point that QUANEVIK.ZALDETOR (Feedback, Shell, Win32) and InstallerClasses
+ * import through DllImport and the running program reaches. Each writes its name, arguments and
+ * answer to stderr and answers as Windows does when the call succeeds, or with the documented
+ * Windows value. The .config dllmap beside each assembly sends the DLL names here. The shell's
+ * COM entry point SHGetDesktopFolder is left out, so thumbnail extraction fails as on a Windows
+ * without the shell extension.
  * Built by Win32Native.targets: gcc -shared -fPIC -o libWin32Native.so Win32Native.c -ldl
  */
 #define _GNU_SOURCE
@@ -72,35 +72,6 @@ int SendMessage(void *hWnd, int msg, int wParam, int lParam)
 	return 0;
 }
 
-/* There is no Windows device context here: NULL, the failure answer, which callers check. */
-void *GetWindowDC(void *hWnd)
-{
-	fprintf(stderr, "user32 GetWindowDC(%p) = NULL\n", hWnd);
-	return NULL;
-}
-
-int ReleaseDC(void *hWnd, void *hDC)
-{
-	fprintf(stderr, "user32 ReleaseDC(%p, %p) = 1\n", hWnd, hDC);
-	return 1;
-}
-
-typedef struct { int left, top, right, bottom; } RECT;
-
-/* The window's place is not known here: an empty rectangle. */
-BOOL GetWindowRect(void *hWnd, RECT *r)
-{
-	memset(r, 0, sizeof *r);
-	fprintf(stderr, "user32 GetWindowRect(%p) = TRUE {0,0,0,0}\n", hWnd);
-	return TRUE;
-}
-
-BOOL LockWindowUpdate(void *hWndLock)
-{
-	fprintf(stderr, "user32 LockWindowUpdate(%p) = TRUE\n", hWndLock);
-	return TRUE;
-}
-
 BOOL SetForegroundWindow(void *hWnd)
 {
 	fprintf(stderr, "user32 SetForegroundWindow(%p) = TRUE\n", hWnd);
@@ -126,51 +97,6 @@ BOOL DestroyIcon(void *hIcon)
 	return TRUE;
 }
 
-/* DEVMODEA as DisplaySettings.DEVMODE marshals it. */
-typedef struct {
-	char dmDeviceName[32];
-	short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
-	int dmFields;
-	short dmOrientation, dmPaperSize, dmPaperLength, dmPaperWidth, dmScale, dmCopies,
-		dmDefaultSource, dmPrintQuality, dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
-	char dmFormName[32];
-	short dmLogPixels, dmBitsPerPel;
-	int dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency, dmICMMethod, dmICMIntent,
-		dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
-} DEVMODEA;
-
-#define DM_BITSPERPEL 0x40000
-#define DM_PELSWIDTH 0x80000
-#define DM_PELSHEIGHT 0x100000
-#define DM_DISPLAYFREQUENCY 0x400000
-
-/* One mode, the screen as it is: ENUM_CURRENT_SETTINGS (-1), ENUM_REGISTRY_SETTINGS (-2) and
- * mode 0 give it, later mode numbers end the list. */
-BOOL EnumDisplaySettings(const char *deviceName, int modeNum, DEVMODEA *dm)
-{
-	BOOL ok = modeNum == -1 || modeNum == -2 || modeNum == 0;
-	if (ok) {
-		screen();
-		dm->dmFields = DM_BITSPERPEL | DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY;
-		dm->dmBitsPerPel = screen_depth;
-		dm->dmPelsWidth = screen_width;
-		dm->dmPelsHeight = screen_height;
-		dm->dmDisplayFrequency = 60;
-	}
-	fprintf(stderr, "user32 EnumDisplaySettings(%s, %d) = %s %dx%dx%d\n", S(deviceName), modeNum,
-		ok ? "TRUE" : "FALSE", ok ? dm->dmPelsWidth : 0, ok ? dm->dmPelsHeight : 0, ok ? dm->dmBitsPerPel : 0);
-	return ok;
-}
-
-/* DISP_CHANGE_SUCCESSFUL; the screen is not changed. 64 bits wide because the caller declares
- * the result as an enum over long. */
-long long ChangeDisplaySettings(DEVMODEA *dm, unsigned int flags)
-{
-	fprintf(stderr, "user32 ChangeDisplaySettings(%dx%dx%d, 0x%x) = DISP_CHANGE_SUCCESSFUL\n",
-		dm ? dm->dmPelsWidth : 0, dm ? dm->dmPelsHeight : 0, dm ? dm->dmBitsPerPel : 0, flags);
-	return 0;
-}
-
 /* ---- shell32 ---- */
 
 /* Above 32 is success. */
@@ -182,13 +108,6 @@ int ShellExecute(int hwnd, const char *lpOperation, const char *lpFile, const ch
 	return 42;
 }
 
-/* No icons are found in any file: NULL, and 0 icons extracted. */
-void *ExtractIcon(int hInst, const char *exeFileName, unsigned int nIconIndex)
-{
-	fprintf(stderr, "shell32 ExtractIcon(0x%x, %s, %u) = NULL\n", hInst, S(exeFileName), nIconIndex);
-	return NULL;
-}
-
 unsigned int ExtractIconEx(const char *exeFileName, unsigned int nIconIndex, void **iconsLarge, void **iconsSmall,
 	unsigned int nIcons)
 {
@@ -196,53 +115,11 @@ unsigned int ExtractIconEx(const char *exeFileName, unsigned int nIconIndex, voi
 	return 0;
 }
 
-/* The answer when the user cancels the folder dialog. */
-void *SHBrowseForFolder(void *lpbi)
-{
-	fprintf(stderr, "shell32 SHBrowseForFolder(%p) = NULL\n", lpbi);
-	return NULL;
-}
-
-BOOL SHGetPathFromIDList(void *pidl, char *pszPath)
-{
-	if (pszPath)
-		pszPath[0] = 0;
-	fprintf(stderr, "shell32 SHGetPathFromIDList(%p) = FALSE\n", pidl);
-	return FALSE;
-}
-
 /* ---- winmm ---- */
 
 BOOL PlaySound(const char *pszSound, int hmod, unsigned int fdwSound)
 {
 	fprintf(stderr, "winmm PlaySound(%s, 0x%x, 0x%x) = TRUE\n", S(pszSound), hmod, fdwSound);
-	return TRUE;
-}
-
-/* ---- kernel32 ---- */
-
-BOOL SetProcessWorkingSetSize(void *hProcess, int dwMinimumWorkingSetSize, int dwMaximumWorkingSetSize)
-{
-	fprintf(stderr, "kernel32 SetProcessWorkingSetSize(%p, %d, %d) = TRUE\n", hProcess, dwMinimumWorkingSetSize,
-		dwMaximumWorkingSetSize);
-	return TRUE;
-}
-
-/* The Windows defaults: 200 KB minimum, 1380 KB maximum. */
-BOOL GetProcessWorkingSetSize(void *hProcess, int *lpMinimumWorkingSetSize, int *lpMaximumWorkingSetSize)
-{
-	*lpMinimumWorkingSetSize = 200 * 1024;
-	*lpMaximumWorkingSetSize = 1380 * 1024;
-	fprintf(stderr, "kernel32 GetProcessWorkingSetSize(%p) = TRUE %d, %d\n", hProcess, *lpMinimumWorkingSetSize,
-		*lpMaximumWorkingSetSize);
-	return TRUE;
-}
-
-/* ---- gdi32 ---- */
-
-BOOL DeleteObject(void *hObject)
-{
-	fprintf(stderr, "gdi32 DeleteObject(%p) = TRUE\n", hObject);
 	return TRUE;
 }
 
