@@ -1122,7 +1122,7 @@ namespace QUANEVIK.ZALDETOR {
 		#region Run@Startup
 		public static bool RunAtWindowsStartup_get (string KeyName, Regex RunValue) {
 			bool ret = false;
-			// Reads the machine-wide Run key. If the key is absent, OpenSubKey returns null.
+			// Reads the machine-wide Run key.
 			RegistryKey registryKey = Registry.LocalMachine.OpenSubKey (RunAtWindowsStartupSubKeyName);
 			try {
 				string s = (string)registryKey.GetValue (KeyName);

@@ -917,9 +917,10 @@ namespace QUANEVIK.Servent.TransferStuff
 							{
 								stOfSpan = s.Read();
 								stOfSpan.Seek(offset - s.offsetRemoteStart, SeekOrigin.Current);
-								// Writes from offset up to offsetRemoteNext, so a span 1000..3000
-								// entered at offset 2400 copies 600 bytes starting 1400 bytes into
-								// its part file. The int cast limits one span's copy to
+								// Read leaves the stream at the span's local start, and the seek moves
+								// on from there: a span 1000..3000 entered at offset 2400 copies its
+								// last 600 bytes, from 1400 bytes past its local start, up to
+								// offsetRemoteNext. The int cast limits one span's copy to
 								// int.MaxValue bytes.
 								Raw.WriteStream(stwPartJoined, stOfSpan, (int)(s.offsetRemoteNext - offset));
 								offset = s.offsetRemoteNext;
