@@ -116,10 +116,14 @@ namespace QUANEVIK.Swapper
 				stp.qf.Cancel();
 				this.tabControlSearches.TabPages.Remove(tp);
 				// The WinForms tab control under Mono keeps the index of a removed selected tab
-				// without showing the page that now has it; selecting it again shows it.
+				// without showing the page that now has it; selecting it again, while a tab remains,
+				// shows it.
 				int selected = this.tabControlSearches.SelectedIndex;
-				this.tabControlSearches.SelectedIndex = -1;
-				this.tabControlSearches.SelectedIndex = selected;
+				if (this.tabControlSearches.TabPages.Count > 0)
+				{
+					this.tabControlSearches.SelectedIndex = -1;
+					this.tabControlSearches.SelectedIndex = selected;
+				}
 				this.ChildPages.Remove(stp);
 			}
 			catch(Exception e)
