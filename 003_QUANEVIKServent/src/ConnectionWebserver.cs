@@ -258,7 +258,13 @@ namespace QUANEVIK.Servent
 							break;
 						}
 					}
-					RespondShared(nvResponse, null == urn ? null : serventManager.fs.FindByURN(urn));
+					FileSystem.IItem item = null == urn ? null : serventManager.fs.FindByURN(urn);
+					// A hit this servent passed on for a firewalled source keeps its urn.
+					int index = null == item && null != urn ? serventManager.downloadProxy.FindByURN(urn) : -1;
+					if (index >= DownloadProxy.FileIndexMin)
+						DownloadProxyCircuitStart(nvResponse, index, buf);
+					else
+						RespondShared(nvResponse, item);
 				}
 				else
 				{

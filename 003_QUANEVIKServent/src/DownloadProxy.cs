@@ -49,6 +49,7 @@ namespace QUANEVIK.Servent
 			public int FileIndexCount;
 			public object UserData;
 			public byte[] ServentID;
+			public string[] URNs;
 			public bool Match(int FileIndex)
 			{
 				return FileIndex >= FileIndexFirst && FileIndex < FileIndexFirst + FileIndexCount;
@@ -89,6 +90,19 @@ namespace QUANEVIK.Servent
 			}
 			return null;
 		}
+		public int FindByURN(string URN)
+		{
+			int ret = -1;
+			if (cache_p == null) return ret;
+			rwlCache.AcquireReaderLock(-1);
+			foreach (Item i in cache.List())
+			{
+				int n = Array.IndexOf(i.URNs, URN);
+				if (n >= 0) ret = i.FileIndexFirst + n;
+			}
+			rwlCache.ReleaseReaderLock();
+			return ret;
+		}
 		public QueryHit Transform(QueryHit qh, System.Net.IPAddress Addr, int Port, object UserData, bool Force)
 		{
 			QueryHit qhProxy = null;
@@ -108,11 +122,14 @@ namespace QUANEVIK.Servent
 				item.ServentID = Raw.Xerox(qhProxy.ServentId);
 				item.FileIndexRemoteFirst = hits[0].FileIndex;
 				item.FileIndexRemoteConseq = true;
+				item.URNs = new string[hits.Length];
 				for (int i = 0; i < hits.Length; i++)
 				{
 					QueryHit.Result hit = (QueryHit.Result)hits[i];
 					hit.FileIndex = item.FileIndexFirst + i;
 					if (hit.FileIndex != i + item.FileIndexRemoteFirst) item.FileIndexRemoteConseq = false;
+					Extensions.IExtension urn = Extensions.ExtensionBase.Find(hit.Extensions, Extensions.ExtensionID.Vs.Bitzi.URN);
+					if (urn != null) item.URNs[i] = urn.DataAsString(null);
 				}
 				qhProxy.Port = (ushort)Port;
 				qhProxy.Addr = Addr;
