@@ -448,6 +448,7 @@ namespace QUANEVIK.Servent
 				}
 			}
 			SharedUpload = true;
+			++item.Requests;
 			RespondItem(headersRemote, nvResponse, item);
 		}
 
