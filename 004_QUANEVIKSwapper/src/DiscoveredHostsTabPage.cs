@@ -127,10 +127,14 @@ namespace QUANEVIK.Swapper
 						Transfer.Uri2Name(uri));
 
 					// The directory listing is fetched as an ordinary download over HTTP to the
-					// host's address and port; the transfer is then marked as a browse.
+					// host's address and port; the hit is held back until the transfer is marked
+					// as a browse.
 					Hit hit = new Hit(uri, strName, -1);
+					hit.tcEarliestPossibleRetryAttempt = int.MaxValue;
 					Transfer transfer = App.Instance().PageDownloads.DownloadHit(hit, false, false);
 					transfer.purpose = Transfer.Purpose.BrowseHost;
+					hit.tcEarliestPossibleRetryAttempt = 0;
+					App.Instance().serventDownloads.WatermarkTickle();
 				}
 				// Saves the download list once after all browse transfers are queued.
 				App.Instance().serventDownloads.Save(true);

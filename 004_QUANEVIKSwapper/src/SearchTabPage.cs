@@ -1404,8 +1404,12 @@ namespace QUANEVIK.Swapper
 							hitBrowse.FileIndex = src.hit.FileIndex;
 							hitBrowse.ServentID = src.hit.ServentID;
 							hitBrowse.VendorCode = src.hit.VendorCode;
+							// Held back until the transfer is marked as a browse, so its request asks for packets.
+							hitBrowse.tcEarliestPossibleRetryAttempt = int.MaxValue;
 							TransferStuff.Transfer t = App.Instance().PageDownloads.DownloadHit(hitBrowse, false, false);
 							t.purpose = TransferStuff.Transfer.Purpose.BrowseHost;
+							hitBrowse.tcEarliestPossibleRetryAttempt = 0;
+							App.Instance().serventDownloads.WatermarkTickle();
 							++total;
 						}
 				return total;
