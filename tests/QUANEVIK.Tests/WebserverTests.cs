@@ -234,6 +234,7 @@ namespace QUANEVIK.Tests
 			// The servent's own stats feed the "have uploaded" flag of its query hits.
 			Assert.True(f.server.sm.stats.Get(ConnectionWebserver.Strings.UploadBegun).Val > 0);
 			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name));
+			Assert.True(item.Requests > 0);
 		}
 
 		[Fact]
@@ -357,6 +358,61 @@ namespace QUANEVIK.Tests
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "pushed download complete");
 			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(t.localFileID.FullName));
 			Assert.True(f.serverFirewalled.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
+		}
+
+		[Fact]
+		public void ProxiedHitDownloadsThroughTheProxysPushAndGiv()
+		{
+			// A download proxy sharing nothing, its address set by hand to 127.0.0.1, and a
+			// firewalled source linked to it over Gnutella.
+			string root = Path.Combine(f.root, "proxy");
+			string shared = Directory.CreateDirectory(Path.Combine(root, "files")).FullName;
+			byte[] body = new byte[90000];
+			new Random(9).NextBytes(body);
+			File.WriteAllBytes(Path.Combine(shared, "proxied.ogg"), body);
+			string cwd = Environment.CurrentDirectory;
+			WebserverFixture.Servents proxy, source;
+			try
+			{
+				proxy = WebserverFixture.Build(Path.Combine(root, "proxy"), "QUANEVIK test", true, null, delegate (WebserverFixture.Servents p)
+				{
+					p.sg.ultraPeerAffinity = AlwaysNeverAutomatic.Always;
+					p.sm.AddressSetting = AutomaticManual.Manual;
+					p.sm.ipAddrManualString = "127.0.0.1";
+				});
+				source = WebserverFixture.Build(Path.Combine(root, "source"), "QUANEVIK test", false, shared);
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+				typeof(TransferList).GetField("Instance_p", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, f.client.sd.transfers);
+			}
+			WebserverFixture.WaitFor(() => 1 == source.sm.fs.NumSharedFiles, "the source's file indexed");
+			source.sg.CreateAndAppendPong("127.0.0.1", (ushort)proxy.sm.LocalServerPortActual, true);
+			ConnectionGnutellaGnet link = null;
+			WebserverFixture.WaitFor(delegate
+			{
+				foreach (ConnectionGnutellaGnet c in proxy.sm.GetConnections(typeof(ConnectionGnutellaGnet)))
+					if (c.ActiveConnection)
+						link = c;
+				return null != link;
+			}, "the source's link");
+
+			// The source's hit, turned into the proxy's own as ServentGnutella relays it.
+			FileSystem.IItem item = f.Item(source, "proxied.ogg");
+			QueryHit qh = new QueryHit(new FileSystem.IItem[] { item }, 0, 1, IPAddress.Loopback, 0, source.sm.ServentId, Stuff.Ks.bufferOffsetEmpty, null);
+			source.sg.InitTrailer(qh);
+			// As the program (App sets its vendor code) sends it: its hits are fetched by urn.
+			qh.Trailer.VendorCode = "QNVK";
+			QueryHit proxied = proxy.sm.downloadProxy.Transform(qh, link.ServentAddress, proxy.sm.LocalServerPortActual, link.ID, false);
+			Hit hit = new Hit(proxied.GenerateHeader(), proxied, proxied.GetHits()[0]);
+			Assert.Contains("/uri-res/N2R?", hit.uri_s);
+			Transfer t = Download(hit, null);
+
+			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "proxied download complete");
+			Assert.Equal(body, File.ReadAllBytes(t.localFileID.FullName));
+			Assert.True(source.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
+			link.Close("Test over");
 		}
 	}
 }
