@@ -136,8 +136,8 @@ namespace QUANEVIK.Tests
 	/// <summary>
 	/// The transfer jobs on the App's own pages: Shared Files, a search's result tab, Downloads,
 	/// Download URL with its Download Complete dialog, and Browse Hosts. The App runs its file
-	/// system walker and downloader; the "other host" is a web server on 127.0.0.1 and query
-	/// hits built from the App's shared files.
+	/// system walker and downloader; the "other hosts" are a web server and the peer servent on
+	/// 127.0.0.1, and query hits built from the App's shared files.
 	/// </summary>
 	[Collection("App")]
 	public class TransferPagesTests
@@ -292,6 +292,25 @@ namespace QUANEVIK.Tests
 			return (SearchTabPage)tabs[tabs.Count - 1];
 		}
 
+		/// <summary>
+		/// Starts a search on the UI thread and returns its tab; AutoConnect is on meanwhile, as
+		/// without it CheckConnectedness asks first.
+		/// </summary>
+		SearchTabPage Search(Action search)
+		{
+			bool autoConnect = f.app.serventManager.AutoConnect;
+			f.app.serventManager.AutoConnect = true;
+			try
+			{
+				UiThread.Run(search);
+			}
+			finally
+			{
+				f.app.serventManager.AutoConnect = autoConnect;
+			}
+			return NewestTab();
+		}
+
 		[Fact]
 		public void SharedFilesListsSizeSha1AndId3TagAndDeleteRemovesTheFile()
 		{
@@ -403,6 +422,17 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void FileTypeAudioListsTheAudioHitOnly()
+		{
+			Start();
+			FileSystem.IItem[] items = Share(TideFiles());
+			// As the Searchbar asks with File Type "Audio" (SearchTypes.csv).
+			SearchTabPage stp = Search(() => f.app.PageSearches.Search("tide", 0, long.MaxValue, "audio/*", "Audio"));
+			Answer(stp, HitFrom(items, 16998));
+			WaitForRows(stp, "tide song.mp3");
+		}
+
+		[Fact]
 		public void DownloadsListsProgressRetryTriesAtOnceAndAbortDropsTheDownload()
 		{
 			Start();
@@ -498,27 +528,16 @@ namespace QUANEVIK.Tests
 		public void BrowseHostsFromAResultOpensATabWithTheHostsWholeListing()
 		{
 			Start();
-			FileSystem.IItem[] items = Share(TideFiles());
-			// The host's listing, as its webserver sends it to a browser that takes Gnutella packets.
-			QueryHit listed = HitFrom(items, web.Port);
-			MemoryStream listing = new MemoryStream();
-			listing.Write(listed.GenerateHeader().GetRawData(), 0, 23);
-			listing.Write(listed.GetRawData(), 0, listed.Length);
-			web.files["/"] = new object[] { "application/x-gnutella-packets", listing.ToArray() };
+			// The host is the peer servent, reached directly: its webserver sends the listing as
+			// Gnutella packets only to a browser that asks for them. GUESS stays off, as by default.
+			TwoInstances.Start(f);
+			ExtensionDataGuess.Vs.On = false;
+			FileSystem.IItem[] items = (FileSystem.IItem[])new ArrayList(TwoInstances.peer.sm.fs.AllItems).ToArray(typeof(FileSystem.IItem));
+			int port = TwoInstances.PeerPort;
 
-			bool autoConnect = f.app.serventManager.AutoConnect;
-			f.app.serventManager.AutoConnect = true;
-			try
-			{
-				UiThread.Run(() => f.app.PageSearches.Search("tide"));
-			}
-			finally
-			{
-				f.app.serventManager.AutoConnect = autoConnect;
-			}
-			SearchTabPage stp = NewestTab();
+			SearchTabPage stp = Search(() => f.app.PageSearches.Search("song"));
 			// One of the host's files answers the search.
-			Answer(stp, HitFrom(new FileSystem.IItem[] { items[0] }, web.Port));
+			Answer(stp, HitFrom(new FileSystem.IItem[] { items[0] }, port));
 			WaitForRows(stp, items[0].Name);
 
 			int tabs = f.app.PageSearches.SearchTabPages.Count;
@@ -544,7 +563,7 @@ namespace QUANEVIK.Tests
 			{
 				f.app.serventDownloads.transfers.ChangeEvent.OnSimpleEventHandler -= queued;
 			}
-			Assert.Equal(web.Port, browse.uri.Port);
+			Assert.Equal(port, browse.uri.Port);
 			// The push a firewalled host would need names the file it shares.
 			Assert.Equal(items[0].FileIndex, browse.FileIndex);
 
