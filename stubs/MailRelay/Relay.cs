@@ -175,20 +175,17 @@ namespace MailRelay
 					headers.AppendFormat("{0}: {1}\r\n", field, e.InnerText);
 			}
 
-			if (attachments != null)
+			int i = 0;
+			foreach (XmlElement a in attachments)
 			{
-				int i = 0;
-				foreach (XmlElement a in attachments)
-				{
-					i++;
-					XmlElement name = Child(a, "Name");
-					XmlElement data = Child(a, "Data");
-					string fileName = FileNameOf(name == null ? "" : name.InnerText);
-					if (fileName.Length == 0 || fileName == "message.txt" || File.Exists(Path.Combine(dir, fileName)))
-						fileName = String.Format("attachment{0}_{1}", i, fileName);
-					File.WriteAllBytes(Path.Combine(dir, fileName), data == null ? new byte[0] : Convert.FromBase64String(data.InnerText));
-					headers.AppendFormat("Attachment: {0}\r\n", fileName);
-				}
+				i++;
+				XmlElement name = Child(a, "Name");
+				XmlElement data = Child(a, "Data");
+				string fileName = FileNameOf(name == null ? "" : name.InnerText);
+				if (fileName.Length == 0 || fileName == "message.txt" || File.Exists(Path.Combine(dir, fileName)))
+					fileName = String.Format("attachment{0}_{1}", i, fileName);
+				File.WriteAllBytes(Path.Combine(dir, fileName), data == null ? new byte[0] : Convert.FromBase64String(data.InnerText));
+				headers.AppendFormat("Attachment: {0}\r\n", fileName);
 			}
 
 			File.WriteAllText(Path.Combine(dir, "message.txt"), headers.ToString() + "\r\n" + body, new UTF8Encoding(false));

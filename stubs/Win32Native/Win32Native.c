@@ -2,9 +2,9 @@
  * It holds each entry point that QUANEVIK.ZALDETOR (Feedback, Shell, Win32) and InstallerClasses
  * import through DllImport and the running program reaches. Each writes its name, arguments and
  * answer to stderr and answers as Windows does when the call succeeds, or with the documented
- * Windows value; ShellExecute opens the file with xdg-open. The .config dllmap beside each assembly sends the DLL names here. The shell's
- * COM entry point SHGetDesktopFolder is left out, so thumbnail extraction fails as on a Windows
- * without the shell extension.
+ * Windows value; ShellExecute opens the file with xdg-open. The .config dllmap beside each
+ * assembly sends the DLL names here. The shell's COM entry point SHGetDesktopFolder is left out,
+ * so thumbnail extraction fails as on a Windows without the shell extension.
  * Built by Win32Native.targets: gcc -shared -fPIC -o libWin32Native.so Win32Native.c -ldl
  */
 #define _GNU_SOURCE
@@ -23,13 +23,13 @@ typedef int BOOL;
 
 static const char *S(const char *s) { return s ? s : "(null)"; }
 
-/* The screen of $DISPLAY, asked of X11 once; 1024x768x24 when there is no display. */
-static int screen_width, screen_height, screen_depth;
+/* The screen of $DISPLAY, asked of X11 once; 1024x768 when there is no display. */
+static int screen_width, screen_height;
 static void screen(void)
 {
 	if (screen_width)
 		return;
-	screen_width = 1024, screen_height = 768, screen_depth = 24;
+	screen_width = 1024, screen_height = 768;
 	void *x11 = dlopen("libX11.so.6", RTLD_NOW | RTLD_LOCAL);
 	if (!x11)
 		return;
@@ -37,14 +37,12 @@ static void screen(void)
 	int (*XDefaultScreen)(void *) = dlsym(x11, "XDefaultScreen");
 	int (*XDisplayWidth)(void *, int) = dlsym(x11, "XDisplayWidth");
 	int (*XDisplayHeight)(void *, int) = dlsym(x11, "XDisplayHeight");
-	int (*XDefaultDepth)(void *, int) = dlsym(x11, "XDefaultDepth");
 	int (*XCloseDisplay)(void *) = dlsym(x11, "XCloseDisplay");
 	void *d = XOpenDisplay ? XOpenDisplay(NULL) : NULL;
 	if (d) {
 		int n = XDefaultScreen(d);
 		screen_width = XDisplayWidth(d, n);
 		screen_height = XDisplayHeight(d, n);
-		screen_depth = XDefaultDepth(d, n);
 		XCloseDisplay(d);
 	}
 	dlclose(x11);
