@@ -449,6 +449,8 @@ namespace QUANEVIK.Servent
 			}
 			SharedUpload = true;
 			++item.Requests;
+			// Listeners such as the Shared Files page refresh the item's row, as after its Hits.
+			serventManager.fs.FireContentsChangedEvent(new FileSystem.IItem[] { item });
 			RespondItem(headersRemote, nvResponse, item);
 		}
 

@@ -207,7 +207,7 @@ namespace QUANEVIK.Servent
       switch (saveLocation)
       {
         case Transfer.SaveLocation.Thumbnails:
-          Filename = Stuff.ConcatPaths(this.PathComplete, "Thumbnails\\" + Filename);
+          Filename = Stuff.ConcatPaths(Stuff.ConcatPaths(this.PathComplete, "Thumbnails"), Filename);
           break;
         case Transfer.SaveLocation.Default:
           Filename = Stuff.ConcatPaths(this.PathComplete, Filename);

@@ -114,6 +114,11 @@ namespace QUANEVIK.Swapper
 				// The query is cancelled before its tab is removed so no hits arrive for a page
 				// that is no longer shown.
 				stp.qf.Cancel();
+				// Under Mono, removing the last page while it holds the focus moves the focus to the
+				// tab control with its index still on that page, which then throws; so it is
+				// unselected first.
+				if (1 == this.tabControlSearches.TabPages.Count)
+					this.tabControlSearches.SelectedIndex = -1;
 				this.tabControlSearches.TabPages.Remove(tp);
 				// The WinForms tab control under Mono keeps the index of a removed selected tab
 				// without showing the page that now has it; selecting it again, while a tab remains,

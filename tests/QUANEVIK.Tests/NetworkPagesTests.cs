@@ -309,13 +309,8 @@ namespace QUANEVIK.Tests
 			page.ServentBreakdown = true;
 			UiThread.Run(delegate
 			{
-				// The window is shown as at start, whose Load work the fixture has done; then the
-				// Stats page button shows the page, and the page fills as it does while seen.
-				f.app.Load -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), f.app, "App_Load");
-				f.app.Show();
-				foreach (Control b in Field<ArrayList>(f.app, "PageButtons"))
-					if (b.Tag == page)
-						Call(f.app, "page_Click", b, EventArgs.Empty);
+				// The page fills as it does while seen.
+				ShowPage(f.app, page);
 				try
 				{
 					Field<QUANEVIK.ZALDETOR.Forms.ListViewContainer>(page, "lvc").Populate();

@@ -318,7 +318,7 @@ namespace QUANEVIK.Tests
 			Hashtable files = new Hashtable();
 			files["tide song.mp3"] = TideFiles()["tide song.mp3"];
 			files["tide spare.dat"] = Random(200000, 3);
-			Share(files);
+			FileSystem.IItem[] items = Share(files);
 			string song = Path.Combine(Shared, "tide song.mp3");
 			string spare = Path.Combine(Shared, "tide spare.dat");
 
@@ -339,6 +339,16 @@ namespace QUANEVIK.Tests
 			Assert.Contains("quiet harbour", html);
 			Assert.Contains("some artist", html);
 			Assert.Contains("2004", html);
+
+			// An upload shows in the row's Reqs through the page's own refresh.
+			FileSystem.IItem spareItem = Array.Find(items, i => "tide spare.dat" == i.Name);
+			string reqs = (spareItem.Requests + 1).ToString();
+			new WebClient().DownloadData(string.Format("http://127.0.0.1:{0}/uri-res/N2R?{1}", f.app.serventManager.LocalServerPortActual, Urn(spare)));
+			WebserverFixture.WaitFor(() => UiThread.Get(delegate
+			{
+				page.Populate();
+				return reqs == Cell(Row(List(page), "tide spare.dat"), "Reqs");
+			}), "Reqs " + reqs);
 
 			UiThread.Run(delegate
 			{
@@ -419,6 +429,42 @@ namespace QUANEVIK.Tests
 			UiThread.Run(() => stp.buttonDelete_Click(null, EventArgs.Empty));
 			Assert.False(f.app.PageSearches.SearchTabPages.Contains(stp));
 			Assert.True(stp.qf.Pause);
+		}
+
+		[Fact]
+		public void ClosingTheLastSearchFromItsListLeavesTheNoSearchesPage()
+		{
+			Start();
+			SearchFrameTabPage page = f.app.PageSearches;
+			// Earlier tests' searches are closed first, so that the new one is the only one.
+			UiThread.Run(delegate
+			{
+				foreach (SearchTabPage other in page.SearchTabPages)
+					page.RemoveSearch(other);
+			});
+			SearchTabPage stp = Search(() => page.Search("zzzzz"));
+			UiThread.Run(delegate
+			{
+				// The info pane is empty, as at a fresh start; a viewer there would take the focus
+				// from the closed list before the tab control does.
+				Control[] info = new Control[page.InfoPanel.Controls.Count];
+				page.InfoPanel.Controls.CopyTo(info, 0);
+				page.InfoPanel.Controls.Clear();
+				ShowPage(f.app, page);
+				try
+				{
+					List(stp).Focus();
+					// As the list's menu item Close does.
+					stp.buttonDelete_Click(null, EventArgs.Empty);
+					Application.DoEvents();
+				}
+				finally
+				{
+					f.app.Hide();
+					page.InfoPanel.Controls.AddRange(info);
+				}
+			});
+			Assert.Empty(page.SearchTabPages);
 		}
 
 		[Fact]
