@@ -343,7 +343,7 @@ namespace QUANEVIK.Tests
 			// An upload shows in the row's Reqs through the page's own refresh.
 			FileSystem.IItem spareItem = Array.Find(items, i => "tide spare.dat" == i.Name);
 			string reqs = (spareItem.Requests + 1).ToString();
-			new WebClient().DownloadData(string.Format("http://127.0.0.1:{0}/uri-res/N2R?{1}", f.app.serventManager.LocalServerPortActual, Urn(spare)));
+			new WebClient().DownloadData(ServentGnutella.CreateUri(null, "127.0.0.1", f.app.serventManager.LocalServerPortActual, (string)spareItem.URNs[0]));
 			WebserverFixture.WaitFor(() => UiThread.Get(delegate
 			{
 				page.Populate();
