@@ -11,10 +11,9 @@ namespace QUANEVIK.ZALDETOR
 	public class CSV
 	{
 		/// <summary>
-		/// Only commas and double quotes trigger quoting; a value containing a line break is
-		/// written unquoted.
+		/// Commas, double quotes and line breaks trigger quoting.
 		/// </summary>
-		private static Regex rEscapeChars = new Regex("[,\"]", RegexOptions.Compiled);
+		private static Regex rEscapeChars = new Regex("[,\"\r\n]", RegexOptions.Compiled);
 		
 		static public string Format(string s)
 		{
