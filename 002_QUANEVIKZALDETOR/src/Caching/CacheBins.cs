@@ -62,11 +62,11 @@ namespace QUANEVIK.ZALDETOR.Caching
             rwl.AcquireReaderLock(-1);
             {
                 Hashtable h;
-                // Searches from the last index down and returns the first hit; a stale copy in
-                // another bin can shadow the current one.
-                for (int i = bins.Length - 1; i >= 0; i--)
+                // Searches from the current write bin back through older bins and returns the
+                // first hit, so the newest copy wins.
+                for (int n = 0; n < bins.Length; n++)
                 {
-                    h = bins[i];
+                    h = bins[(WriteBin - n + bins.Length) % bins.Length];
                     if (h.ContainsKey(key))
                     {
                         rc = true;
