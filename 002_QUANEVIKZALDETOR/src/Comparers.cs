@@ -261,9 +261,11 @@ namespace QUANEVIK.ZALDETOR
 
 				IPEndPoint p1 = (IPEndPoint) o1;
 				IPEndPoint p2 = (IPEndPoint) o2;
-				// Compares the numeric Address value, which holds the octets in network byte
-				// order, and applies only to IPv4.
-				int rc = Stuff.Compare(p1.Address.Address,p2.Address.Address);
+				// Compares the numeric Address value, converted from network byte order to
+				// host order so the first octet is most significant, and applies only to IPv4.
+				uint a1 = (uint) IPAddress.NetworkToHostOrder((int) p1.Address.Address);
+				uint a2 = (uint) IPAddress.NetworkToHostOrder((int) p2.Address.Address);
+				int rc = a1.CompareTo(a2);
 				if ( rc == 0 ) rc = p1.Port - p2.Port;
 				return rc;
 			}
