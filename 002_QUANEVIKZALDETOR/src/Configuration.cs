@@ -173,7 +173,7 @@ namespace QUANEVIK.ZALDETOR
       string name = GetAttr (el, XmlStrings.AttrName);
       if (name == null)
       {
-        name = NameFromVarName (varname);
+        name = varname == null ? "" : NameFromVarName (varname);
       }
       return name;
     }
@@ -189,6 +189,7 @@ namespace QUANEVIK.ZALDETOR
         ConfigPageControls.Add (icpc);
         icpc.LoadVisual ();
       }
+      c.Location = new Point (x, y);
       // The height plus VertSpace is reserved below the control.
       y += c.Height + FormStuff.VertSpace;
       cParent.Controls.Add (c);
@@ -572,9 +573,9 @@ namespace QUANEVIK.ZALDETOR
                 }
                 if (vi!=null)
                 {
-                  // The target type is taken from the variable's current value: byte arrays are
+                  // The target type is taken from the variable's type: byte arrays are
                   // read back from a hex string, all other values are assigned as text.
-                  if (vi.Val.GetType().FullName == "System.Byte[]")
+                  if (typeof(byte[]) == vi.VarType())
                   {
                     vi.Val = val == null ? null : Raw.HexString2Buf (val);
                   }
