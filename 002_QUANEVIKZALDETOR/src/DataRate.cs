@@ -58,7 +58,7 @@ namespace QUANEVIK.ZALDETOR
 		private Bin GetBin(int tc)
 		{
 			// Example: with tcPerBin 100 and 11 bins, tick 2350 falls in bin 23 % 11 = 1.
-			return bins[(tc/tcPerBin) % bins.Length];
+			return bins[((uint)tc/tcPerBin) % bins.Length];
 		}
 
 		class Bin
@@ -84,7 +84,7 @@ namespace QUANEVIK.ZALDETOR
 		public double PureRate
 		{
 			get {
-				return Amt/tcTimeSpan;
+				return (double)Amt/tcTimeSpan;
 			}
 		}
 		public long Rate
