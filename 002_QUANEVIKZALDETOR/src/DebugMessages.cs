@@ -155,20 +155,22 @@ namespace QUANEVIK.ZALDETOR {
       return sb.ToString();
     }
 
-    private static void PerformanceCounterEntry(StringBuilder sb, string categoryName, string counterName, string instanceName) {
+    private static void PerformanceCounterEntry(ArrayList pcs, string categoryName, string counterName, string instanceName) {
       try {
         if (instanceName == null) instanceName = "";
         PerformanceCounter pc = new PerformanceCounter(categoryName, counterName, instanceName);
         pc.ReadOnly = true;
-        sb.AppendFormat("{0}.{1}.{2} = {3}\n", pc.InstanceName, categoryName, counterName, pc.NextValue());
-        pc.Dispose();
+        // Rate counters need two samples; the first read of a new counter returns zero.
+        pc.NextValue();
+        pcs.Add(pc);
       } catch (System.Exception) {
       }
     }
 
     public static string LogCounters() {
       StringBuilder sb = new StringBuilder();
-      PerformanceCounterEntry(sb, "Memory", "Available MBytes", null);
+      ArrayList pcs = new ArrayList();
+      PerformanceCounterEntry(pcs, "Memory", "Available MBytes", null);
       string sInstance = Assembly.GetEntryAssembly().GetName().Name;
       string[] sa1 = new string[] {
               @"% Privileged Time",
@@ -201,7 +203,7 @@ namespace QUANEVIK.ZALDETOR {
               @"% Processor Time",
               };
       foreach (string sCounter in sa1) {
-        PerformanceCounterEntry(sb, "Process", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, "Process", sCounter, sInstance);
       }
 
       //.Net CLR Remoting	Context Proxies
@@ -221,7 +223,7 @@ namespace QUANEVIK.ZALDETOR {
               "Channels",
             };
       foreach (string sCounter in sa2) {
-        PerformanceCounterEntry(sb, ".NET CLR Remoting", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Remoting", sCounter, sInstance);
       }
 
 
@@ -238,7 +240,7 @@ namespace QUANEVIK.ZALDETOR {
               "Throw To Catch Depth / sec",
               };
       foreach (string sCounter in sa3) {
-        PerformanceCounterEntry(sb, ".NET CLR Exceptions", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Exceptions", sCounter, sInstance);
       }
 
 
@@ -255,7 +257,7 @@ namespace QUANEVIK.ZALDETOR {
               "# of TLB imports / sec",
               };
       foreach (string sCounter in sa4) {
-        PerformanceCounterEntry(sb, ".NET CLR Interop", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Interop", sCounter, sInstance);
       }
 
 
@@ -274,7 +276,7 @@ namespace QUANEVIK.ZALDETOR {
               "Total # of IL Bytes Jitted",
               };
       foreach (string sCounter in sa5) {
-        PerformanceCounterEntry(sb, ".NET CLR Jit", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Jit", sCounter, sInstance);
       }
 
 
@@ -313,7 +315,7 @@ namespace QUANEVIK.ZALDETOR {
               "Total Classes Loaded",
               };
       foreach (string sCounter in sa6) {
-        PerformanceCounterEntry(sb, ".NET CLR Loading", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Loading", sCounter, sInstance);
       }
 
 
@@ -340,7 +342,7 @@ namespace QUANEVIK.ZALDETOR {
               "Total # of Contentions",
               };
       foreach (string sCounter in sa7) {
-        PerformanceCounterEntry(sb, ".NET CLR LocksAndThreads", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR LocksAndThreads", sCounter, sInstance);
       }
 
 
@@ -393,7 +395,7 @@ namespace QUANEVIK.ZALDETOR {
               "Promoted Memory from Gen 1",
               };
       foreach (string sCounter in sa8) {
-        PerformanceCounterEntry(sb, ".NET CLR Memory", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Memory", sCounter, sInstance);
       }
 
       //.Net CLR Exceptions	# of Exceps Thrown
@@ -401,9 +403,18 @@ namespace QUANEVIK.ZALDETOR {
               "# of Exceps Thrown",
               };
       foreach (string sCounter in sa9) {
-        PerformanceCounterEntry(sb, ".NET CLR Exceptions", sCounter, sInstance);
+        PerformanceCounterEntry(pcs, ".NET CLR Exceptions", sCounter, sInstance);
       }
 
+      // One wait gives every counter its second sample.
+      Thread.Sleep(1000);
+      foreach (PerformanceCounter pc in pcs) {
+        try {
+          sb.AppendFormat("{0}.{1}.{2} = {3}\n", pc.InstanceName, pc.CategoryName, pc.CounterName, pc.NextValue());
+        } catch (System.Exception) {
+        }
+        pc.Dispose();
+      }
 
       return sb.ToString();
     }
