@@ -156,8 +156,16 @@ namespace QUANEVIK.ZALDETOR
 			Result r =(Result)o;
 			// Writes at most 4096 bytes per call; PostData is advanced in the callback, so size
 			// always holds the bytes still unsent.
-			int chunk = Math.Min(1024*4, r.PostData.size);
-			r.stWrite.BeginWrite(r.PostData.buffer,r.PostData.offset,chunk,cbWritePostData ,new Stuff.Pair(r,chunk));
+			try
+			{
+				int chunk = Math.Min(1024*4, r.PostData.size);
+				r.stWrite.BeginWrite(r.PostData.buffer,r.PostData.offset,chunk,cbWritePostData ,new Stuff.Pair(r,chunk));
+			}
+			catch(Exception ex)
+			{
+				DebugMessages.WriteException(ex);
+				r.Complete(ex);
+			}
 		}
 		private static void WritePostDataCallback(IAsyncResult ar)
 		{
@@ -247,6 +255,8 @@ namespace QUANEVIK.ZALDETOR
 				if(read ==0) 
 				{
 					r.Contents = r.msContents.ToArray();
+					r.stResponse.Close();
+					r.resp.Close();
 					r.Complete();
 				}
 				else 
@@ -430,6 +440,7 @@ namespace QUANEVIK.ZALDETOR
 			}
 			internal void Complete(Exception ex)
 			{
+				this.ex = ex;
 				tcStop =Environment.TickCount;
 				zar.Complete(ex);
 				
