@@ -133,7 +133,7 @@ namespace QUANEVIK.ZALDETOR
 
 		public static string Host(IPEndPoint ipep)
 		{
-			return Host(null, ipep.Address.Address, ipep.Port, false);
+			return Host(null, ipep.Address.ToString(), ipep.Port, false);
 		}
 
 
@@ -283,12 +283,12 @@ namespace QUANEVIK.ZALDETOR
 		public static string Version(double ProtocolVersion)
 		{
 			int major = (int) Math.Floor(ProtocolVersion);
-			double fractional = (ProtocolVersion-major)*10.0;
+			decimal fractional = ((decimal)ProtocolVersion-major)*10.0m;
 			// Scales the fraction up until it is whole, so 1.25 gives "1.25" → minor 25 and
-			// "1.25"; binary rounding can make this loop long or yield a large minor.
+			// "1.25"; the value is taken as decimal first, so 1.1 gives minor 1.
 			while(fractional != Math.Floor(fractional))
 			{
-				fractional *= 10.0;
+				fractional *= 10.0m;
 			}
 			int minor = (int) fractional;
 			string s = string.Format("{0}.{1}", major, minor);

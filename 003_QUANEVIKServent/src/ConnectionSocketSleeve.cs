@@ -55,7 +55,7 @@ namespace QUANEVIK.Servent
 				// Falls back to the empty endpoint so formatting works before connect or after
 				// failure.
 				ep=ep==null?SocketSleeve.Vs.ipepEmpty:ep;
-				return Format.Host(RemoteHostName, ep.Address.Address, ep.Port, false);
+				return Format.Host(RemoteHostName, ep.Address.ToString(), ep.Port, false);
 			}
 		}
 
