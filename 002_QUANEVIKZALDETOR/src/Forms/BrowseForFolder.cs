@@ -36,12 +36,12 @@ namespace QUANEVIK.ZALDETOR.Forms {
 
 		public struct BROWSEINFO {
 			public IntPtr hWndOwner;
-			public int pIDLRoot;
+			public IntPtr pIDLRoot;
 			public string pszDisplayName;
 			public string lpszTitle;
 			public BrowseFlags bFlags;
-			public int lpfnCallback;
-			public int lParam;
+			public IntPtr lpfnCallback;
+			public IntPtr lParam;
 			public int iImage;
 		}
 
