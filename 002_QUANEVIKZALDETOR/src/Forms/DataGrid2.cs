@@ -153,12 +153,13 @@ namespace QUANEVIK.ZALDETOR.Forms
 				)
 				{ // simulate a toggle
 					// Select adds to the selection; rows from the snapshot are reselected except
-					// the clicked one.
-					Select(MouseDownRow); // Select with completely replace all other selections
+					// the clicked one, which is then toggled against the snapshot.
+					bool wasSelected = false;
 					foreach (int i in ControlDownSelections)
 					{
-						if (i != MouseDownRow) {Select(i);}
+						if (i != MouseDownRow) {Select(i);} else {wasSelected = true;}
 					}
+					if (wasSelected) {UnSelect(MouseDownRow);} else {Select(MouseDownRow);}
 					// Becomes the new baseline so further Ctrl+clicks keep building on it.
 					ControlDownSelections = SelectedIndices;
 					FireSelectedIndexChangedTrue(e);
