@@ -72,7 +72,7 @@ namespace QUANEVIK.ZALDETOR.Forms {
       NORESET = 0x10000000,
     }
 
-    public enum ChangeDisplaySettingsResult : long {
+    public enum ChangeDisplaySettingsResult : int {
       SUCCESSFUL = 0,
       RESTART = 1,
       FAILED = -1,
