@@ -111,8 +111,9 @@ namespace QUANEVIK.ZALDETOR.Forms {
 			tn.Nodes.Clear();
 			if(tn.Parent!=null) {
 				// Children are inserted at the removed node's own index, so each lands before it;
-				// that puts them in reverse order in place of the node.
+				// that keeps their order, in place of the node.
 				foreach(TreeNode tn2 in lst) tn.Parent.Nodes.Insert(tn.Index, tn2);
+				tn.Remove();
 			} else {
 				if(tv.SelectedNode == tn) tv.SelectedNode = null;
 				tv.Nodes.Remove(tn);
@@ -226,10 +227,10 @@ namespace QUANEVIK.ZALDETOR.Forms {
 					Icon iIco; Icon iIcoL;
 					Shell.ExtractIcon(sIconPath, out iIco, out iIcoL);
 					// Both lists get an entry together so one index is valid for small and large
-					// images; a null icon on one side is still added to keep them aligned.
+					// images; a null icon on one side is replaced by the other to keep them aligned.
 					if(null!=iIco || null!= iIcoL) {
-						MimeImageListSmall.Images.Add(iIco);
-						MimeImageListLarge.Images.Add(iIcoL);
+						MimeImageListSmall.Images.Add(null!=iIco ? iIco : iIcoL);
+						MimeImageListLarge.Images.Add(null!=iIcoL ? iIcoL : iIco);
 						htMimeImageIndex[MimeType] = iRet = MimeImageListSmall.Images.Count-1;
 					}
 				}
