@@ -216,6 +216,15 @@ namespace QUANEVIK.ZALDETOR.Forms
 				htSelectedIndices[i] = true;
 			}
 			base.OnSelectedIndexChanged(e);
+			// Mark every row as not drawn in the previous run so the new selection colours are painted.
+			foreach (object o in base.Items)
+			{
+				ListBoxContainer.Item it = o as ListBoxContainer.Item;
+				if (it != null)
+				{
+					it.lastdrawrun = ListBoxContainer.drawrun - 2;
+				}
+			}
 			// Selection colours come from the cache, so the whole list is repainted to show them.
 			base.Invalidate();
 		}
@@ -254,9 +263,9 @@ namespace QUANEVIK.ZALDETOR.Forms
 				int index = ((DrawItemEventArgs)e).Index;
 				ListBoxContainer.Item i = (ListBoxContainer.Item)Items[e.Index];
 				// The draw is skipped only when the item was drawn in the run just before the
-				// current drawrun; ChangeCell resets lastdrawrun to 0 so that a changed row is
-				// always drawn.
-				if (i.lastdrawrun != ListBoxContainer.drawrun - 1)
+				// current drawrun at the same bounds; ChangeCell resets lastdrawrun to 0 so that
+				// a changed row is always drawn.
+				if (i.lastdrawrun != ListBoxContainer.drawrun - 1 || i.lastdrawrect != e.Bounds)
 				{
 					bool Selected = htSelectedIndices.Contains(index);
 
