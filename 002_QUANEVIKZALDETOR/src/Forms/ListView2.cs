@@ -68,7 +68,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 			if (mb != MouseButtons.None)
 			{
 				ButtonLast = mb;
-				base.OnClick(e);
+				this.OnClick(e);
 				e.Handled = true;
 			}
 			base.OnKeyDown (e);
