@@ -67,6 +67,9 @@ namespace QUANEVIK.ZALDETOR.Forms
 					if( panelPage.Controls.Contains( cdok ) )
 					{
 						panelPage.Controls.Remove( cdok );
+						if( null != cdok.ContextMenu )
+							cdok.ContextMenu.Dispose();
+						cdok.Dispose();
 						n += 1;
 					}
 				}

@@ -41,9 +41,9 @@ namespace QUANEVIK.ZALDETOR.Forms
 			protected override void Render()
 			{
 				IList al = GetRootToCurrentPath();
-				// The bar is rebuilt from scratch on every render, so the old buttons and their
-				// click handlers go away with it.
-				cb.Controls.Clear();
+				// The bar is rebuilt from scratch on every render; the old buttons are disposed, so
+				// their handles and click handlers go away with them.
+				while( cb.Controls.Count > 0 ) cb.Controls[0].Dispose();
 				ArrayList aCbs = new ArrayList();
 				for( int i=0; i<al.Count; i++ )
 				{
