@@ -343,7 +343,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 
 			// force the checked state to widen mandatory setting
 			if( itemVal.CheckedMandatory && !check )
-				checkedListBox.SetItemChecked( e.Index, true );
+				e.NewValue = CheckState.Checked;
 
 			// Buttons only depend on the selected item, so other rows are skipped.
 			if( e.Index == checkedListBox.SelectedIndex )
