@@ -88,9 +88,15 @@ namespace QUANEVIK.ZALDETOR.Forms
 							{
 							PasswordTable = Load(PasswordDatabaseFilename, Key, IV);
 							}
-						catch(Exception)
+						catch(Exception e)
 							{
-							PasswordTable = CreateAuthenticationTable(null);
+							DebugMessages.WriteException(e);
+							// An existing file that cannot be read is not replaced; loading is
+							// tried again on the next call.
+							if (null == PasswordDatabaseFilename || !File.Exists(PasswordDatabaseFilename))
+								{
+								PasswordTable = CreateAuthenticationTable(null);
+								}
 							}
 						}
 					dt = PasswordTable;
