@@ -39,9 +39,10 @@ namespace  QUANEVIK.ZALDETOR.Forms
 		protected Ternary Active { get { return Active_p; } set {
 			
 				// Repeated activation messages with the same state do nothing; with no XButtons
-				// the state is not stored, so it stays Invalid until buttons exist.
-				if (value == Active || XButtons == null) return;
+				// the state is stored but no button colours are set.
+				if (value == Active) return;
 				Active_p = value;
+				if (XButtons == null) return;
 				Color cActive=(Active == Ternary.True) ? SystemColors.ActiveCaptionText : SystemColors.InactiveCaptionText;
 				foreach (XButton b in XButtons) b.ForeColor = cActive;
 			}
@@ -106,14 +107,16 @@ namespace  QUANEVIK.ZALDETOR.Forms
 					// Also paint our background in the title bar area.
 					case WindowsMessages.WM.NCPAINT:
 					{	IntPtr hDC = IntPtr.Zero;
+						Graphics gq = null;
+						Region rgClip = null;
 						try
 						{	// Get the window and caption areas in screen coordinates
 							Rectangle	rWindow			= GetWindowRect(false);
-							Region		rgClip			= new Region(rWindow);
+							rgClip			= new Region(rWindow);
 							Rectangle	rCaptionMiddle	= GetCaptionMiddleRect(false);
 
 							// Get a window DC.
-							Graphics gq = Graphics.FromHdc(hDC = Win32.GetWindowDC(hwnd));
+							gq = Graphics.FromHdc(hDC = Win32.GetWindowDC(hwnd));
 
 							// Let windows paint alone when the caption lies outside the window
 							if (m.WParam.ToInt32() > 1)
@@ -135,7 +138,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 							}
 						
 							// Use the update region, if one was given
-							if (m.WParam.ToInt32() > 1) rgClip = Region.FromHrgn(m.WParam);
+							if (m.WParam.ToInt32() > 1) { rgClip.Dispose(); rgClip = Region.FromHrgn(m.WParam); }
 
 							// Keep windows from painting over the logo area
 							if (CanShowLogo) rgClip.Exclude(rCaptionMiddle);
@@ -147,6 +150,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 							// reaches its caller unchanged.
 							m.WParam = rgClip.GetHrgn(gq);
 							base.WndProc(ref m);
+							rgClip.ReleaseHrgn(m.WParam);
 							m.WParam = wParam;
 							
 							// perform painting of the caption
@@ -156,6 +160,8 @@ namespace  QUANEVIK.ZALDETOR.Forms
 						{	// Release the window's DC.
 							// The window DC must be released on every path, including the early
 							// return, or the system's DC pool leaks.
+							if (rgClip != null) rgClip.Dispose();
+							if (gq != null) gq.Dispose();
 							if (hDC != IntPtr.Zero) Win32.ReleaseDC(hwnd, hDC);
 						}
 						return;
@@ -188,7 +194,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 						Rectangle	rWindow	= GetWindowRect(false);
 						// LParam holds screen coordinates, x in the low word and y in the high
 						// word; they are made window-relative to match XButtonLocations.
-						Point		p		= new Point(m.LParam.ToInt32() & 0xFFFF, m.LParam.ToInt32() >> 16);
+						Point		p		= new Point((short)(m.LParam.ToInt32() & 0xFFFF), m.LParam.ToInt32() >> 16);
 						p.Offset(-rWindow.X,-rWindow.Y);
 
 						if (Click(p)) return;
@@ -296,7 +302,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 				// Obtain the portion of the caption bar area to which you can paint
 				Region rgReset = g.Clip;
 				Rectangle rCaptionMiddle		= GetCaptionMiddleRect(true);													
-				g.Clip	= new Region(rCaptionMiddle);
+				g.SetClip(rCaptionMiddle);
 
 				// Paint background, if possible
 				if ((iBackground != null) && (CanShowLogo == true))
@@ -318,6 +324,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
             
 				// clean up
 				g.Clip=rgReset;
+				rgReset.Dispose();
 			}
 			catch (Exception ex)
 			{	DebugMessages.WriteException(ex);
