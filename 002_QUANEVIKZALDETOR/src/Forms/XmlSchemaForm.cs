@@ -86,12 +86,16 @@ namespace QUANEVIK.ZALDETOR.Forms
 			x += 20;
 
 			// Process attributes of this element
-			foreach (XmlSchemaAttribute a in t.Attributes)
+			foreach (XmlSchemaObject ao in t.Attributes)
 			{
+				XmlSchemaAttribute a = ao as XmlSchemaAttribute;
+				if (a != null && !a.RefName.IsEmpty)	// declared by reference
+					a = (XmlSchemaAttribute) xs.Attributes[a.RefName];
+				if (a == null) continue;
 				f = new Field(a.QualifiedName, el.Name + "." + a.Name, a.Name, a.SchemaTypeName.Name, true);
-				// An empty type name means the attribute declares its simple type inline, so its
-				// restriction must be read for the base type and enumeration values.
-				if (a.SchemaTypeName.IsEmpty)	// inline SimpleType
+				// An attribute that declares its simple type inline must have its
+				// restriction read for the base type and enumeration values.
+				if (a.SchemaType != null)	// inline SimpleType
 					CreateControl(a.SchemaType, f, cParent, null, x, ref y);
 				else
 					CreateControl(f, cParent, null, x, ref y);
@@ -108,8 +112,10 @@ namespace QUANEVIK.ZALDETOR.Forms
 				if (p is XmlSchemaSequence)		// child elements
 				{
 					XmlSchemaSequence seq = (XmlSchemaSequence) p;
-					foreach (XmlSchemaElement child in seq.Items)
+					foreach (XmlSchemaObject so in seq.Items)
 					{
+						XmlSchemaElement child = so as XmlSchemaElement;
+						if (child == null) continue;
 						// Recursion goes through the element overload, which decides complex
 						// versus simple per child.
 						CreateForm(child, cParent, x, ref y);
@@ -196,6 +202,18 @@ namespace QUANEVIK.ZALDETOR.Forms
 			}
 			if (el.SchemaType is XmlSchemaSimpleType)
 			{
+				Field sf = new Field(el.QualifiedName, el.Name, el.Name, el.SchemaTypeName.Name, false);
+				CreateControl((XmlSchemaSimpleType) el.SchemaType, sf, cParent, null, x, ref y);
+				return;
+			}
+			XmlSchemaComplexType ct = FindComplexType(el.SchemaTypeName);
+			if (ct != null)
+			{
+				// A type that contains itself is expanded only once, so recursion ends.
+				if (alExpanding.Contains(ct)) return;
+				alExpanding.Add(ct);
+				try { CreateForm(el, ct, cParent, x, ref y); }
+				finally { alExpanding.Remove(ct); }
 				return;
 			}
 			// Else, just a regular control?
@@ -203,16 +221,27 @@ namespace QUANEVIK.ZALDETOR.Forms
 			CreateControl(f, cParent, null, x, ref y);
 		}
 
+		private ArrayList alExpanding = new ArrayList();	// named complex types being expanded
+		private XmlSchemaComplexType FindComplexType(XmlQualifiedName qn)
+		{
+			if (qn == null || qn.IsEmpty) return null;
+			foreach (object o in xs.Items)
+			{
+				XmlSchemaComplexType ct = o as XmlSchemaComplexType;
+				if (ct != null && ct.Name == qn.Name) return ct;
+			}
+			return null;
+		}
+
 		protected void CreateForm(XmlSchemaObjectCollection col, Control cParent,
 			int x, ref int y)
 		{
 			foreach (object o in col)
 			{
+				// Other top-level items (types, attribute and group declarations, annotations)
+				// are used only through the elements that refer to them.
 				if (o is XmlSchemaElement)
 					CreateForm((XmlSchemaElement)o, cParent, x, ref y);
-				else
-					throw new XmlSchemaFormException(String.Format(
-						"Don't know how to handle type={0}", o.GetType()));
 			}
 		}
 
