@@ -111,6 +111,7 @@ namespace QUANEVIK.ZALDETOR.MetaBase {
 			ds.Clear();
 			ds.Tables.Clear();
 			dtTypeTable_p=null;
+			FindOrCreateLastTT_p=null;
 			ds.ReadXml(FileName);
 			htNameTypeTable.Clear();
 			foreach(DataRow dr in dtTypeTable.Rows) {
