@@ -423,7 +423,7 @@ namespace QUANEVIK.ZALDETOR
 		/// Holds each sleeve while its reads are pending; removed when the socket is handed over or
 		/// closed.
 		/// </summary>
-		protected readonly System.Collections.ArrayList GCPrevention = new System.Collections.ArrayList();
+		protected readonly System.Collections.ArrayList GCPrevention = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());
 		/// <summary>
 		/// Tried in list order; the first handshake whose prefix matches takes the connection.
 		/// </summary>
