@@ -123,7 +123,7 @@ namespace QUANEVIK.ZALDETOR {
 				foreach (string s1 in MimeExpression.Split (';')) {
 					if (s.Length > 0)
 						s += "|";
-					s += String.Format ("({0})", s1.Replace ("*", ".+"));
+					s += String.Format ("({0})", Regex.Escape (s1.Trim ()).Replace (@"\*", ".+"));
 				}
 				return s;
 			}
@@ -288,10 +288,11 @@ namespace QUANEVIK.ZALDETOR {
 		/// </summary>
 		static public NameValueCollection NameValueCollectionLoad (string Filename) {
 			try {
-				// The stream is never closed here, so the file stays open until it is finalized.
-				Stream st = File.OpenRead (Filename);
-				DictionaryEntry[] des = (DictionaryEntry[])Serializers.SerializerDictionaryArray.Deserialize (st);
-				return ArrayDictionaryEntries2NameValueCollection (des);
+				// The stream is closed when the using block ends.
+				using (Stream st = File.OpenRead (Filename)) {
+					DictionaryEntry[] des = (DictionaryEntry[])Serializers.SerializerDictionaryArray.Deserialize (st);
+					return ArrayDictionaryEntries2NameValueCollection (des);
+				}
 			} catch (Exception) {
 				return new NameValueCollection ();
 			}
@@ -607,9 +608,9 @@ namespace QUANEVIK.ZALDETOR {
 		#endregion ArrayList utility
 		#region Network Utility
 		public static ulong NumFromAddrPort (int Addr, int Port) {
-			// The address fills the low 32 bits and the port the high 32 bits. A negative Addr
-			// sign-extends into the port bits.
-			return (((ulong)Addr) | (((ulong)Port) << 32));
+			// The address fills the low 32 bits and the port the high 32 bits. Addr is taken as
+			// unsigned so it does not spill into the port bits.
+			return (((ulong)(uint)Addr) | (((ulong)Port) << 32));
 		}
 
 		#endregion Network Utility
@@ -704,8 +705,8 @@ namespace QUANEVIK.ZALDETOR {
 			ArrayList al = new ArrayList ();
 			int len = s.Length;
 			// Collects each distinct substring of at least MinLen characters, in first-seen order.
-			// Start indices stop before len - MinLen, so substrings starting there are left out.
-			for (int i = 0; i < len - MinLen; i++) {
+			// Start indices run up to len - MinLen, so the last MinLen characters are included.
+			for (int i = 0; i <= len - MinLen; i++) {
 				for (int j = i + MinLen; j <= len; j++) {
 					string s2 = s.Substring (i, j - i);
 					if (HashTableAdd (ht, s2, 1))
@@ -844,9 +845,11 @@ namespace QUANEVIK.ZALDETOR {
 		public static void StreamRead (Stream st, byte[] buf, int offset, int count) {
 			int i = 0, j = 0;
 			// Loops until count bytes arrive, because Read may return short. A stream that ends
-			// early makes Read return 0 forever, so this never returns.
+			// early throws EndOfStreamException.
 			while (i < count) {
 				j = st.Read (buf, offset + i, count - i);
+				if (j <= 0)
+					throw new EndOfStreamException ();
 				i += j;
 			}
 		}
@@ -1071,8 +1074,8 @@ namespace QUANEVIK.ZALDETOR {
 							int locIndex = begin.LastIndexOf (" (");
 							if (locIndex >= 0) {
 								// Keeps the text before the trailing " (n)" suffix so the counter
-								// can resume from the existing number; i is 1 on the first pass.
-								begin = begin.Substring (0, i);
+								// can resume from the existing number.
+								begin = begin.Substring (0, locIndex);
 								// A name ending in " (3)" makes the next attempt " (4)". The group
 								// is digits only, so an empty match such as a bare trailing space
 								// makes Convert.ToInt32 throw.
@@ -1301,13 +1304,13 @@ namespace QUANEVIK.ZALDETOR {
 				Max = new decimal (127);
 				Min = new decimal (-128);
 			} else if (typeof (float) == t) {
-				// Converting float or double limits to decimal is outside the decimal range, so
-				// Convert.ToDecimal throws an OverflowException for these types.
-				Max = Convert.ToDecimal (Single.MaxValue);
-				Min = Convert.ToDecimal (Single.MinValue);
+				// Float and double limits lie outside the decimal range, so the decimal limits
+				// are used for these types.
+				Max = Decimal.MaxValue;
+				Min = Decimal.MinValue;
 			} else if (typeof (double) == t) {
-				Max = Convert.ToDecimal (Double.MaxValue);
-				Min = Convert.ToDecimal (Double.MinValue);
+				Max = Decimal.MaxValue;
+				Min = Decimal.MinValue;
 			} else if (typeof (decimal) == t) {
 				// All three 32-bit words set to ones is decimal.MaxValue, and the sign flag gives
 				// MinValue.
@@ -1331,9 +1334,10 @@ namespace QUANEVIK.ZALDETOR {
 				for (int i = 0; i < mm.Attachments.Count; i++) {
 					MailAttachment ma = (MailAttachment)mm.Attachments[i];
 					com.callelix.www.Attachment a = new com.callelix.www.Attachment ();
-					// Reads each attachment from disk in full; the opened file stream is not
-					// closed here.
-					a.Data = Stuff.Stream2Buf (File.OpenRead (ma.Filename));
+					// Reads each attachment from disk in full; the file stream is closed once
+					// read.
+					using (Stream st = File.OpenRead (ma.Filename))
+						a.Data = Stuff.Stream2Buf (st);
 					a.Name = ma.Filename;
 					msg.Attachments[i] = a;
 				}

@@ -130,7 +130,8 @@ namespace QUANEVIK.Servent
 				m = Stuff.MailMessage2Message(mm);
 				Attachment a = new Attachment();
 				a.Name = ZippedAttachmentsName;
-				a.Data = Stuff.Stream2Buf(File.OpenRead(this.ZipFilename));
+				using (Stream st = File.OpenRead(this.ZipFilename))
+					a.Data = Stuff.Stream2Buf(st);
 				m.Attachments = new Attachment[1] {a};
 			}
 			else
