@@ -174,7 +174,10 @@ namespace Sysalio.SitePreview.Shell
 			{
 				string fileName = GetFileName(key);
 				FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-				bmp = new Bitmap(stream);
+				using (Bitmap source = new Bitmap(stream))
+				{
+					bmp = new Bitmap(source);
+				}
 				stream.Close();
 				MarkFileInUse(fileName);
 			}
