@@ -19,6 +19,7 @@ namespace QUANEVIK.ZALDETOR
 			public TimerThreadCallback tcb;
 			public TimerCallback cb;
 			public int tcSignal;	// Environment.TickCount must be greater than tcSignal before signalling this timer.
+			public bool delayed;	// True when tcSignal holds a due time.
 			public object state;
 			public Item(TimerThreadCallback tcb, TimerCallback cb, object state)
 				{
@@ -108,7 +109,8 @@ namespace QUANEVIK.ZALDETOR
 			Item item = new Item(null, cb, State);
 			// DueTime -1 leaves tcSignal 0, so the item runs on its first pass. E.g. TickCount
 			// 1000 plus DueTime 500 gives 1500.
-			item.tcSignal	= (DueTime > -1) ? Environment.TickCount + DueTime : 0;
+			item.tcSignal	= (DueTime > -1) ? unchecked(Environment.TickCount + DueTime) : 0;
+			item.delayed	= DueTime > -1;
 			Push(item);
 			}
 
@@ -139,7 +141,7 @@ namespace QUANEVIK.ZALDETOR
 					try
 						{
 						// Items not yet due go back in and are checked again on every pass.
-						if (item.tcSignal > 0 && tcStart < item.tcSignal)
+						if (item.delayed && unchecked(tcStart - item.tcSignal) < 0)
 							{
 							// Timer is not ready to be signaled. Put it back in for now.
 							Push(item);
