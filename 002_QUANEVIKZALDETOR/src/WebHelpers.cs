@@ -150,8 +150,8 @@ namespace QUANEVIK.ZALDETOR
 
 		private static readonly Regex rAuthType        = new Regex(@"\s*(\S+)\s+(.*)",         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 		private static readonly Regex rAuthBasic       = new Regex(@"\s*BASIC\s+(\S+)",        RegexOptions.IgnoreCase | RegexOptions.Compiled);
-		private static readonly Regex rAuthDigestA     = new Regex(@"\s*(\S+)\s+(\S+)\s*=\s*([^""\s]+)|(""[^""]*"")\s*",                 RegexOptions.Compiled);
-		private static readonly Regex rAuthDigestB     = new Regex(@"\s*(\S+)\s*=\s*([^""\s]+)|(""[^""]*"")\s*",                          RegexOptions.Compiled);
+		private static readonly Regex rAuthDigestA     = new Regex(@"\s*(\S+)\s+(\S+)\s*=\s*([^""\s]+|""[^""]*"")\s*",                 RegexOptions.Compiled);
+		private static readonly Regex rAuthDigestB     = new Regex(@"\s*(\S+)\s*=\s*([^""\s]+|""[^""]*"")\s*",                          RegexOptions.Compiled);
 
 		/// <summary>
 		/// A single token after BASIC is taken as Basic; anything else is parsed as comma-separated
@@ -216,7 +216,7 @@ namespace QUANEVIK.ZALDETOR
 			return nvc;
 		}
 
-		private static System.Text.RegularExpressions.Regex rAvailRangesA     = new System.Text.RegularExpressions.Regex(@"\s*(\S+)\s*(\d+)\s*-\s*(\d+)\s*",             System.Text.RegularExpressions.RegexOptions.Compiled);
+		private static System.Text.RegularExpressions.Regex rAvailRangesA     = new System.Text.RegularExpressions.Regex(@"\s*([^\d\s]+)\s*(\d+)\s*-\s*(\d+)\s*",             System.Text.RegularExpressions.RegexOptions.Compiled);
 		private static System.Text.RegularExpressions.Regex rAvailRangesB     = new System.Text.RegularExpressions.Regex(@"\s*(\d+)\s*-\s*(\d+)\s*",                     System.Text.RegularExpressions.RegexOptions.Compiled);
 
 		/// <summary>
