@@ -306,6 +306,11 @@ namespace QUANEVIK.ZALDETOR
 				Object inst;
 				string sVal = GetStringVal( this.mi, basevar, this.Attr, out inst );
 
+				// A missing array or complex value is left out entirely, so the member keeps its
+				// constructor default when read back.
+				if ( inst == null && ( this.IsArray || this.Complex ) )
+					return;
+
 				if ( this.IsArray )
 				{
 					Array aVal = (Array)inst;
