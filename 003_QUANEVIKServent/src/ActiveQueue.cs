@@ -60,7 +60,7 @@ namespace QUANEVIK.Servent
 					// the time already passed since the last poll or since creation.
 					int tickMax2 = Math.Min(10000, PollMaxTicks - PollMinTicks);
 
-					int PollMaxTicksUsed = Environment.TickCount - Math.Max(tcPoll, tcCreated);
+					int PollMaxTicksUsed = Environment.TickCount - (0 == tcPoll ? tcCreated : tcPoll);
 
 					int ret = (PollMinTicks + tickMax2 - PollMaxTicksUsed);
 

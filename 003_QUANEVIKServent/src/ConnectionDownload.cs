@@ -918,7 +918,7 @@ namespace QUANEVIK.Servent
                         // The rate check starts only 10 s after the first read of this keep-alive
                         // session, giving the DataRate window time to fill; a read of 4 KB or more
                         // still counts as progress.
-                        if (0 < tcReadFirstThisKeepAliveSession && Environment.TickCount - tcReadFirstThisKeepAliveSession > 10000)
+                        if (0 != tcReadFirstThisKeepAliveSession && Environment.TickCount - tcReadFirstThisKeepAliveSession > 10000)
                         {
                             long rate = this.dataRate.Rate;
 							// Push transfers through the local relay are held to the lower of the
