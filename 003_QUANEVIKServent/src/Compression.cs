@@ -328,7 +328,7 @@ namespace QUANEVIK.Servent
 					else
 					{
 						zarCurrent=null;
-						if(retCode == ZStream.Z_STREAM_END)
+						if(retCode == ZStream.Z_STREAM_END || (retCode == ZStream.Z_BUF_ERROR && z.avail_in==0))
 						{
 							zar.Complete(zar.CompletedSynchronously_p);
 						}

@@ -17,6 +17,7 @@ namespace C1.C1Zip.ZLib
 		public const int Z_SYNC_FLUSH = 2;
 		public const int Z_OK = 0;
 		public const int Z_STREAM_END = 1;
+		public const int Z_BUF_ERROR = -5;
 
 		public byte[] next_in;
 		public int next_in_index;
