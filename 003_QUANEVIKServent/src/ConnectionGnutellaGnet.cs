@@ -354,7 +354,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
 						CloseBye(new Bye(Bye.Codes.InactivityTimeout, "Boring..."));
 					else if (0 != tcOverloaded && tc - tcOverloaded > Timeouts.Overloaded)
 	        			CloseBye(new Bye(Bye.Codes.SendQueueFull, "Overloaded for too long."));
-					else if (tc - Math.Max(tcAnyIn, tcAnybodyThere) > Timeouts.NoResponse)
+					else if (tc - Math.Max(tcAnyIn, tcState) > Timeouts.NoResponse)
 	        			CloseBye(new Bye(Bye.Codes.NoPingResponse, "No ping response."));
 					}
 				// The first table goes out SendInitialRouteTableTicks after the connection became
@@ -699,7 +699,7 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
 			)
 			{
 			RouteTable rt = serventManager.fs.CurrentRouteTable;
-			RouteTable rtInfinity = rt;
+			RouteTable rtInfinity = routeTableLocalLastSent;
 
 			// The table is sent again only when the shared table object has changed since the last
 			// send.
