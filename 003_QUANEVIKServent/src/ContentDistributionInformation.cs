@@ -210,9 +210,10 @@ namespace QUANEVIK.Servent
 							
 							if (hai != null)
 							{
-								// Count -1 hashes from Offset to end of file, so this matches only
-								// hashes whose range runs to the end.
-								byte [] ourhash = GetHash(hai,st,-1,false);
+								// Hashes Length bytes from Offset; a zero or very large Length
+								// hashes from Offset to end of file.
+								int count = (Length > 0 && Length <= int.MaxValue) ? (int) Length : -1;
+								byte [] ourhash = GetHash(hai,st,count,false);
 								ret = Raw.ArrayCmp(ourhash,Data) ? Ternary.Yes : Ternary.No;
 							}
 						}
