@@ -205,7 +205,7 @@ namespace QUANEVIK.Servent.Extensions
 					DebugMessages.WriteException(e);
 					if (capacity < 16384)
 					{
-						capacity += offset*2;
+						capacity += Math.Max(offset*2, capacity);
 						continue;
 					}
 					return Stuff.Ks.bufferOffsetEmpty;
