@@ -188,7 +188,7 @@ namespace QUANEVIK.Servent.Extensions
 
 		public static IExtensionData Create()
 		{
-			BufferOffset bo = new BufferOffset(new byte[1]);
+			BufferOffset bo = new BufferOffset(new byte[] {Vs.VersionPacked});
 			return Create(bo);
 		}
 
