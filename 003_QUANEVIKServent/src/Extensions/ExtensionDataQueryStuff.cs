@@ -49,9 +49,9 @@ namespace QUANEVIK.Servent.Extensions
 					// An empty min field parses to the fallback 0, which Persist writes back as an
 					// empty field.
 					Min = Stuff.ParseInt64((string)values[0], 0);
-					// The fallback here is int.MaxValue, not long.MaxValue, so an empty max field
-					// limits sizes to 2147483647 bytes.
-					Max = Stuff.ParseInt64((string)values[1], int.MaxValue);
+					// The fallback here is long.MaxValue, so an empty max field places no upper
+					// limit on sizes.
+					Max = Stuff.ParseInt64((string)values[1], long.MaxValue);
 					MimeExpressions = (string)values[2];
 				}
 			}
@@ -64,9 +64,9 @@ namespace QUANEVIK.Servent.Extensions
 			if (Min > 0)
 				s += Min.ToString();
 			s += ",";
-			// Any max at or above int.MaxValue is written as an empty field, which Parse turns
-			// back into int.MaxValue.
-			if (Max < int.MaxValue)
+			// A max of long.MaxValue is written as an empty field, which Parse turns
+			// back into long.MaxValue.
+			if (Max < long.MaxValue)
 				s += Max.ToString();
 			s += ",";
 			if (MimeExpressions != null && MimeExpressions.Length > 0)
