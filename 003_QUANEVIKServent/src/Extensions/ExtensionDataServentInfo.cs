@@ -109,8 +109,8 @@ namespace QUANEVIK.Servent.Extensions
 		{
 			// Redirects only a plain "http" request aimed at this node's own address and plain
 			// port, and only when a secure port is set (nonzero). The request's address is
-			// compared through IPAddress.Address, so Addr must parse or this throws.
-			if (protocol == "http" && this.PortSecure != 0 && addr.Address == this.Addr.Address && Port == this.Port)
+			// compared through IPAddress.Equals, so Addr must parse or this throws.
+			if (protocol == "http" && this.PortSecure != 0 && addr.Equals(this.Addr) && Port == this.Port)
 			{
 				Port = this.PortSecure;
 				protocol = "https";
