@@ -77,7 +77,7 @@ namespace QUANEVIK.Servent.Extensions
 		public bool IsMatch(string urn)
 		{
 			if (!IsFilter)
-				return true;
+				return urn == Persist();
 			string s = Persist();
 			// A filter that has a type matches any urn with that prefix; a full urn must match
 			// exactly.
