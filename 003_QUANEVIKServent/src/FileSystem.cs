@@ -178,6 +178,8 @@ namespace QUANEVIK.Servent
       NameValueCollection col = new NameValueCollection();
       foreach (FileSystem.IItem allItem in (IEnumerable) this.AllItems)
       {
+        if (allItem.IsDead)
+          continue;
         foreach (string urN in (IEnumerable) allItem.URNs)
           col.Set(urN, allItem.lfid.FullName);
       }
@@ -486,7 +488,7 @@ namespace QUANEVIK.Servent
     /// through IsReady. The check is repeated inside the lock so two removers cannot both decrement
     /// the counters.
     /// </summary>
-    protected void RemoveItem(FileSystem.IItem i)
+    public void RemoveItem(FileSystem.IItem i)
     {
       if (i == null || i.IsDead)
         return;
@@ -500,6 +502,21 @@ namespace QUANEVIK.Servent
         this.NumSharedBytes_p -= i.Length;
         this.FireContentsChangedEvent();
         this.CurrentRouteTableReset(false);
+        if (i.IsIndexed)
+        {
+          try
+          {
+            lock (this.nvcUrnFilnameCache)
+            {
+              foreach (string urN in (IEnumerable) i.URNs)
+                this.nvcUrnFilnameCache.Remove(urN);
+            }
+          }
+          catch (Exception ex)
+          {
+            DebugMessages.WriteException(ex);
+          }
+        }
       }
       finally
       {
@@ -655,10 +672,10 @@ namespace QUANEVIK.Servent
                         this.rwl.ReleaseWriterLock();
                       }
                     }
-                    else
+                    else if (!this.htIdObjectMap.Contains((object) transfer.localFileID.ID))
                     {
-                      // A record whose file is not pending is deleted from disk and forgotten, so
-                      // a later pass can see a new record under the same name.
+                      // A record whose file is neither pending nor indexed is deleted from disk and
+                      // forgotten, so a later pass can see a new record under the same name.
                       DebugMessages.WriteBlock("BAD LFID", (object) transfer.localFileID);
                       Stuff.HashTableRemove(hashtable, (object) lower);
                       File.Delete(lower);
