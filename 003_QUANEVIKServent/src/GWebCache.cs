@@ -139,7 +139,8 @@ namespace QUANEVIK.Servent
 		{
 			this.tcUpdateNext = Environment.TickCount + Vs.Timeouts.UpdateSubsequent;
 			if (this.servers.Count == 0) return;
-			ArrayList alS = new ArrayList(this.servers);
+			ArrayList alS;
+			lock (this.servers) alS = new ArrayList(this.servers);
 			alS.Sort(ServerItemUpdatabilityComparer.Comparer());
 			int cnt = Math.Min(alS.Count, Vs.UpdatesAttemptsPerCall);
 			for (int i = 0; i < cnt; i++)
@@ -184,7 +185,8 @@ namespace QUANEVIK.Servent
 				if (this.serverindex >= this.servers.Count) return false;
 				try
 				{
-					ServerItem si = (ServerItem)this.servers[Interlocked.Increment(ref this.serverindex) - 1];
+					ServerItem si;
+					lock (this.servers) si = (ServerItem)this.servers[Interlocked.Increment(ref this.serverindex) - 1];
 					BeginGetHosts(cp, si, LocalHost, LocalPort, VendorCode, Version);
 					break;
 				}
@@ -295,7 +297,7 @@ namespace QUANEVIK.Servent
 					else iqac.stats.Increment("NewServers Unusable", 1);
 				}
 				int cntNewServers = 0;
-				foreach (string s in al)
+				lock (this.servers) foreach (string s in al)
 				{
 					if (ContainsServer(s)) continue;
 					servers.Add(new ServerItem(s));
