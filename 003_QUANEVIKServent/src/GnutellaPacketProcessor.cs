@@ -43,6 +43,12 @@ namespace QUANEVIK.Servent
 					byte[] b = new byte[(uint)DescriptorHeader.SpecLength];
 					int cb = st.Read(b, 0, b.Length);
 					if (cb == 0) break;
+					while (cb < b.Length)
+					{
+						int n = st.Read(b, cb, b.Length - cb);
+						if (n <= 0) break;
+						cb += n;
+					}
 					if (b.Length != cb) throw new Exception("Incomplete Descriptor Header");
 					DescriptorHeader dh = new DescriptorHeader(b, false);
 					b = ReadPayload(st, (uint)dh.PayloadLength);
