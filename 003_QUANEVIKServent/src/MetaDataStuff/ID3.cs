@@ -204,8 +204,7 @@ namespace QUANEVIK.Servent.MetaDataStuff
                 if (Album    != null)   xtw.WriteAttributeString("Album",    Album);
                 if (Year     > 0)       xtw.WriteAttributeString("Year",     Year.ToString());
                 xtw.WriteAttributeString("Track", Track.ToString());
-                // Genre is written only when Comment is non-null.
-                if (Comment  != null)   xtw.WriteAttributeString("Genre",    Genre.ToString());
+                xtw.WriteAttributeString("Genre", Genre.ToString());
                 xtw.WriteEndElement();
                 xtw.WriteEndDocument();
                 return QUANEVIK.ZALDETOR.Stuff.XmlTWClose(ref xtw);
