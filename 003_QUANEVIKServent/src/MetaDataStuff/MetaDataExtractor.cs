@@ -219,7 +219,8 @@ namespace QUANEVIK.Servent.MetaDataStuff
             }
 
             foreach (XmlNode x in n.ChildNodes)
-                Grab(x, prefix, ref a);
+                if (x.NodeType == XmlNodeType.Element)
+                    Grab(x, prefix, ref a);
         }
 
 
