@@ -263,6 +263,10 @@ namespace QUANEVIK.Servent
 			{
 				// The extension is kept in s so the inclusion filter below need not compute it
 				// again.
+				if((res.FileName == null) || (res.FileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0))
+				{
+					return false;
+				}
 				s = Path.GetExtension(res.FileName).ToLower();
 				if(s == null)
 				{
@@ -279,6 +283,10 @@ namespace QUANEVIK.Servent
 			{
 				if(s == null)
 				{
+					if((res.FileName == null) || (res.FileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0))
+					{
+						return false;
+					}
 					s = Path.GetExtension(res.FileName).ToLower();
 				}
 				if(!efInclusion.IsMatch(s))
