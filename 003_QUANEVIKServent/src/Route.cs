@@ -322,8 +322,8 @@ namespace QUANEVIK.Servent {
 			int j;
 			int k;
 			bool running=false;
-			if(wordbuf==null) { // first time
-				wordbuf=new byte[1024]; // 1K
+			if(wordbuf==null || wordbuf.Length<size+3) { // first time, or too small for this input
+				wordbuf=new byte[Math.Max(1024,size+3)]; // 1K minimum
 			}
 			byte []copy=wordbuf;
 			for(j=0;j<size;j++) { // byte at a time loop
@@ -363,14 +363,17 @@ namespace QUANEVIK.Servent {
 			}
 			bool bFlag=true;
 			rwl.AcquireReaderLock(-1);
-			foreach(uint u in XORWords) {
-				uint i=hashFast((uint)u,TableLengthBits);
-				if(Get(i)>=TTL) {
-					bFlag=false;
-					break;
+			try {
+				foreach(uint u in XORWords) {
+					uint i=hashFast((uint)u,TableLengthBits);
+					if(Get(i)>=TTL) {
+						bFlag=false;
+						break;
+					}
 				}
+			} finally {
+				rwl.ReleaseReaderLock();
 			}
-			rwl.ReleaseReaderLock();
 			if(!bFlag) {
 				stats.Increment(Strings.QueryNotForwarded,1);
 			}
@@ -406,17 +409,20 @@ namespace QUANEVIK.Servent {
 		}
 		protected byte TableLengthBits {
 			get {
-				if(TableLengthBits_p==0) {
-					double b=Math.Log10(TableLength)/Math.Log10(2.0);
-					if(b==(byte)b) {
-						TableLengthBits_p=(byte)b;
+				if(TableLengthBits_p==0 || TableLengthBits_len!=TableLength) {
+					byte b=0;
+					while((1L<<(b+1))<=TableLength) {
+						b++;
 					}
+					TableLengthBits_p=b;
+					TableLengthBits_len=TableLength;
 				}
 				return TableLengthBits_p;
 			}
 		}
 		
 		private byte TableLengthBits_p=0;
+		private int TableLengthBits_len=0;
 		public bool Reset=false;
 		protected sbyte []raw=null;
 		private ArrayList Routes=new ArrayList();
