@@ -123,12 +123,14 @@ namespace QUANEVIK.Servent
 					}
 					// The cached 128x128 (or smaller original) image is rescaled to the requested
 					// size, so asking above its size scales it up.
-					Image ourBitmap=Image.FromFile(filename);
-					ourBitmap=ourBitmap.GetThumbnailImage(sz.Width,sz.Height,cbThumbnailAbort,System.IntPtr.Zero);
-					// A fresh temp file is written per request so the cached or shared source file
-					// is never overwritten.
-					filename=Path.GetTempFileName();
-					ourBitmap.Save(filename,System.Drawing.Imaging.ImageFormat.Png);
+					using(Image srcBitmap=Image.FromFile(filename))
+					using(Image ourBitmap=srcBitmap.GetThumbnailImage(sz.Width,sz.Height,cbThumbnailAbort,System.IntPtr.Zero))
+					{
+						// A fresh temp file is written per request so the cached or shared source file
+						// is never overwritten.
+						filename=Path.GetTempFileName();
+						ourBitmap.Save(filename,System.Drawing.Imaging.ImageFormat.Png);
+					}
 					conn.RespondItem(ri.Headers,nvResponse,new QUANEVIK.Servent.FileSystem.ItemLocal(null,filename));
 				} // End of wait period for local thumb
 			}
@@ -231,19 +233,21 @@ namespace QUANEVIK.Servent
 					string contentType=ContentTypeStuff.ContentTypeFromFileName(FilenameHost);
 					if(contentType!=null && rImage.IsMatch(contentType))
 					{
-						ourBitmap=Image.FromFile(FilenameHost);
-						// The size test is against 128x128, so an image 100x200 is still shrunk
-						// and distorted to 128x128.
-						if(ourBitmap.Width<=Vs.ThumbnailSize.Width
-							&& ourBitmap.Height<=Vs.ThumbnailSize.Height)
-						{	// The image is already smaller than the target size
-							// No thumbnail is necessary!  RETURN natural image.
-							ad.Result=FilenameHost;
-							Stuff.HashTableAdd(htSelfThumbnail,FilenameHost,true);
-							break;
+						using(Image srcBitmap=Image.FromFile(FilenameHost))
+						{
+							// The size test is against 128x128, so an image 100x200 is still shrunk
+							// and distorted to 128x128.
+							if(srcBitmap.Width<=Vs.ThumbnailSize.Width
+								&& srcBitmap.Height<=Vs.ThumbnailSize.Height)
+							{	// The image is already smaller than the target size
+								// No thumbnail is necessary!  RETURN natural image.
+								ad.Result=FilenameHost;
+								Stuff.HashTableAdd(htSelfThumbnail,FilenameHost,true);
+								break;
+							}
+							ourBitmap=srcBitmap.GetThumbnailImage(Vs.ThumbnailSize.Width,Vs.ThumbnailSize.Height,
+																 cbThumbnailAbort,System.IntPtr.Zero);
 						}
-						ourBitmap=ourBitmap.GetThumbnailImage(Vs.ThumbnailSize.Width,Vs.ThumbnailSize.Height,
-															 cbThumbnailAbort,System.IntPtr.Zero);
 					}
 				}
 				catch(Exception ){} // Many types of things can make this fail, so who cares.
@@ -293,8 +297,8 @@ namespace QUANEVIK.Servent
 						fs.AddFile(filename);
 						FileInfo miasUrn=new FileInfo(filename);
 						miasUrn.Attributes|=FileAttributes.ReadOnly; // Only because we don't have support for these stupid things yet
-						// We have the thumbnail, remember the filename holding has as the host for thumbnails
-						ad.Result=FilenameHost;
+						// We have the thumbnail, return the filename holding it
+						ad.Result=filename;
 						break; // DO success return successfully;
 					}
 					catch(Exception)
