@@ -357,7 +357,7 @@ namespace QUANEVIK.Servent.TransferStuff
 		{
 			// The caller owns the returned stream and must close it. It starts at this span's
 			// local start in a file that may be shared with other spans.
-			Stream st = File.OpenRead( FilePathLocal );
+			Stream st = File.Open( FilePathLocal, FileMode.Open, FileAccess.Read, FileShare.ReadWrite );
 			st.Seek( offsetLocalStart, SeekOrigin.Begin );
 			return st;
 		}
