@@ -124,6 +124,9 @@ namespace QUANEVIK.Servent.TransferStuff
 			Stats stats=new Stats();
 			// TickCount wraps about every 24.9 days, which can flip the retry comparison.
 			int now=Environment.TickCount;
+			m.WaitOne();
+			try
+			{
 			foreach(Transfer t in Transfers)
 			{
 				if(t.state==Transfer.State.Pending)
@@ -149,6 +152,11 @@ namespace QUANEVIK.Servent.TransferStuff
 						}
 					}
 				}
+			}
+			}
+			finally
+			{
+				m.ReleaseMutex();
 			}
 			if(null!=al)
 			{
@@ -254,19 +262,27 @@ namespace QUANEVIK.Servent.TransferStuff
 			// Start-up work is given three seconds before the load starts.
 			Thread.Sleep(3*1000); // Push back load to a minimal load time after start.
 			//	PREWORK
-			FinalizeIfComplete();
 			//	WORK
 			try
 			{
-				// Loaded transfers are added without the mutex held.
+				// Loaded transfers are added with the mutex held.
 				ArrayList transfersNew=new ArrayList(LoadDir(PathTransfersPending));
 				// Associate with the servlet
 				foreach(Transfer t in transfersNew)
 				{
 					t.transferList=this;
 				}
-				Transfers_p.AddRange(transfersNew);
+				m.WaitOne();
+				try
+				{
+					Transfers_p.AddRange(transfersNew);
+				}
+				finally
+				{
+					m.ReleaseMutex();
+				}
 				FireChangeEvent(null);
+				FinalizeIfComplete();
 			}
 			catch(Exception e)
 			{
@@ -295,8 +311,7 @@ namespace QUANEVIK.Servent.TransferStuff
 		/// </summary>
 		protected void FinalizeIfComplete()
 		{
-			// Runs before loading, so at start-up it sees only transfers already added through
-			// Add.
+			// Runs after loading, so at start-up it also sees the transfers loaded from disk.
 			for(int iT=Transfers.Count-1;iT>=0;iT--)
 			{
 				Transfer t=(Transfer) Transfers[iT];
@@ -319,6 +334,8 @@ namespace QUANEVIK.Servent.TransferStuff
 		public void Save(Transfer tSingle)
 		{
 			m.WaitOne();
+			try
+			{
 			//	PREWORK
 			ArrayList removals=null;
 			foreach(Transfer t in Transfers)
@@ -346,7 +363,11 @@ namespace QUANEVIK.Servent.TransferStuff
 			}
 			// Removal happens after the loop, as removing inside it would break the enumeration.
 			Stuff.RemoveItems(Transfers,removals);
-			m.ReleaseMutex();
+			}
+			finally
+			{
+				m.ReleaseMutex();
+			}
 			FireChangeEvent(tSingle);
 		}
 		#endregion		
