@@ -491,13 +491,14 @@ namespace QUANEVIK.Servent.TransferStuff
 			{
 				if (s == sExcluded) continue;
 				// With actual false a started span is counted as covering its whole range up to
-				// offsetRemoteNext, so CreateSpan does not hand the same range to a second source;
+				// offsetRemoteNext, and an active span with no bytes yet its bytesDesired, so
+				// CreateSpan does not hand the same range to a second source;
 				// with actual true only bytes really received count.
 				long l = actual 
 					? s.bytesProcessed 
 					: s.bytesProcessed > 0 
 						? s.offsetRemoteNext - s.offsetRemoteStart
-						: 0;
+						: s.Active ? s.bytesDesired : 0;
 				if (l > 0) R.Add(new Region1D(s.offsetRemoteStart,  l));
 			}
 			return R;
