@@ -61,10 +61,10 @@ namespace QUANEVIK.Servent
 				{
 					ExtensionDataURN edu = r.URN;
 
-					// Leaves the loop at the first result that has no URN, so results after it are
-					// not recorded.
+					// Skips a result that has no URN, so results after it are
+					// still recorded.
 					if (null == edu)
-						return;
+						continue;
 					string s	= edu.Persist();
 					int    iH	= Hash(Addr, Port, s);	
 
