@@ -165,7 +165,8 @@ namespace QUANEVIK.Servent.VendorMessages
 		{
 			Interlocked.Increment(ref TotalCreated);
 			this.bRaw = bRaw;
-			Id_p = Identification.Create(bRaw, 0);
+			if (bRaw.Length >= Offsets.Payload)
+				Id_p = Identification.Create(bRaw, 0);
 		}
 		protected VendorMessage(Identification id, int PayloadLength)
 		{
