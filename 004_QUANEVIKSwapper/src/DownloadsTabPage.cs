@@ -228,7 +228,17 @@ namespace QUANEVIK.Swapper
 			if (dialog.CloseState == Ternary.True)
 			{
 				// The URI constructor throws on text that is not a valid absolute address.
-				DownloadItemOld(new Uri(dialog.textBox.Text), null);
+				Uri uri;
+				try
+				{
+					uri = new Uri(dialog.textBox.Text);
+				}
+				catch (UriFormatException)
+				{
+					MessageBox.Show(App.Instance(), "The text entered is not a valid URL.", "Download URL...", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+					return;
+				}
+				DownloadItemOld(uri, null);
 			}
 		}
 
