@@ -323,10 +323,14 @@ namespace QUANEVIK.Swapper
 					ItemLocal li = (ItemLocal) fi.i;
 					this.ListDirty = true;
 
-					// The item is marked dead before the file is removed, so the next populate
-					// drops it even if File.Delete throws.
-					li.IsDead = true;
-					System.IO.File.Delete(li.fi.FullName);
+					// The item is marked dead once the file is removed, so the next populate
+					// drops it; a file that cannot be deleted stays listed.
+					try
+					{
+						System.IO.File.Delete(li.fi.FullName);
+						serventManager.fs.RemoveItem(li);
+					}
+					catch (System.Exception e) { QUANEVIK.ZALDETOR.DebugMessages.WriteException(e); }
 				}
 			}
 		}
