@@ -207,10 +207,9 @@ namespace QUANEVIK.Swapper
 							{
 								object ooVal;
 								bool b = fa.FieldGet(SelectedField, out ooVal);
-								// The cast assumes the selected field holds strings, which holds
-								// because only string-valued fields are listed. Blank or
-								// whitespace values count under FieldNoVal.
-								if (b && ooVal != null && ((string) ooVal).Trim().Length > 0) // Ignore nulls in the values list
+								// A listed field may still hold non-string values in some items;
+								// those, like blank or whitespace values, count under FieldNoVal.
+								if (b && ooVal is string && ((string) ooVal).Trim().Length > 0) // Ignore nulls in the values list
 									FieldCounts.Increment(ooVal, 1, tc_start);
 								else // count it as no value
 									FieldCounts.Increment(FieldNoVal, 1, tc_start);
