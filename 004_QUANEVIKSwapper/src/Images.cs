@@ -98,7 +98,7 @@ namespace QUANEVIK.Swapper
 			{
 				Image[] i = null;
 				string FileName = Stuff.ResourceObjectOrFile2Filename(r, name);
-				i = Images.Load(FileName);
+				i = Images.Load(new Bitmap(new MemoryStream(File.ReadAllBytes(FileName))));
 				File.Delete(FileName);
 				return i;
 			}
@@ -112,7 +112,7 @@ namespace QUANEVIK.Swapper
 			{
 				Image[] i = null;
 				string FileName = Stuff.ResourceObjectOrFile2Filename(r, name);
-				i = Images.Load(FileName, width);
+				i = Images.Load(new Bitmap(new MemoryStream(File.ReadAllBytes(FileName))), width);
 				File.Delete(FileName);
 				return i;
 			}
