@@ -43,9 +43,8 @@ namespace QUANEVIK.Swapper
 			get { return this.Touched_p; }
 			set
 			{
-				// Any assignment marks the editor touched and raises TouchedChanged, even when
-				// false is assigned.
-				this.Touched_p = true; 
+				// Any assignment stores the value and raises TouchedChanged.
+				this.Touched_p = value; 
 				if (h != null) 
 					h(this, null);
 			}
@@ -105,8 +104,8 @@ namespace QUANEVIK.Swapper
 				// attributes written.
 				if (Value.Length > 0)
 				{
-					if (Value.Length > si.Name.Length && Value.StartsWith(si.Name) && Value[si.Name.Length] == '.')
-						Name = Name.Substring(si.Name.Length);
+					if (Name.Length > si.Name.Length && Name.StartsWith(si.Name) && Name[si.Name.Length] == '.')
+						Name = Name.Substring(si.Name.Length + 1);
 					tw.WriteAttributeString(Name, Value);
 					values++;
 				}
