@@ -306,8 +306,9 @@ namespace QUANEVIK.Swapper
 
             System.Collections.IList index2gd;
             // From the second search on, a leaf node that auto-connects closes active connections
-            // that are older than the last query by more than TicksBeforeQueryTooOld. The
-            // re-search then goes out over different hosts.
+            // created before the last query was TicksBeforeQueryTooOld old: each was sent that
+            // query, directly or by ResearchManager as a new connection. The re-search then goes
+            // out over different hosts.
             if(SearchCount++ > 0 && App.Instance().serventManager.AutoConnect && !App.Instance().serventGnutella.UltraPeer)
             {
                 foreach(ConnectionGnutellaGnet cgg in ((ServentBase)App.Instance().serventGnutella).GetConnections(typeof(ConnectionGnutellaGnet)))
@@ -413,13 +414,13 @@ namespace QUANEVIK.Swapper
             if(null != iPopMeta)
                 PopulateMeta();
 
-            if(Paused || qHits.Count == 0)
-                return;
-
-            // Checked only every tenth call, and only when hits are waiting, since both returns
-            // above run first.
+            // Checked only every tenth call, whether or not hits are waiting; AutoRequery itself
+            // skips a paused search.
             if(PeriodicUpdateCalls % 10 == 0)
                 AutoRequery();
+
+            if(Paused || qHits.Count == 0)
+                return;
 
             bool fForeground = GUIStuff.CanBeSeen(App.Instance().PageSearches);
             int cTicksThen =	fForeground?
