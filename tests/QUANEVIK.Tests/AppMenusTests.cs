@@ -172,6 +172,16 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void ChooseDetailsKeepsAMandatoryColumnCheckedWhenItsBoxIsClicked()
+		{
+			UpDownShowHide u = ChooseDetails.Go("Connections.xml", null, ChooseDetails.Vs.DefaultWidth, false);
+			int host = u.checkedListBox.FindStringExact("Host");
+			// As a click on the box of the mandatory Host column.
+			u.checkedListBox.SetItemChecked(host, false);
+			Assert.True(u.checkedListBox.GetItemChecked(host));
+		}
+
+		[Fact]
 		public void AboutPopupShowsTheVersionDotNetAndOs()
 		{
 			f.app.menuItemAbout_Click(null, EventArgs.Empty);

@@ -32,6 +32,21 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void QuerySizeFilterKeepsMaximumsAbove2GbOnTheWire()
+		{
+			// A requery for a 3 GB download, and a type-only filter with no maximum.
+			ExtensionDataQueryStuff exact = new ExtensionDataQueryStuff();
+			exact.Min = exact.Max = 3000000000L;
+			ExtensionDataQueryStuff typeOnly = new ExtensionDataQueryStuff();
+			typeOnly.MimeExpressions = "audio/.*";
+
+			ExtensionDataQueryStuff back = (ExtensionDataQueryStuff)ExtensionDataQueryStuff.Create(exact.GetRawData());
+			Assert.Equal(3000000000L, back.Max);
+			back = (ExtensionDataQueryStuff)ExtensionDataQueryStuff.Create(typeOnly.GetRawData());
+			Assert.Equal(long.MaxValue, back.Max);
+		}
+
+		[Fact]
 		public void RouteTablePatchesRebuildTheTableOnTheOtherSide()
 		{
 			RouteTable local = new RouteTable(null, RouteTable.Vs.Infinity, RouteTable.Vs.TableLength);
@@ -46,6 +61,23 @@ namespace QUANEVIK.Tests
 			Assert.True(remote.IsValid);
 			Assert.True(remote.ForwardQuery(new uint[] {RouteTable.XORWord("madonna")}, 2));
 			Assert.False(remote.ForwardQuery(new uint[] {RouteTable.XORWord("beethoven")}, 2));
+		}
+
+		[Fact]
+		public void RouteTableResetToAnotherLengthStillAnswersQueries()
+		{
+			RouteTable remote = new RouteTable(null);
+			foreach (int length in new int[] {65536, 8192})
+			{
+				RouteTable local = new RouteTable(null, RouteTable.Vs.Infinity, length);
+				local.IncorporateWord("madonna", 1);
+				RouteTable patch = local.Delta(RouteTable.GetInfiniteRouteTable(RouteTable.Vs.Infinity, length));
+				Assert.True(remote.AddRoute(new Route(new Route(RouteTable.Vs.Infinity, length).GetRawData())));
+				foreach (Route r in patch.Patches())
+					Assert.True(remote.AddRoute(new Route(r.GetRawData())));
+				Assert.True(remote.ForwardQuery(new uint[] {RouteTable.XORWord("madonna")}, 2));
+				Assert.False(remote.ForwardQuery(new uint[] {RouteTable.XORWord("beethoven")}, 2));
+			}
 		}
 	}
 }

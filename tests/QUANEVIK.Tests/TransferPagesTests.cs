@@ -363,6 +363,27 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void DeletedSharedFileIsNoLongerFoundByItsUrn()
+		{
+			Start();
+			Hashtable files = new Hashtable();
+			files["gone soon.dat"] = Random(100000, 6);
+			Share(files);
+			string urn = Urn(Path.Combine(Shared, "gone soon.dat"));
+			FileSystemTabPage page = f.app.PageFolders;
+			UiThread.Run(delegate
+			{
+				f.app.ActivePage = page;
+				page.ListDirty = true;
+				page.Populate();
+				Select(List(page), Row(List(page), "gone soon.dat"));
+				UiThread.AnswerMessageBox(DialogResult.Yes);
+				Click(page, "buttonDelete_Click");
+			});
+			Assert.Null(f.app.serventManager.fs.GetFilenameFromUrn(urn));
+		}
+
+		[Fact]
 		public void AdvancedSizeFieldsNarrowTheHitsAndFilterResultsAndCloseWork()
 		{
 			Start();
@@ -432,6 +453,25 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void SharingAnotherFileKeepsTheRecordOfAFileAlreadyShared()
+		{
+			Start();
+			Hashtable first = new Hashtable();
+			first["kept record.dat"] = Random(100000, 4);
+			Share(first);
+			string record = Path.Combine(FileSystem.TInfoPath, "kept record.dat" + Transfer.Vs.Extension);
+			Assert.True(File.Exists(record));
+			// The walker pauses 2 s after its last file; the next file then starts a new pass,
+			// which reads the records again.
+			Thread.Sleep(3000);
+
+			Hashtable second = new Hashtable();
+			second["later share.dat"] = Random(100000, 5);
+			Share(second);
+			Assert.True(File.Exists(record));
+		}
+
+		[Fact]
 		public void ClosingTheLastSearchFromItsListLeavesTheNoSearchesPage()
 		{
 			Start();
@@ -476,6 +516,29 @@ namespace QUANEVIK.Tests
 			SearchTabPage stp = Search(() => f.app.PageSearches.Search("tide", 0, long.MaxValue, "audio/*", "Audio"));
 			Answer(stp, HitFrom(items, 16998));
 			WaitForRows(stp, "tide song.mp3");
+		}
+
+		[Fact]
+		public void SearchWithARequeryTimeIsSentAgainThoughNoHitsCame()
+		{
+			Start();
+			SearchTabPage stp = Search(() => f.app.PageSearches.Search("zzzzz requery"));
+			UiThread.Run(delegate
+			{
+				try
+				{
+					stp.RequeryTime = 1;
+					// As if the query went out two minutes ago, past the requery time of one minute.
+					typeof(SearchTabPage).GetField("tcLastQuery", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(stp, Environment.TickCount - 120000);
+					for (int i = 0; i < 20; i++)
+						stp.PeriodicUpdate();
+					Assert.NotEqual(0, Field<int>(stp, "nReQueries"));
+				}
+				finally
+				{
+					stp.buttonDelete_Click(null, EventArgs.Empty);
+				}
+			});
 		}
 
 		[Fact]
@@ -567,6 +630,19 @@ namespace QUANEVIK.Tests
 				Assert.Equal("&Open", Field<Control>(dialog, "buttonOpen").Text);
 				Assert.Equal("Open &Folder", Field<Control>(dialog, "buttonOpenFolder").Text);
 				dialog.Close();
+			});
+		}
+
+		[Fact]
+		public void DownloadUrlWithTextThatIsNoUrlWarns()
+		{
+			Start();
+			UiThread.Run(delegate
+			{
+				f.app.ActivePage = f.app.PageDownloads;
+				UiThread.AnswerTextbox("tide report");
+				UiThread.AnswerMessageBox(DialogResult.OK);
+				Click(f.app.PageDownloads, "SelectUrlToDownload");
 			});
 		}
 

@@ -261,6 +261,29 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void TwoSourcesStartingAtOnceAskForDifferentRegions()
+		{
+			Uri uri = new Uri(string.Format("http://127.0.0.1:{0}/get/1/two%20sources.bin", WebserverFixture.FreePort()));
+			Hit hit = new Hit(uri, "two sources.bin", 100000);
+			// Held back: the spans are asked for here, as two connections ask before either has data.
+			hit.tcEarliestPossibleRetryAttempt = int.MaxValue;
+			Transfer t = f.client.sd.transfers.Add(hit);
+			hit = (Hit)t.HitList[0];
+			Span first = t.CreateSpan(hit, true);
+			Span second = t.CreateSpan(hit, true);
+			try
+			{
+				Assert.Equal(first.offsetRemoteStart + first.bytesDesired, second.offsetRemoteStart);
+			}
+			finally
+			{
+				first.Close();
+				second.Close();
+				t.Abort();
+			}
+		}
+
+		[Fact]
 		public void RequestPastTheUploadSlotsIsQueued()
 		{
 			int highWater = ServentWebserver.Limits.UploadHighWater;
@@ -333,6 +356,33 @@ namespace QUANEVIK.Tests
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "pushed download complete");
 			Assert.Equal(File.ReadAllBytes(f.filePushed), File.ReadAllBytes(t.localFileID.FullName));
 			Assert.True(f.serverFirewalled.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
+		}
+
+		[Fact]
+		public void BrowseLeftPendingByTheLastRunIsAbortedAtStart()
+		{
+			string cwd = Environment.CurrentDirectory;
+			string pending = Path.Combine(f.root, "restart", "Transfers", "Pending");
+			try
+			{
+				WebserverFixture.Build(Path.Combine(f.root, "restart"), "QUANEVIK test", true, null, delegate (WebserverFixture.Servents p)
+				{
+					// As the last run left it: saved in Transfers/Pending, not in the list.
+					Hit hit = new Hit(new UriBuilder("http", "127.0.0.1", 1).Uri, "listing.gp", -1);
+					hit.tcEarliestPossibleRetryAttempt = int.MaxValue;
+					Transfer t = p.sd.transfers.Add(hit);
+					t.purpose = Transfer.Purpose.BrowseHost;
+					t.Save(true);
+					p.sd.transfers.Transfers.Remove(t);
+				});
+			}
+			finally
+			{
+				Environment.CurrentDirectory = cwd;
+				typeof(TransferList).GetField("Instance_p", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, f.client.sd.transfers);
+			}
+			Assert.Single(Directory.GetFiles(pending));
+			WebserverFixture.WaitFor(() => 0 == Directory.GetFiles(pending).Length, "the browse aborted");
 		}
 
 		[Fact]
