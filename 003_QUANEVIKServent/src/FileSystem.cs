@@ -180,8 +180,8 @@ namespace QUANEVIK.Servent
       {
         if (allItem.IsDead)
           continue;
-        foreach (string urN in (IEnumerable) allItem.URNs)
-          col.Set(urN, allItem.lfid.FullName);
+        foreach (string urn in (IEnumerable) allItem.URNs)
+          col.Set(urn, allItem.lfid.FullName);
       }
       Stuff.NameValueCollectionSave(this.UrnFilenameCacheFilename, col);
     }
@@ -276,10 +276,10 @@ namespace QUANEVIK.Servent
       {
         urn
       }, Engine.Op.eq));
-      FileSystem.IItem index = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
-      if (index != null && !index.IsReady)
+      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
+      if (item != null && !item.IsReady)
         return (FileSystem.IItem) null;
-      return index;
+      return item;
     }
 
     /// <summary>
@@ -336,14 +336,14 @@ namespace QUANEVIK.Servent
       {
         index.ToString()
       }, Engine.Op.eq));
-      FileSystem.IItem index1 = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
-      if (index1 == null)
+      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
+      if (item == null)
         return this.FindByName(name, -1L);
-      if (name != null && index1.Name != name)
-        index1 = (FileSystem.IItem) null;
-      if (index1 != null && !index1.IsReady)
+      if (name != null && item.Name != name)
+        item = (FileSystem.IItem) null;
+      if (item != null && !item.IsReady)
         return (FileSystem.IItem) null;
-      return index1;
+      return item;
     }
 
     /// <summary>
@@ -353,14 +353,14 @@ namespace QUANEVIK.Servent
     public FileSystem.IItem FindByName(string name, long length)
     {
       FileSystem.IItem itemByName = (FileSystem.IItem) null;
-      foreach (FileSystem.IItem itemItem in (IEnumerable) this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Name", new string[1]
+      foreach (FileSystem.IItem item in (IEnumerable) this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Name", new string[1]
       {
         name
       }, Engine.Op.eq)))
       {
-        if (length == -1L || itemItem.Length == length)
+        if (length == -1L || item.Length == length)
         {
-          itemByName = itemItem;
+          itemByName = item;
           break;
         }
       }
@@ -405,18 +405,18 @@ namespace QUANEVIK.Servent
       {
         // Watchers are created only on Windows NT. Elsewhere, or if creation fails, a null entry
         // still marks the folder as watched, but it gets no change events.
-        FileSystemWatcher local = (FileSystemWatcher) null;
+        FileSystemWatcher watcher = (FileSystemWatcher) null;
         switch (Environment.OSVersion.Platform)
         {
           case PlatformID.Win32NT:
             try
             {
-              local = new FileSystemWatcher(path, "*.*");
-              local.IncludeSubdirectories = Recurse;
-              local.Changed += new FileSystemEventHandler(this.OnChanged);
-              local.Deleted += new FileSystemEventHandler(this.OnDelete);
-              local.Renamed += new RenamedEventHandler(this.OnRenamed);
-              local.EnableRaisingEvents = true;
+              watcher = new FileSystemWatcher(path, "*.*");
+              watcher.IncludeSubdirectories = Recurse;
+              watcher.Changed += new FileSystemEventHandler(this.OnChanged);
+              watcher.Deleted += new FileSystemEventHandler(this.OnDelete);
+              watcher.Renamed += new RenamedEventHandler(this.OnRenamed);
+              watcher.EnableRaisingEvents = true;
               break;
             }
             catch (Exception ex)
@@ -424,7 +424,7 @@ namespace QUANEVIK.Servent
               break;
             }
         }
-        this.watchedDirectories[(object) path] = (object) local;
+        this.watchedDirectories[(object) path] = (object) watcher;
         // The walker thread picks up the actual scan later, so a call returns before any file is
         // indexed.
         this.qDirs.Enqueue((object) new Stuff.Pair((object) path, (object) Recurse));
@@ -508,8 +508,8 @@ namespace QUANEVIK.Servent
           {
             lock (this.nvcUrnFilnameCache)
             {
-              foreach (string urN in (IEnumerable) i.URNs)
-                this.nvcUrnFilnameCache.Remove(urN);
+              foreach (string urn in (IEnumerable) i.URNs)
+                this.nvcUrnFilnameCache.Remove(urn);
             }
           }
           catch (Exception ex)
@@ -638,11 +638,11 @@ namespace QUANEVIK.Servent
             // Records are scanned newest index first. The hashtable remembers every record path
             // already handled, so a record is loaded at most once per thread lifetime, unless it
             // was deleted as unmatched.
-            string[] files1 = Directory.GetFiles(FileSystem.TInfoPath, string.Format("*{0}", (object) Transfer.Vs.Extension));
-            for (int index = files1.Length - 1; index >= 0; --index)
+            string[] files = Directory.GetFiles(FileSystem.TInfoPath, string.Format("*{0}", (object) Transfer.Vs.Extension));
+            for (int index = files.Length - 1; index >= 0; --index)
             {
               Thread.Sleep(20);
-              string lower = LocalFileID.PathKey(files1[index]);
+              string lower = LocalFileID.PathKey(files[index]);
               if (!hashtable.ContainsKey((object) lower))
               {
                 Stuff.HashTableAdd(hashtable, (object) lower, (object) true);
@@ -653,12 +653,12 @@ namespace QUANEVIK.Servent
                   {
                     // A record is matched to a pending item through its LocalFileID, so only files
                     // already queued by AddFile can adopt an existing record.
-                    FileSystem.IItem itemItem = (FileSystem.IItem) Stuff.HashTableFind(this.htItemsByLFID, (object) transfer.localFileID, (object) null);
-                    if (itemItem != null)
+                    FileSystem.IItem item = (FileSystem.IItem) Stuff.HashTableFind(this.htItemsByLFID, (object) transfer.localFileID, (object) null);
+                    if (item != null)
                     {
-                      itemItem.transfer = transfer;
-                      this.MapItem(itemItem);
-                      aChanges.Add((object) itemItem);
+                      item.transfer = transfer;
+                      this.MapItem(item);
+                      aChanges.Add((object) item);
                       this.WalkChangesNotification(aChanges, false);
                       this.rwl.AcquireWriterLock(-1);
                       try
@@ -695,21 +695,21 @@ namespace QUANEVIK.Servent
             // time, with a pause of Vs.MapNewFileSleep ms between items.
             while (this.htItemsByLFID.Count > 0)
             {
-              FileSystem.IItem localPath = (FileSystem.IItem) null;
+              FileSystem.IItem item = (FileSystem.IItem) null;
               this.rwl.AcquireWriterLock(-1);
               try
               {
                 try
                 {
                   // Takes any single pending entry under the writer lock. If the table was emptied
-                  // by another thread meanwhile, localPath stays null and the next line throws,
+                  // by another thread meanwhile, item stays null and the next line throws,
                   // which the outer catch logs.
                   foreach (object obj in (IEnumerable) this.htItemsByLFID.Values)
                   {
-                    localPath = (FileSystem.IItem) obj;
+                    item = (FileSystem.IItem) obj;
                     break;
                   }
-                  Stuff.HashTableRemove(this.htItemsByLFID, (object) localPath.lfid);
+                  Stuff.HashTableRemove(this.htItemsByLFID, (object) item.lfid);
                 }
                 catch (Exception ex)
                 {
@@ -719,9 +719,9 @@ namespace QUANEVIK.Servent
               {
                 this.rwl.ReleaseWriterLock();
               }
-              localPath.transfer = Transfer.CreateComplete(localPath.lfid.FullName, FileSystem.TInfoPath);
-              this.MapItem(localPath);
-              aChanges.Add((object) localPath);
+              item.transfer = Transfer.CreateComplete(item.lfid.FullName, FileSystem.TInfoPath);
+              this.MapItem(item);
+              aChanges.Add((object) item);
               // Force is true after the last pending item, so the final batch is always announced.
               this.WalkChangesNotification(aChanges, this.htItemsByLFID.Count == 0);
               Thread.Sleep(FileSystem.Vs.MapNewFileSleep);
@@ -837,8 +837,8 @@ namespace QUANEVIK.Servent
         Stuff.HashTableAdd(this.htIdObjectMap, (object) i.ID, (object) i);
         lock (this.nvcUrnFilnameCache)
         {
-          foreach (string urN in (IEnumerable) i.URNs)
-            this.nvcUrnFilnameCache.Set(urN, i.lfid.FullName);
+          foreach (string urn in (IEnumerable) i.URNs)
+            this.nvcUrnFilnameCache.Set(urn, i.lfid.FullName);
         }
       }
       catch (Exception ex)
@@ -872,15 +872,15 @@ namespace QUANEVIK.Servent
         DebugMessages.WriteException(ex);
       }
       ArrayList al = (ArrayList) null;
-      foreach (FileSystem.IItem itemItem in arrayList)
+      foreach (FileSystem.IItem item in arrayList)
       {
-        if (!itemItem.IsReady)
+        if (!item.IsReady)
         {
-          Stuff.ArrayListAdd(ref al, (object) itemItem);
+          Stuff.ArrayListAdd(ref al, (object) item);
           ++this.RemovedNotReady;
         }
         else
-          ++itemItem.Hits;
+          ++item.Hits;
       }
       Stuff.RemoveItems((IList) arrayList, (ICollection) al);
       // Listeners hear about each query's hits, even an empty list, which FireContentsChangedEvent
@@ -1259,7 +1259,7 @@ namespace QUANEVIK.Servent
 
       public virtual void MapFile(Engine MBE)
       {
-        string ext = this.Name.ToLower();
+        string nameLower = this.Name.ToLower();
         if (this is FileSystem.ItemLocal)
           this.SetFieldAndMap("M.Internal.FilePath", (object) ((FileSystem.ItemLocal) this).lfid.FullName, MBE);
         this.SetFieldAndMap("FileInfo.Date Modified", (object) this.lfid.CreationTime, MBE);
@@ -1267,13 +1267,13 @@ namespace QUANEVIK.Servent
         // The mask 6 tests the Hidden and System attribute bits, so either one counts as hidden.
         this.SetFieldAndMap("FileInfo.Hidden", (object) (0L != (long)(6 & (int) this.fi.Attributes)), MBE);
         this.SetFieldAndMap("FileInfo.Index", (object) this.FileIndex, MBE);
-        this.SetFieldAndMap("FileInfo.Extension", (object) Path.GetExtension(ext), MBE);
-        this.SetFieldAndMap("FileInfo.Mime", (object) ContentTypeStuff.ContentTypeFromFileName(ext), MBE);
+        this.SetFieldAndMap("FileInfo.Extension", (object) Path.GetExtension(nameLower), MBE);
+        this.SetFieldAndMap("FileInfo.Mime", (object) ContentTypeStuff.ContentTypeFromFileName(nameLower), MBE);
         this.SetFieldAndMap("FileInfo.Size", (object) this.Length, MBE);
         // Filename words come from the lowercased base name. Substrings of at least
         // Vs.MinSubstring characters are added for partial-word search, and duplicates are
         // removed.
-        ArrayList col = new ArrayList((ICollection) Stuff.TokenizeString(Path.GetFileNameWithoutExtension(ext)));
+        ArrayList col = new ArrayList((ICollection) Stuff.TokenizeString(Path.GetFileNameWithoutExtension(nameLower)));
         ArrayList arrayList = new ArrayList((ICollection) col);
         foreach (string theString in col)
           arrayList.AddRange(Stuff.SubStrings(theString, FileSystem.Vs.MinSubstring));
