@@ -16,14 +16,14 @@ namespace QUANEVIK.Servent
 {
   public class FileSystem : IFieldApplicatorListGetter
   {
-    private static string TInfoPath_p = (string) null;
+    private static string TInfoPath_p = null;
     protected ReaderWriterLock rwl = new ReaderWriterLock();
     private int NumSharedFiles_p = 0;
     private long NumSharedBytes_p = 0;
     protected readonly Engine MBE;
     protected readonly ExtensionFilter efIndexed;
-    private string PathPartials_p = (string) null;
-    private string PathComplete_p = (string) null;
+    private string PathPartials_p = null;
+    private string PathComplete_p = null;
     private Hashtable htItemsByLFID = new Hashtable();
     private Queue qDirs = new Queue();
     private Hashtable watchedDirectories = new Hashtable();
@@ -49,7 +49,7 @@ namespace QUANEVIK.Servent
     static FileSystem()
     {
       FileSystem.emptyItemList = new FileSystem.IItem[0];
-      FileSystem.TInfoPath = string.Format("{0}{1}Transfers{1}Complete", (object) Environment.CurrentDirectory, (object) Path.DirectorySeparatorChar);
+      FileSystem.TInfoPath = string.Format("{0}{1}Transfers{1}Complete", Environment.CurrentDirectory, Path.DirectorySeparatorChar);
     }
 
     public static string TInfoPath
@@ -84,7 +84,7 @@ namespace QUANEVIK.Servent
     {
       get
       {
-        return (string[]) new ArrayList((ICollection) this.watchedDirectories.Keys).ToArray(typeof (string));
+        return (string[]) new ArrayList(this.watchedDirectories.Keys).ToArray(typeof (string));
       }
     }
 
@@ -106,8 +106,8 @@ namespace QUANEVIK.Servent
 
     public void FireContentsChangedEvent()
     {
-      Stuff.InvokeEvent(this.itemsChangedHandler, (object) this, (EventArgs) null, false);
-      this.contentsChangedEvent.NotifySimpleEvent((object) this, (object) null);
+      Stuff.InvokeEvent(this.itemsChangedHandler, this, null, false);
+      this.contentsChangedEvent.NotifySimpleEvent(this, null);
     }
 
     /// <summary>
@@ -117,8 +117,8 @@ namespace QUANEVIK.Servent
     {
       if (changes.Count <= 0)
         return;
-      Stuff.InvokeEvent(this.itemsChangedHandler, (object) this, (EventArgs) null, false);
-      this.contentsChangedEvent.NotifySimpleEvent((object) this, (object) changes);
+      Stuff.InvokeEvent(this.itemsChangedHandler, this, null, false);
+      this.contentsChangedEvent.NotifySimpleEvent(this, changes);
     }
 
     public string PathPartials
@@ -151,7 +151,7 @@ namespace QUANEVIK.Servent
       this.nvcUrnFilnameCache = Stuff.NameValueCollectionLoad(this.UrnFilenameCacheFilename);
       this.htIdObjectMap = new Hashtable();
       this.tcWalkFireLast = Environment.TickCount;
-      this.CurrentRouteTable_p = (RouteTable) null;
+      this.CurrentRouteTable_p = null;
       this.mCRT = new DbgMutex();
       this.CurrentRouteTableStale = false;
       this.CurrentRouteTableTicks = 0;
@@ -159,7 +159,7 @@ namespace QUANEVIK.Servent
       this.emptyMatchList = new FileSystem.IItem[0];
       this.MBE = MBE;
       this.efIndexed = new ExtensionFilter();
-      this.efIndexed.AddRange((ICollection) FileSystem.Vs.IndexedExtensions.Split(new char[1]
+      this.efIndexed.AddRange(FileSystem.Vs.IndexedExtensions.Split(new char[1]
       {
         ';'
       }));
@@ -176,11 +176,11 @@ namespace QUANEVIK.Servent
       if (this.LeftToBeIndexed != 0)
         return;
       NameValueCollection col = new NameValueCollection();
-      foreach (FileSystem.IItem allItem in (IEnumerable) this.AllItems)
+      foreach (FileSystem.IItem allItem in this.AllItems)
       {
         if (allItem.IsDead)
           continue;
-        foreach (string urn in (IEnumerable) allItem.URNs)
+        foreach (string urn in allItem.URNs)
           col.Set(urn, allItem.lfid.FullName);
       }
       Stuff.NameValueCollectionSave(this.UrnFilenameCacheFilename, col);
@@ -222,7 +222,7 @@ namespace QUANEVIK.Servent
           Filename = SaveFolderSpecific;
           break;
         default:
-          throw new ArgumentException(string.Format("Can not understand save location {0}", (object) saveLocation), "saveLocation");
+          throw new ArgumentException(string.Format("Can not understand save location {0}", saveLocation), "saveLocation");
       }
       Directory.CreateDirectory(Stuff.GetDirectoryName(Filename));
       if (File.Exists(Filename) && 0L == new FileInfo(Filename).Length)
@@ -237,14 +237,14 @@ namespace QUANEVIK.Servent
 
     public string PlaceSharedFileInCorrectFolder(string TempFilepath, string Filename)
     {
-      return this.PlaceSharedFileInCorrectFolder(TempFilepath, Filename, Transfer.SaveLocation.Default, (string) null);
+      return this.PlaceSharedFileInCorrectFolder(TempFilepath, Filename, Transfer.SaveLocation.Default, null);
     }
 
     public ICollection AllItems
     {
       get
       {
-        return (ICollection) new ArrayList((ICollection) this.htIdObjectMap.Values);
+        return new ArrayList(this.htIdObjectMap.Values);
       }
     }
 
@@ -266,7 +266,7 @@ namespace QUANEVIK.Servent
     {
       get
       {
-        return (IFieldApplicator[]) new ArrayList((ICollection) this.htIdObjectMap.Values).ToArray(typeof (IFieldApplicator));
+        return (IFieldApplicator[]) new ArrayList(this.htIdObjectMap.Values).ToArray(typeof (IFieldApplicator));
       }
     }
 
@@ -276,9 +276,9 @@ namespace QUANEVIK.Servent
       {
         urn
       }, Engine.Op.eq));
-      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
+      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem(arrayList);
       if (item != null && !item.IsReady)
-        return (FileSystem.IItem) null;
+        return null;
       return item;
     }
 
@@ -306,11 +306,11 @@ namespace QUANEVIK.Servent
     public string[] Urns2Filenames(ICollection urns)
     {
       ArrayList arrayList = new ArrayList();
-      foreach (string urn in (IEnumerable) urns)
+      foreach (string urn in urns)
       {
         string filenameFromUrn = this.GetFilenameFromUrn(urn);
         if (Stuff.StringHasData(filenameFromUrn))
-          arrayList.Add((object) filenameFromUrn);
+          arrayList.Add(filenameFromUrn);
       }
       return (string[]) arrayList.ToArray(typeof (string));
     }
@@ -318,7 +318,7 @@ namespace QUANEVIK.Servent
     protected ArrayList IDCollectionToItemCollection(ICollection colIDs)
     {
       ArrayList arrayList = new ArrayList();
-      foreach (object colID in (IEnumerable) colIDs)
+      foreach (object colID in colIDs)
       {
         if (this.htIdObjectMap.Contains(colID))
           arrayList.Add(this.htIdObjectMap[colID]);
@@ -336,13 +336,13 @@ namespace QUANEVIK.Servent
       {
         index.ToString()
       }, Engine.Op.eq));
-      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem((ICollection) arrayList);
+      FileSystem.IItem item = arrayList.Count <= 0 ? (FileSystem.IItem) null : (FileSystem.IItem) Stuff.GetAnyItem(arrayList);
       if (item == null)
         return this.FindByName(name, -1L);
       if (name != null && item.Name != name)
-        item = (FileSystem.IItem) null;
+        item = null;
       if (item != null && !item.IsReady)
-        return (FileSystem.IItem) null;
+        return null;
       return item;
     }
 
@@ -352,8 +352,8 @@ namespace QUANEVIK.Servent
     /// </summary>
     public FileSystem.IItem FindByName(string name, long length)
     {
-      FileSystem.IItem itemByName = (FileSystem.IItem) null;
-      foreach (FileSystem.IItem item in (IEnumerable) this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Name", new string[1]
+      FileSystem.IItem itemByName = null;
+      foreach (FileSystem.IItem item in this.IDCollectionToItemCollection(this.MBE.Select("FileInfo.Name", new string[1]
       {
         name
       }, Engine.Op.eq)))
@@ -365,7 +365,7 @@ namespace QUANEVIK.Servent
         }
       }
       if (itemByName != null && !itemByName.IsReady)
-        return (FileSystem.IItem) null;
+        return null;
       return itemByName;
     }
 
@@ -387,7 +387,7 @@ namespace QUANEVIK.Servent
       {
         if (i.Length <= 0L)
           return;
-        Stuff.HashTableAdd(this.htItemsByLFID, (object) i.lfid, (object) i);
+        Stuff.HashTableAdd(this.htItemsByLFID, i.lfid, i);
       }
       catch (Exception ex)
       {
@@ -405,7 +405,7 @@ namespace QUANEVIK.Servent
       {
         // Watchers are created only on Windows NT. Elsewhere, or if creation fails, a null entry
         // still marks the folder as watched, but it gets no change events.
-        FileSystemWatcher watcher = (FileSystemWatcher) null;
+        FileSystemWatcher watcher = null;
         switch (Environment.OSVersion.Platform)
         {
           case PlatformID.Win32NT:
@@ -424,10 +424,10 @@ namespace QUANEVIK.Servent
               break;
             }
         }
-        this.watchedDirectories[(object) path] = (object) watcher;
+        this.watchedDirectories[path] = watcher;
         // The walker thread picks up the actual scan later, so a call returns before any file is
         // indexed.
-        this.qDirs.Enqueue((object) new Stuff.Pair((object) path, (object) Recurse));
+        this.qDirs.Enqueue(new Stuff.Pair(path, Recurse));
       }
       catch (Exception ex)
       {
@@ -508,7 +508,7 @@ namespace QUANEVIK.Servent
           {
             lock (this.nvcUrnFilnameCache)
             {
-              foreach (string urn in (IEnumerable) i.URNs)
+              foreach (string urn in i.URNs)
                 this.nvcUrnFilnameCache.Remove(urn);
             }
           }
@@ -534,7 +534,7 @@ namespace QUANEVIK.Servent
       bool flag = true;
       try
       {
-        flag = i.lfid.Equals((object) new LocalFileID(i.lfid.FullName));
+        flag = i.lfid.Equals(new LocalFileID(i.lfid.FullName));
       }
       catch (Exception ex)
       {
@@ -548,7 +548,7 @@ namespace QUANEVIK.Servent
         try
         {
           bool inWatchedFolder = false;
-          foreach (string path in (IEnumerable) this.watchedDirectories.Keys)
+          foreach (string path in this.watchedDirectories.Keys)
           {
             if (Stuff.IsFileInFolderPath(path, i.lfid.FullName))
             {
@@ -583,17 +583,17 @@ namespace QUANEVIK.Servent
       {
         try
         {
-          foreach (string path in (IEnumerable) paths)
+          foreach (string path in paths)
           {
-            if (this.watchedDirectories.ContainsKey((object) path))
+            if (this.watchedDirectories.ContainsKey(path))
             {
-              FileSystemWatcher fileSystemWatcher = (FileSystemWatcher) this.watchedDirectories[(object) path];
+              FileSystemWatcher fileSystemWatcher = (FileSystemWatcher) this.watchedDirectories[path];
               if (fileSystemWatcher != null)
                 fileSystemWatcher.EnableRaisingEvents = false;
-              this.watchedDirectories.Remove((object) path);
+              this.watchedDirectories.Remove(path);
             }
           }
-          foreach (FileSystem.IItem allItem in (IEnumerable) this.AllItems)
+          foreach (FileSystem.IItem allItem in this.AllItems)
             num += this.IsStillShared(allItem) ? 0 : 1;
         }
         catch (Exception ex)
@@ -638,14 +638,14 @@ namespace QUANEVIK.Servent
             // Records are scanned newest index first. The hashtable remembers every record path
             // already handled, so a record is loaded at most once per thread lifetime, unless it
             // was deleted as unmatched.
-            string[] files = Directory.GetFiles(FileSystem.TInfoPath, string.Format("*{0}", (object) Transfer.Vs.Extension));
+            string[] files = Directory.GetFiles(FileSystem.TInfoPath, string.Format("*{0}", Transfer.Vs.Extension));
             for (int index = files.Length - 1; index >= 0; --index)
             {
               Thread.Sleep(20);
               string lower = LocalFileID.PathKey(files[index]);
-              if (!hashtable.ContainsKey((object) lower))
+              if (!hashtable.ContainsKey(lower))
               {
-                Stuff.HashTableAdd(hashtable, (object) lower, (object) true);
+                Stuff.HashTableAdd(hashtable, lower, true);
                 Transfer transfer = Transfer.Load(lower);
                 if (transfer != null)
                 {
@@ -653,31 +653,31 @@ namespace QUANEVIK.Servent
                   {
                     // A record is matched to a pending item through its LocalFileID, so only files
                     // already queued by AddFile can adopt an existing record.
-                    FileSystem.IItem item = (FileSystem.IItem) Stuff.HashTableFind(this.htItemsByLFID, (object) transfer.localFileID, (object) null);
+                    FileSystem.IItem item = (FileSystem.IItem) Stuff.HashTableFind(this.htItemsByLFID, transfer.localFileID, null);
                     if (item != null)
                     {
                       item.transfer = transfer;
                       this.MapItem(item);
-                      aChanges.Add((object) item);
+                      aChanges.Add(item);
                       this.WalkChangesNotification(aChanges, false);
                       this.rwl.AcquireWriterLock(-1);
                       try
                       {
                         // The item is removed from the pending table only after MapItem, so
                         // LeftToBeIndexed stays non-zero while mapping runs.
-                        Stuff.HashTableRemove(this.htItemsByLFID, (object) transfer.localFileID);
+                        Stuff.HashTableRemove(this.htItemsByLFID, transfer.localFileID);
                       }
                       finally
                       {
                         this.rwl.ReleaseWriterLock();
                       }
                     }
-                    else if (!this.htIdObjectMap.Contains((object) transfer.localFileID.ID))
+                    else if (!this.htIdObjectMap.Contains(transfer.localFileID.ID))
                     {
                       // A record whose file is neither pending nor indexed is deleted from disk and
                       // forgotten, so a later pass can see a new record under the same name.
-                      DebugMessages.WriteBlock("BAD LFID", (object) transfer.localFileID);
-                      Stuff.HashTableRemove(hashtable, (object) lower);
+                      DebugMessages.WriteBlock("BAD LFID", transfer.localFileID);
+                      Stuff.HashTableRemove(hashtable, lower);
                       File.Delete(lower);
                     }
                   }
@@ -689,13 +689,13 @@ namespace QUANEVIK.Servent
               }
             }
             this.CurrentRouteTableReset(false);
-            this.FireContentsChangedEvent((ICollection) aChanges);
+            this.FireContentsChangedEvent(aChanges);
             aChanges.Clear();
             // Items that had no saved record get a freshly built complete transfer, one item at a
             // time, with a pause of Vs.MapNewFileSleep ms between items.
             while (this.htItemsByLFID.Count > 0)
             {
-              FileSystem.IItem item = (FileSystem.IItem) null;
+              FileSystem.IItem item = null;
               this.rwl.AcquireWriterLock(-1);
               try
               {
@@ -704,12 +704,12 @@ namespace QUANEVIK.Servent
                   // Takes any single pending entry under the writer lock. If the table was emptied
                   // by another thread meanwhile, item stays null and the next line throws,
                   // which the outer catch logs.
-                  foreach (object obj in (IEnumerable) this.htItemsByLFID.Values)
+                  foreach (object obj in this.htItemsByLFID.Values)
                   {
                     item = (FileSystem.IItem) obj;
                     break;
                   }
-                  Stuff.HashTableRemove(this.htItemsByLFID, (object) item.lfid);
+                  Stuff.HashTableRemove(this.htItemsByLFID, item.lfid);
                 }
                 catch (Exception ex)
                 {
@@ -721,7 +721,7 @@ namespace QUANEVIK.Servent
               }
               item.transfer = Transfer.CreateComplete(item.lfid.FullName, FileSystem.TInfoPath);
               this.MapItem(item);
-              aChanges.Add((object) item);
+              aChanges.Add(item);
               // Force is true after the last pending item, so the final batch is always announced.
               this.WalkChangesNotification(aChanges, this.htItemsByLFID.Count == 0);
               Thread.Sleep(FileSystem.Vs.MapNewFileSleep);
@@ -753,10 +753,10 @@ namespace QUANEVIK.Servent
       {
         this.tcWalkFireLast = Environment.TickCount;
         this.CurrentRouteTableReset(false);
-        this.FireContentsChangedEvent((ICollection) aChanges);
+        this.FireContentsChangedEvent(aChanges);
         aChanges.Clear();
         if (this.htItemsByLFID.Count == 0)
-          DebugMessages.WriteBlock("FileSystem MapFileName", (object) this);
+          DebugMessages.WriteBlock("FileSystem MapFileName", this);
         Thread.Sleep(2000);
       }
     }
@@ -768,7 +768,7 @@ namespace QUANEVIK.Servent
     protected void CurrentRouteTableReset(bool Force)
     {
       if (Force)
-        this.CurrentRouteTable_p = (RouteTable) null;
+        this.CurrentRouteTable_p = null;
       else
         this.CurrentRouteTableStale = true;
     }
@@ -784,7 +784,7 @@ namespace QUANEVIK.Servent
         {
           // A zero-timeout wait means only one caller rebuilds. Other callers return the old
           // table, which can be null before the first build.
-          if (((WaitHandle) this.mCRT).WaitOne(0, false))
+          if (this.mCRT.WaitOne(0, false))
           {
             this.rwl.AcquireReaderLock(-1);
             try
@@ -792,7 +792,7 @@ namespace QUANEVIK.Servent
               routeTable = new RouteTable(new JBT.Stats(), RouteTable.Vs.Infinity, RouteTable.Vs.TableLength);
               // The table is filled from every indexed filename word, including the substrings
               // added in MapFile.
-              foreach (string word in (IEnumerable) this.MBE.GetKeys("M.Gen.FilenameWord"))
+              foreach (string word in this.MBE.GetKeys("M.Gen.FilenameWord"))
                 routeTable.IncorporateWord(word, 0);
               routeTable.IsValid = true;
               this.CurrentRouteTable_p = routeTable;
@@ -834,10 +834,10 @@ namespace QUANEVIK.Servent
         i.IsIndexed = true;
         // The item becomes searchable through htIdObjectMap only after MapMeta succeeds. Lookups
         // go through this map, so failed items never match.
-        Stuff.HashTableAdd(this.htIdObjectMap, (object) i.ID, (object) i);
+        Stuff.HashTableAdd(this.htIdObjectMap, i.ID, i);
         lock (this.nvcUrnFilnameCache)
         {
-          foreach (string urn in (IEnumerable) i.URNs)
+          foreach (string urn in i.URNs)
             this.nvcUrnFilnameCache.Set(urn, i.lfid.FullName);
         }
       }
@@ -859,11 +859,11 @@ namespace QUANEVIK.Servent
       {
         if (q == null)
         {
-          arrayList = new ArrayList((ICollection) this.AllItems);
+          arrayList = new ArrayList(this.AllItems);
         }
         else
         {
-          arrayList = this.IDCollectionToItemCollection(this.MBE.Select((XmlNode) q.XmlQueryDoc.DocumentElement));
+          arrayList = this.IDCollectionToItemCollection(this.MBE.Select(q.XmlQueryDoc.DocumentElement));
           arrayList = this.MatchExtensions(arrayList, q.Extensions);
         }
       }
@@ -871,21 +871,21 @@ namespace QUANEVIK.Servent
       {
         DebugMessages.WriteException(ex);
       }
-      ArrayList al = (ArrayList) null;
+      ArrayList al = null;
       foreach (FileSystem.IItem item in arrayList)
       {
         if (!item.IsReady)
         {
-          Stuff.ArrayListAdd(ref al, (object) item);
+          Stuff.ArrayListAdd(ref al, item);
           ++this.RemovedNotReady;
         }
         else
           ++item.Hits;
       }
-      Stuff.RemoveItems((IList) arrayList, (ICollection) al);
+      Stuff.RemoveItems(arrayList, al);
       // Listeners hear about each query's hits, even an empty list, which FireContentsChangedEvent
       // ignores.
-      this.FireContentsChangedEvent((ICollection) arrayList);
+      this.FireContentsChangedEvent(arrayList);
       if (arrayList.Count != 0)
         return (FileSystem.IItem[]) arrayList.ToArray(typeof (FileSystem.IItem));
       return this.emptyMatchList;
@@ -895,8 +895,8 @@ namespace QUANEVIK.Servent
     {
       if (aHits != null && aHits.Count > 0 && Extensions.Count > 0)
       {
-        ArrayList aList = (ArrayList) null;
-        foreach (IExtension extension in (IEnumerable) Extensions)
+        ArrayList aList = null;
+        foreach (IExtension extension in Extensions)
         {
           // Only extensions with bit 1 set in their flags act as filters. Items their filter
           // rejects are removed from aHits in place.
@@ -908,11 +908,11 @@ namespace QUANEVIK.Servent
             foreach (FileSystem.IItem i in aHits)
             {
               if (!iitemFilter.Match(i))
-                aList.Add((object) i);
+                aList.Add(i);
             }
             if (aList.Count > 0)
             {
-              Stuff.RemoveItems((IList) aHits, (ICollection) aList);
+              Stuff.RemoveItems(aHits, aList);
               aList.Clear();
             }
           }
@@ -924,10 +924,10 @@ namespace QUANEVIK.Servent
     public override string ToString()
     {
       StringBuilder stringBuilder = new StringBuilder();
-      stringBuilder.AppendFormat("<FileSystem qItems=\"{0}\" qDirs=\"{1}\">\n", (object) this.htItemsByLFID.Count, (object) this.qDirs.Count);
+      stringBuilder.AppendFormat("<FileSystem qItems=\"{0}\" qDirs=\"{1}\">\n", this.htItemsByLFID.Count, this.qDirs.Count);
       stringBuilder.Append("\t<WatchedDirs>\n");
-      foreach (string dir in (IEnumerable) this.watchedDirectories.Keys)
-        stringBuilder.AppendFormat("\t\t<dir name=\"{0}\"/>\n", (object) dir);
+      foreach (string dir in this.watchedDirectories.Keys)
+        stringBuilder.AppendFormat("\t\t<dir name=\"{0}\"/>\n", dir);
       stringBuilder.Append("\t</WatchedDirs>\n");
       stringBuilder.Append("\t<Indicees>\n");
       stringBuilder.Append("\t</Indicees>\n");
@@ -962,7 +962,7 @@ namespace QUANEVIK.Servent
 
       public Stream GetStream(long offset)
       {
-        Stream stream = (Stream) this.fi.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
+        Stream stream = this.fi.Open(FileMode.Open, FileAccess.Read, FileShare.Read);
         stream.Seek(offset, SeekOrigin.Begin);
         return stream;
       }
@@ -984,7 +984,7 @@ namespace QUANEVIK.Servent
         {
           // Only a hash covering the whole file counts: offset 0 and length equal to the file's
           // current length.
-          foreach (ContentDistributionInformation.Hash hash in (IEnumerable) this.transfer.HashesComplete)
+          foreach (ContentDistributionInformation.Hash hash in this.transfer.HashesComplete)
           {
             if (0L == hash.Offset && this.Length == hash.Length)
             {
@@ -995,9 +995,9 @@ namespace QUANEVIK.Servent
           // The loop runs at most twice. The first miss rehashes and saves the transfer, and the
           // second miss gives up with null.
           if (num++ > 0)
-            return (ContentDistributionInformation.Hash) null;
-          DebugMessages.WriteLine(string.Format("Problem (HASH) File : {0}", (object) this.fi.FullName));
-          DebugMessages.WriteLine(string.Format("Problem (HASH) tinfo : {0}", (object) this.transfer.TransferFileNamePath));
+            return null;
+          DebugMessages.WriteLine(string.Format("Problem (HASH) File : {0}", this.fi.FullName));
+          DebugMessages.WriteLine(string.Format("Problem (HASH) tinfo : {0}", this.transfer.TransferFileNamePath));
           // Refresh rereads the FileInfo before hashing, so the Length compared above matches the
           // file on disk after the rehash.
           this.Refresh();
@@ -1043,20 +1043,20 @@ namespace QUANEVIK.Servent
 
       public void SetFieldAndMap(string FieldName, object Val, Engine MBE, object MapVal)
       {
-        Stuff.HashTableSet(this.htFields, (object) FieldName, Val);
+        Stuff.HashTableSet(this.htFields, FieldName, Val);
         // DateTime values are stored on the item but never sent to the engine, so the date fields
         // are not searchable.
         if (MapVal is DateTime || MBE == null)
           return;
-        MBE.Add(FieldName, MapVal, (object) this.ID);
+        MBE.Add(FieldName, MapVal, this.ID);
       }
 
       public bool FieldGet(string FieldName, out object Val)
       {
-        Val = (object) null;
-        if (!this.htFields.Contains((object) FieldName))
+        Val = null;
+        if (!this.htFields.Contains(FieldName))
           return false;
-        Val = this.htFields[(object) FieldName];
+        Val = this.htFields[FieldName];
         return true;
       }
 
@@ -1064,13 +1064,13 @@ namespace QUANEVIK.Servent
       {
         get
         {
-          return (string[]) new ArrayList((ICollection) this.htFields.Keys).ToArray(typeof (string));
+          return (string[]) new ArrayList(this.htFields.Keys).ToArray(typeof (string));
         }
       }
 
       public void FieldSet(string FieldName, object Val)
       {
-        Stuff.HashTableSet(this.htFields, (object) FieldName, Val);
+        Stuff.HashTableSet(this.htFields, FieldName, Val);
         // Unlike SetFieldAndMap, this also writes into the transfer, so it throws when transfer is
         // null.
         this.transfer.FieldSet(FieldName, Val);
@@ -1096,7 +1096,7 @@ namespace QUANEVIK.Servent
       public ItemBase(FileSystem fs, string fullfilename)
       {
         this.htFields = new Hashtable();
-        this.transfer_p = (Transfer) null;
+        this.transfer_p = null;
         this.IsDead_p = false;
         this.IsError_p = false;
         this.IsIndexed_p = false;
@@ -1236,9 +1236,9 @@ namespace QUANEVIK.Servent
         {
           ContentDistributionInformation.Hash hash = this.GetHash();
           if (hash != null)
-            return (IList) new string[1]
+            return new string[1]
             {
-              string.Format("urn:{0}:{1}", (object) hash.Type, (object) Base32.Encode(hash.Data))
+              string.Format("urn:{0}:{1}", hash.Type, Base32.Encode(hash.Data))
             };
           return Stuff.Ks.listEmpty;
         }
@@ -1248,38 +1248,38 @@ namespace QUANEVIK.Servent
       {
         get
         {
-          return (Uri) null;
+          return null;
         }
       }
 
       public virtual ContentDistributionInformation.Hash GetHash()
       {
-        return (ContentDistributionInformation.Hash) null;
+        return null;
       }
 
       public virtual void MapFile(Engine MBE)
       {
         string nameLower = this.Name.ToLower();
         if (this is FileSystem.ItemLocal)
-          this.SetFieldAndMap("M.Internal.FilePath", (object) ((FileSystem.ItemLocal) this).lfid.FullName, MBE);
-        this.SetFieldAndMap("FileInfo.Date Modified", (object) this.lfid.CreationTime, MBE);
-        this.SetFieldAndMap("FileInfo.Last Modified", (object) this.lfid.LastModified, MBE);
+          this.SetFieldAndMap("M.Internal.FilePath", ((FileSystem.ItemLocal) this).lfid.FullName, MBE);
+        this.SetFieldAndMap("FileInfo.Date Modified", this.lfid.CreationTime, MBE);
+        this.SetFieldAndMap("FileInfo.Last Modified", this.lfid.LastModified, MBE);
         // The mask 6 tests the Hidden and System attribute bits, so either one counts as hidden.
-        this.SetFieldAndMap("FileInfo.Hidden", (object) (0L != (long)(6 & (int) this.fi.Attributes)), MBE);
-        this.SetFieldAndMap("FileInfo.Index", (object) this.FileIndex, MBE);
-        this.SetFieldAndMap("FileInfo.Extension", (object) Path.GetExtension(nameLower), MBE);
-        this.SetFieldAndMap("FileInfo.Mime", (object) ContentTypeStuff.ContentTypeFromFileName(nameLower), MBE);
-        this.SetFieldAndMap("FileInfo.Size", (object) this.Length, MBE);
+        this.SetFieldAndMap("FileInfo.Hidden", (0L != (long)(6 & (int) this.fi.Attributes)), MBE);
+        this.SetFieldAndMap("FileInfo.Index", this.FileIndex, MBE);
+        this.SetFieldAndMap("FileInfo.Extension", Path.GetExtension(nameLower), MBE);
+        this.SetFieldAndMap("FileInfo.Mime", ContentTypeStuff.ContentTypeFromFileName(nameLower), MBE);
+        this.SetFieldAndMap("FileInfo.Size", this.Length, MBE);
         // Filename words come from the lowercased base name. Substrings of at least
         // Vs.MinSubstring characters are added for partial-word search, and duplicates are
         // removed.
-        ArrayList col = new ArrayList((ICollection) Stuff.TokenizeString(Path.GetFileNameWithoutExtension(nameLower)));
-        ArrayList arrayList = new ArrayList((ICollection) col);
+        ArrayList col = new ArrayList(Stuff.TokenizeString(Path.GetFileNameWithoutExtension(nameLower)));
+        ArrayList arrayList = new ArrayList(col);
         foreach (string theString in col)
           arrayList.AddRange(Stuff.SubStrings(theString, FileSystem.Vs.MinSubstring));
-        ArrayList collection = Stuff.Uniqueify((ICollection) arrayList);
-        MBE.Add("M.Gen.FilenameWordFull", (string[]) col.ToArray(typeof (string)), (object) this.ID);
-        MBE.Add("M.Gen.FilenameWord", (string[]) collection.ToArray(typeof (string)), (object) this.ID);
+        ArrayList collection = Stuff.Uniqueify(arrayList);
+        MBE.Add("M.Gen.FilenameWordFull", (string[]) col.ToArray(typeof (string)), this.ID);
+        MBE.Add("M.Gen.FilenameWord", (string[]) collection.ToArray(typeof (string)), this.ID);
       }
 
       protected void MapValueInfo(Engine MBE, MetaDataExtractor.ValueInfo vi)
@@ -1291,20 +1291,20 @@ namespace QUANEVIK.Servent
             lower = lower.ToLower();
           if (vi.SplitWords)
           {
-            ArrayList arrayList = new ArrayList((ICollection) Stuff.TokenizeString(lower));
+            ArrayList arrayList = new ArrayList(Stuff.TokenizeString(lower));
             if (vi.MinSubstring > 0)
             {
-              ArrayList collection = new ArrayList((ICollection) arrayList);
+              ArrayList collection = new ArrayList(arrayList);
               foreach (string theString in arrayList)
                 collection.AddRange(Stuff.SubStrings(theString, vi.MinSubstring));
-              ArrayList arrayList2 = Stuff.Uniqueify((ICollection) collection);
-              MBE.Add(vi.Name, (string[]) arrayList2.ToArray(typeof (string)), (object) this.ID);
+              ArrayList arrayList2 = Stuff.Uniqueify(collection);
+              MBE.Add(vi.Name, (string[]) arrayList2.ToArray(typeof (string)), this.ID);
             }
             else
-              MBE.Add(vi.Name, (string[]) arrayList.ToArray(typeof (string)), (object) this.ID);
+              MBE.Add(vi.Name, (string[]) arrayList.ToArray(typeof (string)), this.ID);
           }
           else
-            this.SetFieldAndMap(vi.Name, (object) lower, MBE);
+            this.SetFieldAndMap(vi.Name, lower, MBE);
         }
         else
           this.SetFieldAndMap(vi.Name, vi.Value, MBE);
@@ -1336,39 +1336,39 @@ namespace QUANEVIK.Servent
           DebugMessages.WriteException(ex);
         }
         // The URN field is set even if metadata extraction threw, so URN lookup still works.
-        this.SetFieldAndMap("FileInfo.URN", (object) transfer.URN.Persist(), MBE);
+        this.SetFieldAndMap("FileInfo.URN", transfer.URN.Persist(), MBE);
       }
 
       public override string ToString()
       {
         StringBuilder stringBuilder = new StringBuilder();
-        stringBuilder.AppendFormat("<{0} name=\"{1}\" length=\"{2}\" IsDead=\"{3}\" IsIndexed=\"{4}\" IsError=\"{5}\" IsReady=\"{6}\">\n", (object) this.GetType().Name, (object) this.Name, (object) this.Length, (object) this.IsDead, (object) this.IsIndexed, (object) this.IsError, (object) this.IsReady);
+        stringBuilder.AppendFormat("<{0} name=\"{1}\" length=\"{2}\" IsDead=\"{3}\" IsIndexed=\"{4}\" IsError=\"{5}\" IsReady=\"{6}\">\n", this.GetType().Name, this.Name, this.Length, this.IsDead, this.IsIndexed, this.IsError, this.IsReady);
         Transfer transfer = this.transfer;
         if (transfer != null)
         {
           MemoryStream memoryStream = new MemoryStream();
-          transfer.Save((Stream) memoryStream);
-          string Xml = Raw.Buf2String(Stuff.Stream2Buf((Stream) memoryStream));
+          transfer.Save(memoryStream);
+          string Xml = Raw.Buf2String(Stuff.Stream2Buf(memoryStream));
           memoryStream.Close();
           string str = Stuff.XMLKillJunk(Xml);
-          stringBuilder.Append(Format.Indent((object) str));
+          stringBuilder.Append(Format.Indent(str));
           stringBuilder.Append("\n");
           stringBuilder.Append("\t<MetaData>\n");
-          foreach (object current in (IEnumerable) transfer.htMetaData.Keys)
+          foreach (object current in transfer.htMetaData.Keys)
           {
             if (current is string)
             {
-              object obj = Stuff.HashTableFind(transfer.htMetaData, (object) (string) current, (object) null);
+              object obj = Stuff.HashTableFind(transfer.htMetaData, current, null);
               if (obj is string && (string) obj != null)
               {
-                stringBuilder.Append(Format.Indent((object) Stuff.XMLKillJunk((string) obj), "\t\t"));
+                stringBuilder.Append(Format.Indent(Stuff.XMLKillJunk((string) obj), "\t\t"));
                 stringBuilder.Append("\n");
               }
             }
           }
           stringBuilder.Append("\t</MetaData>\n");
         }
-        stringBuilder.AppendFormat("</{0}>", (object) this.GetType().Name);
+        stringBuilder.AppendFormat("</{0}>", this.GetType().Name);
         return stringBuilder.ToString();
       }
     }
