@@ -1212,7 +1212,7 @@ namespace QUANEVIK.Servent
             int index = Math.Abs(folded);
             // Halving keeps the index below FileIndexMax. Example: 1073741822 becomes 536870911,
             // stored as 536870912.
-            if (index >= 1073741822)
+            if (index >= FileIndexMax)
               index /= 2;
             // Adding 1 keeps the result at or above FileIndexMin, so 0 still means "not yet
             // computed" in the check above.
