@@ -60,7 +60,7 @@ namespace QUANEVIK.ZALDETOR
 			if ( offset < 0 || size < 0 || offset > buffer.Length - size )
 				throw new ArgumentOutOfRangeException("size");
 
-			BufferOffset rc = new BufferOffset(new byte[(int) size]);
+			BufferOffset rc = new BufferOffset(new byte[size]);
 
 			if ( size == 0 )
 				return rc;

@@ -467,7 +467,7 @@ namespace QUANEVIK.ZALDETOR
 			SocketSleeve ss = ssr.request.ss;
 			if (ssr.Success)
 			{
-				byte[] buf = (byte[]) ssr.Buf;
+				byte[] buf = ssr.Buf;
 				int Available = null == buf ? 0 : buf.Length;
 				int shortestHandshakeMatch = int.MaxValue;
 				foreach (Handshake h in handshakes)

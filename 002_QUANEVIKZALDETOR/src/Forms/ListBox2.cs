@@ -259,8 +259,8 @@ namespace QUANEVIK.ZALDETOR.Forms
 			if (Items.Count > 0)
 			{
 				Graphics g = e.Graphics;
-				Rectangle r = ((DrawItemEventArgs)e).Bounds;
-				int index = ((DrawItemEventArgs)e).Index;
+				Rectangle r = e.Bounds;
+				int index = e.Index;
 				ListBoxContainer.Item i = (ListBoxContainer.Item)Items[e.Index];
 				// The draw is skipped only when the item was drawn in the run just before the
 				// current drawrun at the same bounds; ChangeCell resets lastdrawrun to 0 so that

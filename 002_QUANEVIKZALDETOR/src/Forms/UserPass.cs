@@ -138,7 +138,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 					{
 					fileIn = File.OpenRead(Filename);
 					DataSet ds = new DataSet();
-					decryptedData = DataEnvelope.Decrypt(new CryptoInfo((string)null, Key, IV), fileIn);
+					decryptedData = DataEnvelope.Decrypt(new CryptoInfo(null, Key, IV), fileIn);
 					ds.ReadXml(decryptedData);
 					return ds.Tables[TablesNames.Authentication];
 					}
@@ -200,7 +200,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 						// only after the new content is fully written.
 						tempFilename = System.IO.Path.GetTempFileName();
 						fileOut = File.Create(tempFilename);
-						DataEnvelope.Encrypt(new CryptoInfo((string)null, Key, IV), decryptedData, fileOut, 16);
+						DataEnvelope.Encrypt(new CryptoInfo(null, Key, IV), decryptedData, fileOut, 16);
 						fileOut.Close();
 						fileOut = null;
 						// File.Delete does not fail when the target is missing, so the first save

@@ -189,7 +189,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 						return;
 					}
 					case WindowsMessages.WM.NCLBUTTONDOWN:
-					{	if ((IntPtr)m.WParam != (IntPtr)HTCAPTION) break;
+					{	if (m.WParam != (IntPtr)HTCAPTION) break;
 						
 						Rectangle	rWindow	= GetWindowRect(false);
 						// LParam holds screen coordinates, x in the low word and y in the high
