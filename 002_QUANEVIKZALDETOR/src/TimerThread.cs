@@ -74,7 +74,7 @@ namespace QUANEVIK.ZALDETOR
 		// Most everything below is accessed cross thread.
 		private volatile int writer = 0, reader = 1;	// The writer is working on the array writer%3. The reader is reading the array reader%3.
 		private	int[]  maxes = new int[bins];	// Size of each array used to hold threads.
-		private Item[][] itemslist = new Item[3][];
+		private Item[][] itemslist = new Item[bins][];
 
 		/// <summary>
 		/// Sleep is in milliseconds and each pass pauses 2*Sleep/3, e.g. Sleep 300 gives 200 ms and

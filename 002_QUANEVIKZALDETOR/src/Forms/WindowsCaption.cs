@@ -99,7 +99,7 @@ namespace  QUANEVIK.ZALDETOR.Forms
 						base.WndProc (ref m);
 
 						// Repaint the window
-						Win32.SendMessage(hwnd, 0x085, 0, 0);
+						Win32.SendMessage(hwnd, (int)WindowsMessages.WM.NCPAINT, 0, 0);
 						return;
 					}
 
