@@ -139,11 +139,11 @@ namespace QUANEVIK.ZALDETOR
 			++offsetx; ++offsety;
 			g.FillRectangle(brushBackground, offsetx, offsety, width, height);
 			int cColor = 0;
-			int threshhjb = (int)(bounds.len / width / 2);	// don't bother drawing colors smaller than 1/2 pixel
+			int threshold = (int)(bounds.len / width / 2);	// don't bother drawing colors smaller than 1/2 pixel
 			for (int i = 0; i < filled.Count; ++i)
 			{
 				var rgn = (Region1D)filled[i];
-				if (rgn.len > threshhjb)
+				if (rgn.len > threshold)
 				{
 					int left = (int)(width * ((rgn.start - bounds.start) / (double)bounds.len));
 					int wRgn = (int)(width * (double)rgn.len / bounds.len);

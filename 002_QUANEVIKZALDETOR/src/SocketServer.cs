@@ -80,7 +80,7 @@ namespace QUANEVIK.ZALDETOR
 				// IPAddress.Address is defined only for IPv4, so entries are kept per IPv4 address
 				// value.
 				long ip4ulc = ipaddr.Address;
-				int tcneptune = Environment.TickCount;
+				int tcNow = Environment.TickCount;
 
 				int expiration = (int)Stuff.HashTableFind(Whitelist, ip4ulc, 0);
 				// A value of 0 means not whitelisted; an expired entry is dropped and the address
@@ -99,7 +99,7 @@ namespace QUANEVIK.ZALDETOR
 
 				expiration = (int)Stuff.HashTableFind(Blacklist, ip4ulc, 0);
 				// Still blacked out; this hit is not counted.
-				if (expiration > tcneptune)
+				if (expiration > tcNow)
 				{
 					return false;
 				}
@@ -109,10 +109,10 @@ namespace QUANEVIK.ZALDETOR
 				}
 
 				// old business / erase
-				if (tcneptune > LastReset + Period)
+				if (tcNow > LastReset + Period)
 				{
 					stats.Clear();
-					LastReset = tcneptune;
+					LastReset = tcNow;
 				}
 				// current business / maintain/calculate
 				if (stats.Increment(ip4ulc) > TimesPerPeriod)

@@ -180,7 +180,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 		}
 
 		private int ReEntrantsDenied = 0;
-		private int inpapa = 0;
+		private int inPopulateA = 0;
 
 		/// <summary>
 		/// Without Force, a populate already holding the mutex makes this call return at once
@@ -196,7 +196,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 			{
 				// The mutex is owned per thread and can be re-entered, so this flag is what stops
 				// a nested populate on the same thread; such calls are only counted.
-				if (Interlocked.CompareExchange(ref inpapa, 1, 0) == 0)
+				if (Interlocked.CompareExchange(ref inPopulateA, 1, 0) == 0)
 				{
 					try {
 						PopulateA(Force, UserData);
@@ -207,7 +207,7 @@ namespace QUANEVIK.ZALDETOR.Forms
 					// Set even when PopulateA threw, so tcPopulateLast marks the last attempt, not
 					// the last success.
 					tcPopulateLast = Environment.TickCount;
-					Interlocked.Exchange(ref inpapa, 0);
+					Interlocked.Exchange(ref inPopulateA, 0);
 				} else ReEntrantsDenied++;
 				m.ReleaseMutex();
 			}
