@@ -1007,7 +1007,7 @@ namespace QUANEVIK.Servent
             }
 
             protected static Regex rHost = new Regex(@"^Host\s*:\s*([^\r\n]+)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-            protected int TrasnformCallNum_p = 0;
+            protected int TransformCallNum_p = 0;
 
             protected ConnectionDownload c;
 
@@ -1043,14 +1043,14 @@ namespace QUANEVIK.Servent
 
             public void Reset()
             {
-                TrasnformCallNum_p = 0;
+                TransformCallNum_p = 0;
             }
 
             protected virtual byte[] Transform(bool ToA, byte[] buf)
             {
                 // Only the first buffer of each request is rewritten, since it holds the request
                 // line and headers; Reset sets the counter to 0 again for each keep-alive request.
-                if (0 == TrasnformCallNum_p++)
+                if (0 == TransformCallNum_p++)
                 {
                     string str = Raw.Buf2String(buf);
 

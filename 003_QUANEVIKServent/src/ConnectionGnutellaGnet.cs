@@ -1204,8 +1204,8 @@ public class ConnectionGnutellaGnet : ConnectionSocketSleeve, IConnectionGnutell
                 // closes once it is written.
                 if (P < ServentGnutella.Vs.HandshakeVersionIncomingMinimal)
                     {
-                    string fulit = string.Format("GNUTELLA/{0} 403 Handshake version not allowed", Format.Version(ProtocolVersion));
-                    string s = HTTPHeaders.Print(fulit, null, false);
+                    string statusLine = string.Format("GNUTELLA/{0} 403 Handshake version not allowed", Format.Version(ProtocolVersion));
+                    string s = HTTPHeaders.Print(statusLine, null, false);
                     ba = System.Text.Encoding.ASCII.GetBytes(s);
                     ss.Write(sendDataCloseCompleteCP, new Stuff.Pair(this, "Handshake version not allowed"), ba, ba.Length);
                     ss.Flush(true);

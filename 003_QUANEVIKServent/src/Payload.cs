@@ -61,9 +61,9 @@ namespace QUANEVIK.Servent
 		{
 			try
 			{
-				foreach (IExtension eross in this.Extensions)
+				foreach (IExtension ext in this.Extensions)
 				{
-					if (0==eross.TotalLength)
+					if (0==ext.TotalLength)
 						return false;
 				}
 			}

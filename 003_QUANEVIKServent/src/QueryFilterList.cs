@@ -72,9 +72,9 @@ namespace QUANEVIK.Servent
 						}
 					}
 				}
-				catch(Exception xxx)
+				catch(Exception ex)
 				{
-					jbt.DebugMessages.WriteException(xxx);
+					jbt.DebugMessages.WriteException(ex);
 				}
 
 				// Fresh collections are swapped in rather than edited, so readers holding the old
@@ -82,9 +82,9 @@ namespace QUANEVIK.Servent
 				activefilters = actives;
 				htDescriptorIDs = htDescriptorIDsTemp;
 			}
-			catch(Exception yyy)
+			catch(Exception ex)
 			{
-				jbt.DebugMessages.WriteException(yyy);
+				jbt.DebugMessages.WriteException(ex);
 			}
 
 			rwl.ReleaseWriterLock();
@@ -170,9 +170,9 @@ namespace QUANEVIK.Servent
 					}
 				}
 			}
-			catch(Exception yyy)
+			catch(Exception ex)
 			{
-				jbt.DebugMessages.WriteException(yyy);
+				jbt.DebugMessages.WriteException(ex);
 			}
 		} // end method NewQueryHit
 

@@ -155,9 +155,9 @@ namespace QUANEVIK.Servent
 				if (j<Limits.UploadSingleAddress && i<Limits.UploadHighWater)
 				{
 					// Make a new outgoing connection
-					ConnectionWebserver connji;
-					connji = new ConnectionWebserver(this, null, stats);
-					connji.ConnectToGiv(ipep,push);
+					ConnectionWebserver conn;
+					conn = new ConnectionWebserver(this, null, stats);
+					conn.ConnectToGiv(ipep,push);
 					ok=true;
 				}
 			} // GIV entry found

@@ -295,8 +295,8 @@ namespace QUANEVIK.Servent
 							fiOurs.Name+Vs.ThumbnailExtension,
 							Transfer.SaveLocation.Thumbnails, null);
 						fs.AddFile(filename);
-						FileInfo miasUrn=new FileInfo(filename);
-						miasUrn.Attributes|=FileAttributes.ReadOnly; // Only because we don't have support for these stupid things yet
+						FileInfo fiThumbnail=new FileInfo(filename);
+						fiThumbnail.Attributes|=FileAttributes.ReadOnly; // Only because we don't have support for these stupid things yet
 						// We have the thumbnail, return the filename holding it
 						ad.Result=filename;
 						break; // DO success return successfully;

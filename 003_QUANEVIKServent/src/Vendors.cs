@@ -28,7 +28,7 @@ namespace QUANEVIK.Servent
 			{
 				public static bool		DropQueryHits	= false;
 				public static bool		Banned			= false;
-				public static bool		OldSytleUrls	= true;
+				public static bool		OldStyleUrls	= true;
 			}
 		}
 
@@ -43,7 +43,7 @@ namespace QUANEVIK.Servent
 			VendorCode		= (null == r || r.IsVendorCodeNull())		? "????" : r.VendorCode;
 			Banned			= (null == r || r.IsBannedNull())			? Vs.NotPresent.Banned			: r.Banned;
 			DropQueryHits	= (null == r || r.IsDropQueryHitsNull())	? Vs.NotPresent.DropQueryHits	: r.DropQueryHits;
-			OldStyleUrls	= (null == r || r.IsOldStyleUrlsNull())		? Vs.NotPresent.OldSytleUrls	: r.OldStyleUrls;
+			OldStyleUrls	= (null == r || r.IsOldStyleUrlsNull())		? Vs.NotPresent.OldStyleUrls	: r.OldStyleUrls;
 		}
 	}// class Vendor
 

@@ -85,11 +85,11 @@ namespace QUANEVIK.Swapper
 
 				ArrayList iExtra = new ArrayList(al.Count);
 				foreach(string sName in al)
-				{ UpDownShowHide.Item iqq = new UpDownShowHide.Item
+				{ UpDownShowHide.Item item = new UpDownShowHide.Item
 					(sName, false, 0);
 					// FN0 holds the column width in pixels, the value the width box edits.
-					iqq.FN0 = (long)DefaultWidth;
-					iExtra.Add(iqq);
+					item.FN0 = (long)DefaultWidth;
+					iExtra.Add(item);
 				}
 				Append(items,htSeen, iExtra);
 			}

@@ -1013,8 +1013,8 @@ namespace QUANEVIK.Swapper
 				nq.numericUpDown1.Minimum = nq.numericUpDown2.Minimum = min;
 				// An empty string means no default and is shown as 0; any other value must convert
 				// to decimal or this throws.
-				decimal dafvalue = (string.Empty.Equals(val)) ? 0 : Convert.ToDecimal(val);
-				nq.numericUpDown1.Value = nq.numericUpDown2.Value = dafvalue;
+				decimal defaultValue = (string.Empty.Equals(val)) ? 0 : Convert.ToDecimal(val);
+				nq.numericUpDown1.Value = nq.numericUpDown2.Value = defaultValue;
 				nq.labelName.Text = name;
 				c = JBT.Forms.FormStuff.FinishingTouches(cParent, nq, ID, Enabled, x, ref y);
 			}

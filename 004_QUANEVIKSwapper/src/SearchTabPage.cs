@@ -304,7 +304,7 @@ namespace QUANEVIK.Swapper
         {
             qf.ResearchComing();
 
-            System.Collections.IList index2gd;
+            System.Collections.IList queries;
             // From the second search on, a leaf node that auto-connects closes active connections
             // created before the last query was TicksBeforeQueryTooOld old: each was sent that
             // query, directly or by ResearchManager as a new connection. The re-search then goes
@@ -322,11 +322,11 @@ namespace QUANEVIK.Swapper
             // both count from now.
             tcLastQuery = Environment.TickCount;
             {
-                index2gd = App.Instance().serventManager.Search(qf.q.MinSpeed, qf.q.Criteria, qf.q.Extensions);
+                queries = App.Instance().serventManager.Search(qf.q.MinSpeed, qf.q.Criteria, qf.q.Extensions);
 
                 // Each outgoing descriptor ID is registered so that hits answering it are routed
                 // to this filter.
-                foreach(DescriptorHeader dh in index2gd)
+                foreach(DescriptorHeader dh in queries)
                     qf.WatchDescriptorID(dh.DescriptorIDBasePtr);
 
                 DebugMessages.WriteBlock("Initiating Search", qf);
