@@ -363,7 +363,7 @@ namespace QUANEVIK.Servent
 			// Connections reading a request or sending a response hold an upload slot; queued
 			// ones wait in Active_Wait and do not. This connection is one of those counted.
 			int active, activeAddr;
-			connections.CountType(Connection.Type.Upload, (Connection.State)(byte)(Connection.State.Sending | Connection.State.Receiving), RemoteMachineID, out active, out activeAddr);
+			connections.CountType(Connection.Type.Upload, Connection.State.Sending | Connection.State.Receiving, RemoteMachineID, out active, out activeAddr);
 			active = Math.Max(0, active - 1);
 			activeAddr = Math.Max(0, activeAddr - 1);
 			bool full = activeAddr >= ServentWebserver.Limits.UploadSingleAddress || active >= ServentWebserver.Limits.UploadHighWater;

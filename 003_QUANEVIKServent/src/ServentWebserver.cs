@@ -151,7 +151,7 @@ namespace QUANEVIK.Servent
 				int i,j;
 				// i counts all uploads that are sending or receiving, and j counts those to this
 				// remote machine. Both limits must have room before a push is answered.
-				connections.CountType(Connection.Type.Upload,(Connection.State)(byte)(Connection.State.Sending|Connection.State.Receiving),Connection.RemoteMachineIDFromAddr(ipep.Address.Address),out i,out j);
+				connections.CountType(Connection.Type.Upload,Connection.State.Sending|Connection.State.Receiving,Connection.RemoteMachineIDFromAddr(ipep.Address.Address),out i,out j);
 				if (j<Limits.UploadSingleAddress && i<Limits.UploadHighWater)
 				{
 					// Make a new outgoing connection

@@ -311,7 +311,7 @@ namespace QUANEVIK.Swapper
             // out over different hosts.
             if(SearchCount++ > 0 && App.Instance().serventManager.AutoConnect && !App.Instance().serventGnutella.UltraPeer)
             {
-                foreach(ConnectionGnutellaGnet cgg in ((ServentBase)App.Instance().serventGnutella).GetConnections(typeof(ConnectionGnutellaGnet)))
+                foreach(ConnectionGnutellaGnet cgg in App.Instance().serventGnutella.GetConnections(typeof(ConnectionGnutellaGnet)))
                 {
                     if(cgg.ActiveConnection)
                         if(tcLastQuery > cgg.tcCreated - TransferStuff.ResearchManager.Vs.NewConnection.TicksBeforeQueryTooOld)
