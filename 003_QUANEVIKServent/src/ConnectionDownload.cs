@@ -673,8 +673,7 @@ namespace QUANEVIK.Servent
                             DownloadQueueToken = null;
                             this.stats.Increment("Download Status: " + sStatus, 1);
 
-                            Version foo = webresp.ProtocolVersion;
-                            this.HTTPVersion = foo.ToString();
+                            this.HTTPVersion = webresp.ProtocolVersion.ToString();
 
                             IList hits = DownloadMesh.ReadHeaders(resp.Headers, transfer);
                             // Mesh additions per hit are capped at MaxWillRead in total, e.g. a

@@ -77,7 +77,7 @@ namespace QUANEVIK.Servent.Extensions
 			e.boData = new BufferOffset(bo);
 			// The data ends at the first 0x1C separator, or failing that the first zero byte, or
 			// else the end of the buffer.
-			int index = e.boData.IndexOf((byte)0x1C);
+			int index = e.boData.IndexOf(Vs.GEMFieldDelim);
 			if (-1 == index)
 				index = e.boData.IndexOf((byte)0);
 			if (-1 == index)
