@@ -263,11 +263,7 @@ namespace QUANEVIK.Servent
 			{
 				// The extension is kept in s so the inclusion filter below need not compute it
 				// again.
-				if((res.FileName == null) || (res.FileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0))
-				{
-					return false;
-				}
-				s = Path.GetExtension(res.FileName).ToLower();
+				s = LowerExtension(res.FileName);
 				if(s == null)
 				{
 					return false;
@@ -283,11 +279,11 @@ namespace QUANEVIK.Servent
 			{
 				if(s == null)
 				{
-					if((res.FileName == null) || (res.FileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0))
+					s = LowerExtension(res.FileName);
+					if(s == null)
 					{
 						return false;
 					}
-					s = Path.GetExtension(res.FileName).ToLower();
 				}
 				if(!efInclusion.IsMatch(s))
 				{
@@ -344,6 +340,19 @@ namespace QUANEVIK.Servent
 			}
 
 			return true;
+		}
+
+		/// <summary>
+		/// The lowercased extension of a result's file name, or null for a name that is missing or
+		/// holds characters no path may hold.
+		/// </summary>
+		private static string LowerExtension(string FileName)
+		{
+			if((FileName == null) || (FileName.IndexOfAny(Path.GetInvalidPathChars()) >= 0))
+			{
+				return null;
+			}
+			return Path.GetExtension(FileName).ToLower();
 		}
 
 		/// <summary>
