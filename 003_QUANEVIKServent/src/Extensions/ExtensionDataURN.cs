@@ -76,8 +76,6 @@ namespace QUANEVIK.Servent.Extensions
 		/// <summary>Determines if "urn" goes through filter="this".</summary>
 		public bool IsMatch(string urn)
 		{
-			if (!IsFilter)
-				return urn == Persist();
 			string s = Persist();
 			// A filter that has a type matches any urn with that prefix; a full urn must match
 			// exactly.
