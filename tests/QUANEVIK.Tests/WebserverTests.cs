@@ -167,6 +167,8 @@ namespace QUANEVIK.Tests
 					s.sm.serv.Dispose();
 					if (null != s.sm.servU)
 						s.sm.servU.Dispose();
+					// A walker left with files to index after its folder is gone logs an error each second.
+					WaitFor(() => 0 == s.sm.fs.LeftToBeIndexed, "files indexed");
 				}
 				catch (Exception)
 				{
