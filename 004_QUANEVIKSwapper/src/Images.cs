@@ -77,12 +77,13 @@ namespace QUANEVIK.Swapper
 		// Load routines.
 		public static Image[] Load(string FileName)
 		{
-			Bitmap b = new Bitmap(FileName);
+			// Read into memory, so the file is not held open and can be deleted.
+			Bitmap b = new Bitmap(new MemoryStream(File.ReadAllBytes(FileName)));
 			return Load(b);
 		}
 		public static Image[] Load(string FileName, int width)
 		{
-			Bitmap b = new Bitmap(FileName);
+			Bitmap b = new Bitmap(new MemoryStream(File.ReadAllBytes(FileName)));
 			return Load(b, width);
 		}
 		/// <summary>
@@ -98,7 +99,7 @@ namespace QUANEVIK.Swapper
 			{
 				Image[] i = null;
 				string FileName = Stuff.ResourceObjectOrFile2Filename(r, name);
-				i = Images.Load(new Bitmap(new MemoryStream(File.ReadAllBytes(FileName))));
+				i = Images.Load(FileName);
 				File.Delete(FileName);
 				return i;
 			}
@@ -112,7 +113,7 @@ namespace QUANEVIK.Swapper
 			{
 				Image[] i = null;
 				string FileName = Stuff.ResourceObjectOrFile2Filename(r, name);
-				i = Images.Load(new Bitmap(new MemoryStream(File.ReadAllBytes(FileName))), width);
+				i = Images.Load(FileName, width);
 				File.Delete(FileName);
 				return i;
 			}
