@@ -102,9 +102,8 @@ namespace QUANEVIK.Servent
 		protected void QueueBeginGetResponse()
 		{
 			stats_s.Increment(Strings.WRBGRQueue);
-			// The queued item is passed null, so RunBeginGetResponse never sees the caller's state
-			// object.
-			iqacBeginGetResponse.QueueUserWorkItem(new WaitCallback(RunBeginGetResponse),null,false);
+			// The caller's state object rides along, so the callback finds it in AsyncState.
+			iqacBeginGetResponse.QueueUserWorkItem(new WaitCallback(RunBeginGetResponse),state,false);
 		}
 
 		/// <summary>

@@ -237,6 +237,19 @@ namespace QUANEVIK.Tests
 			Assert.True(f.server.sm.stats.Get(ConnectionWebserver.Strings.UploadBegun).Val > 0);
 			Assert.Contains(UploadLog(f.server), l => l.Contains(item.Name));
 			Assert.True(item.Requests > 0);
+
+			// A request started through the shared queue hands its caller's state back.
+			object state = null;
+			ManualResetEvent answered = new ManualResetEvent(false);
+			WebRequest req = WebRequest.Create(uri);
+			new BeginGetResponse(req, delegate (IAsyncResult ar)
+			{
+				state = ar.AsyncState;
+				req.EndGetResponse(ar).Close();
+				answered.Set();
+			}, "BeginGetResponse", "mine").Begin();
+			Assert.True(answered.WaitOne(WebserverFixture.Wait), "no answer");
+			Assert.Equal("mine", state);
 		}
 
 		[Fact]
