@@ -276,6 +276,29 @@ namespace QUANEVIK.Tests
 		}
 
 		[Fact]
+		public void PartialFileThatCannotBeOpenedFailsTheWrite()
+		{
+			Hit hit = new Hit(new Uri(string.Format("http://127.0.0.1:{0}/get/1/blocked.bin", WebserverFixture.FreePort())), "blocked.bin", 1000);
+			hit.tcEarliestPossibleRetryAttempt = int.MaxValue;
+			Transfer t = f.client.sd.transfers.Add(hit);
+			Span s = t.CreateSpan((Hit)t.HitList[0], true);
+			// A folder holds the partial file's name.
+			s.FileNameLocal = "blocked.bin";
+			string folder = Directory.CreateDirectory(Path.Combine(f.client.sm.fs.PathPartials, s.FileNameLocal)).FullName;
+			try
+			{
+				Assert.ThrowsAny<Exception>(() => s.Write(new byte[100], 0, 100));
+				Assert.Equal(0L, s.bytesProcessed);
+			}
+			finally
+			{
+				s.Close();
+				t.Abort();
+				Directory.Delete(folder);
+			}
+		}
+
+		[Fact]
 		public void TwoSourcesStartingAtOnceAskForDifferentRegions()
 		{
 			Uri uri = new Uri(string.Format("http://127.0.0.1:{0}/get/1/two%20sources.bin", WebserverFixture.FreePort()));

@@ -324,13 +324,14 @@ namespace QUANEVIK.Servent.TransferStuff
 				}
 				st.Write( Buf, (int)offset, (int)count );
 				dtStop = DateTime.Now;
-				// The counter grows only after the write succeeded. A failure is logged and
-				// swallowed and leaves the progress unchanged.
+				// The counter grows only after the write succeeded. A failure is logged, leaves the
+				// progress unchanged and is passed on, so the caller stops sending data.
 				bytesProcessed += count;
 			}
 			catch(Exception e)
 			{
 				DebugMessages.WriteException(e);
+				throw;
 			}
 			finally
 			{
