@@ -126,8 +126,8 @@ namespace QUANEVIK.Servent
 				for (int i = 0; i < hits.Length; i++)
 				{
 					QueryHit.Result hit = (QueryHit.Result)hits[i];
-					hit.FileIndex = item.FileIndexFirst + i;
 					if (hit.FileIndex != i + item.FileIndexRemoteFirst) item.FileIndexRemoteConseq = false;
+					hit.FileIndex = item.FileIndexFirst + i;
 					Extensions.IExtension urn = Extensions.ExtensionBase.Find(hit.Extensions, Extensions.ExtensionID.Vs.Bitzi.URN);
 					if (urn != null) item.URNs[i] = urn.DataAsString(null);
 				}

@@ -475,6 +475,15 @@ namespace QUANEVIK.Tests
 			WebserverFixture.WaitFor(() => Transfer.State.Complete == t.state, "proxied download complete");
 			Assert.Equal(body, File.ReadAllBytes(t.localFileID.FullName));
 			Assert.True(source.sm.stats.GetVal(ConnectionWebserver.Strings.GivSent) > 0);
+
+			// From a source that numbers its files in a row, a later hit's push carries its own index.
+			QueryHit pair = new QueryHit(new FileSystem.IItem[] { item, f.Item(f.server, f.fileSmall) }, 0, 2, IPAddress.Loopback, 0, source.sm.ServentId, Stuff.Ks.bufferOffsetEmpty, null);
+			source.sg.InitTrailer(pair);
+			pair.GetHits()[0].FileIndex = 7;
+			pair.GetHits()[1].FileIndex = 8;
+			int indexRemote;
+			proxy.sm.downloadProxy.Find(proxy.sm.downloadProxy.Transform(pair, link.ServentAddress, proxy.sm.LocalServerPortActual, link.ID, true).GetHits()[1].FileIndex, out indexRemote);
+			Assert.Equal(8, indexRemote);
 			link.Close("Test over");
 		}
 	}
