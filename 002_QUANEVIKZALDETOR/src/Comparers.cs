@@ -64,9 +64,9 @@ namespace QUANEVIK.ZALDETOR
 
 			public override int GetHashCode() { return num.GetHashCode(); }
 			/// <summary>
-			/// Throws on a null NamedNum or a null name.
+			/// Two nulls are equal and a null equals nothing else; throws on a null name.
 			/// </summary>
-			public static bool operator ==(NamedNum x, NamedNum y) { return x.num == y.num && x.name.Equals(y.name); }
+			public static bool operator ==(NamedNum x, NamedNum y) { return (object)x == null || (object)y == null ? (object)x == (object)y : x.num == y.num && x.name.Equals(y.name); }
 			public static bool operator !=(NamedNum x, NamedNum y) { return !(x == y); }
 			public override bool Equals(object that) { return that is NamedNum && this == (NamedNum) that; }
 

@@ -124,5 +124,34 @@ namespace QUANEVIK.Tests
 			Assert.Matches(r, "text/plain");
 			Assert.DoesNotMatch(r, "image/png");
 		}
+
+		[Fact]
+		public void NamedNumComparesWithNullWithoutThrowing()
+		{
+			Comparers.NamedNum size = null;
+			Assert.True(size == null);
+			Assert.True(Comparers.NamedNum.Empty0 != size);
+		}
+
+		[Fact]
+		public void EffectWithoutAnimationKeepsTheWindowRespondingWhileItLasts()
+		{
+			using (System.Windows.Forms.Panel page = new System.Windows.Forms.Panel())
+			{
+				// The effect calls back through the page's handle.
+				IntPtr handle = page.Handle;
+				bool complete = false;
+				new QUANEVIK.ZALDETOR.Forms.VisualEffectNone(page, 1500, delegate { complete = true; }).Start();
+				int longest = 0;
+				while (!complete)
+				{
+					int tc = Environment.TickCount;
+					System.Windows.Forms.Application.DoEvents();
+					longest = Math.Max(longest, Environment.TickCount - tc);
+					Thread.Sleep(10);
+				}
+				Assert.True(longest < 1000, "the window was held for " + longest + " ms");
+			}
+		}
 	}
 }

@@ -1,8 +1,8 @@
 namespace QUANEVIK.ZALDETOR.Forms
 {
 	/// <summary>
-	/// StepsMax is 0, so Render completes on its first pass and the whole duration is spent in
-	/// CompleteNow.
+	/// StepsMax is 0, so Render completes on its first pass, after the whole duration is spent on
+	/// the render thread.
 	/// </summary>
 	public class VisualEffectNone : VisualEffectBase
 	{
@@ -18,14 +18,16 @@ namespace QUANEVIK.ZALDETOR.Forms
 		{
 		}
 
+		protected override void Render(object state)
+		{   // A secondary thread, so the GUI stays free while the duration passes
+			if (tcDuration > 0)
+				System.Threading.Thread.Sleep(tcDuration);
+			base.Render(state);
+		}
+
 		protected override void CompleteNow()
 		{   // This must initiate the change
 			base.CompleteNow();
-
-			// This sleep runs on the GUI thread with window updates locked, blocking the UI for
-			// tcDuration.
-			if (tcDuration > 0)
-				System.Threading.Thread.Sleep(tcDuration);
 		}
 	}
 }
