@@ -72,9 +72,8 @@ namespace QUANEVIK.Servent
 			fs = new FileSystem(MBE,
 				string.Format("{0}{1}Transfers{1}Partials", Environment.CurrentDirectory, System.IO.Path.DirectorySeparatorChar),
 				string.Format("{0}{1}Shared", Environment.CurrentDirectory, System.IO.Path.DirectorySeparatorChar));
-			// The fixed mask is added before the masks from BannedMasks.csv. The resulting list is
-			// then shared with all socket servers through SocketServerBase.Vs.
-			amBanned.Masks.Add(new AddressMask.Item("212.0.0.0", "0.255.255.255"));
+			// The masks come from BannedMasks.csv. The resulting list is then shared with all
+			// socket servers through SocketServerBase.Vs.
 			string csv = Raw.Buf2String((byte[]) ServentBase.rGeneral.GetObject("BannedMasks.csv"));
 			ICollection masks = AddressMask.Item.Load(csv);
 			amBanned.Masks.AddRange(masks);

@@ -208,6 +208,11 @@ namespace QUANEVIK.Tests
 			ListViewItem row = Row(lv, r => "127.0.0.1:" + TwoInstances.PeerPort == Cell(r, "Host"));
 			Assert.NotNull(row);
 			Assert.Equal("1", Cell(row, "Shared Files"));
+			// A host list with the servent's bans, as ServentGnutella gives its own, keeps an ordinary public peer.
+			PongList kept = new PongList();
+			kept.amBanned = f.app.serventManager.amBanned;
+			kept.FindOrAdd(new Pong(IPAddress.Parse("212.58.244.20"), 6346, 1, 29, null));
+			Assert.Equal(1, kept.Count);
 
 			Select(lv, row);
 			Call(page, "buttonConnect_Click", null, EventArgs.Empty);
