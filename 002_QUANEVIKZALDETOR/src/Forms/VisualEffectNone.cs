@@ -24,10 +24,5 @@ namespace QUANEVIK.ZALDETOR.Forms
 				System.Threading.Thread.Sleep(tcDuration);
 			base.Render(state);
 		}
-
-		protected override void CompleteNow()
-		{   // This must initiate the change
-			base.CompleteNow();
-		}
 	}
 }
