@@ -35,9 +35,7 @@ namespace QUANEVIK.Tests
 
 		public WebserverFixture()
 		{
-			// Mono keeps a timer for each connection left idle, 100 s by default. When the runner unloads the
-			// tests' domain, Mono may abort its timer thread in the middle of sorting them, and the runner dies;
-			// with idle connections closed after 2 s, few such timers are left at the end.
+			// Few idle-connection timers left when the runner unloads the domain (see AppFixture).
 			System.Net.ServicePointManager.MaxServicePointIdleTime = 2000;
 			string cwd = Environment.CurrentDirectory;
 			root = Path.Combine(Path.GetTempPath(), "webserver-" + Path.GetRandomFileName());
