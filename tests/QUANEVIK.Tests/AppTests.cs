@@ -138,6 +138,9 @@ namespace QUANEVIK.Tests
 		[Fact]
 		public void OptionsFormSubmitsAndTheSettingSurvivesAReload()
 		{
+			// As in the program, Options is used after Initialize3 has given the pages their lists;
+			// a page refreshed before that logs an exception this test counts.
+			f.StartServent();
 			using (LoggedExceptions logged = new LoggedExceptions())
 			{
 				Control form = f.app.config.CreateForm(f.app.SettingsViewPermissionsString + ";adv;dev");
