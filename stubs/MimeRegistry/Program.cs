@@ -4,6 +4,7 @@
 // HKLM\SOFTWARE\Classes\MIME\Database\Content Type\<type> "Extension" = .<ext> (the type's first extension).
 using System;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 
 namespace MimeRegistryStandIn
@@ -32,6 +33,10 @@ namespace MimeRegistryStandIn
 				Write(Registry.LocalMachine, @"SOFTWARE\Classes\MIME\Database\Content Type\" + words[0], "Extension", "." + words[1]);
 			}
 			Console.WriteLine("MimeRegistry: {0} extensions from {1}", count, file);
+			// Mono's registry saves each written key from a timer of its own, 3 s later. Mono aborts its timer
+			// thread at exit, and an abort while that thread sorts the keys' timers ends the process with exit
+			// code 1; so the timers are waited out.
+			Thread.Sleep(4000);
 		}
 
 		static void Write(RegistryKey root, string name, string value, string data)
