@@ -27,10 +27,6 @@ namespace QUANEVIK.Tests
 
 		public AppFixture()
 		{
-			// Mono keeps a timer for each connection left idle, 100 s by default. When the runner unloads the
-			// tests' domain, Mono may abort its timer thread in the middle of sorting them, and the runner dies;
-			// with idle connections closed after 2 s, few such timers are left at the end.
-			System.Net.ServicePointManager.MaxServicePointIdleTime = 2000;
 			Directory.CreateDirectory(dir);
 			Environment.CurrentDirectory = dir;
 			DebugMessages.log = new RotatingFile(Path.Combine(dir, "errors_{0}.txt"), 32768, 32);

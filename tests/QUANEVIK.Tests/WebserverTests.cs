@@ -35,8 +35,6 @@ namespace QUANEVIK.Tests
 
 		public WebserverFixture()
 		{
-			// Few idle-connection timers left when the runner unloads the domain (see AppFixture).
-			System.Net.ServicePointManager.MaxServicePointIdleTime = 2000;
 			string cwd = Environment.CurrentDirectory;
 			root = Path.Combine(Path.GetTempPath(), "webserver-" + Path.GetRandomFileName());
 			string shared = Path.Combine(root, "files");
