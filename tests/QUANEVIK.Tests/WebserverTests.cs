@@ -386,6 +386,9 @@ namespace QUANEVIK.Tests
 			hit.FileIndex = item.FileIndex;
 			hit.ServentID = (byte[])f.serverFirewalled.sm.ServentId.Clone();
 			Transfer t = Download(hit, null);
+			// The client asks for the push once its own attempt has failed and let go of its span;
+			// a GIV before that would find the file taken and nothing to fetch.
+			WebserverFixture.WaitFor(() => 0 < hit.Attempts && 0 == t.SpansActive, "the client's attempt over");
 
 			// The push as ServentGnutella.PushToActivePeers builds it, handed on the way
 			// ServentGnutella.ReceivedPush hands a push for this servent.
